@@ -1,0 +1,39 @@
+#region using
+
+using Neo.Core;
+using Neo.Framework;
+using Neo.Framework.Interfaces;
+using cyviRix.Framework;
+using cyviRix.Prm.BusinessObject;
+using cyviRix.Prm.BusinessObject.Exceptions;
+using NeoCore = Neo.Core;
+
+#endregion
+
+namespace cyviRix.Framework.eRARules.Actions
+{
+    /// <summary>
+    /// IERAAction ForwardLiabilityAllowComplete implementation
+    /// </summary>
+    class ForwardLiabilityAllowComplete : ActionBase
+    {
+        public ForwardLiabilityAllowComplete()
+            : base(false)
+        {
+        }
+
+        /// <summary>
+        /// Same flag as ForwardLiability with CheckForComplete set: 5 is bits 1 and 4, without
+        /// OnLastSplit.
+        /// </summary>
+        public override bool Execute(object BusinessObject)
+        {
+            //Start forward liability processing.  Set flag in eRAContext.  This action can be placed
+            //at 835 or Service Level.
+            int fl = 5;
+
+            _eraContext.flag["_CLP_ForwardLiability"] = fl.ToString();
+            return true;
+        }
+    }
+}

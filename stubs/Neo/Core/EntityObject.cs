@@ -179,7 +179,7 @@ namespace Neo.Core
 
 		public override string ToString()
 		{
-			return GetType().Name + " " + (values == null ? "" : Convert.ToString(values[table.PrimaryKey]));
+			return GetType().Name + " " + (values != null && values.TryGetValue(table.PrimaryKey, out object key) ? key : "");
 		}
 	}
 }

@@ -1,8 +1,44 @@
 using System;
+using System.IO;
+using cyviRix.Framework.Context;
+using cyviRix.Framework.Interfaces;
+using cyviRix.Framework.eRARules.Processor;
+using cyviRix.Framework.eRARules.Translator;
+using cyviRix.Prm.BusinessObject;
+using Neo.Core;
 
 string cs = Environment.GetEnvironmentVariable("ERA_DB") ?? "Host=localhost;Username=era;Password=era;Database=era";
 switch (args.Length > 0 ? args[0] : "")
 {
+	case "translate": // translate FILE: the interface engine's translator step on an 835 file
+		string parseError = null;
+		Console.WriteLine(new ERATranslator().Encode(null, File.ReadAllText(args[1]), ref parseError).Output);
+		return parseError == null ? 0 : 1;
+	case "consume": // consume FILE: queue the 835 as the interface engine does, then consume it with the ERA definition
+		using (ObjectContext ctx = new ObjectContext(cs))
+		{
+			HL7Message message = new HL7MessageFactory(ctx).CreateObject();
+			message.RawMessage = File.ReadAllText(args[1]);
+			MessagesToConsume queued = new MessagesToConsumeFactory(ctx).CreateObject();
+			queued.HL7MessageUid = message.HL7MessageUid;
+			ctx.SaveChanges();
+			new ERAProcessorXYZ().ConsumeMessage(ctx, new MessageXmlDefinitionFactory(ctx).FindFirst("Name = {0}", "ERA"), queued);
+			Console.WriteLine("HL7Message " + message.HL7MessageUid + " " + message.Status);
+		}
+		return 0;
+	case "download": // download: the job engine's run of the ERA download job (eMedix portal, vault clearinghouses, FTP)
+		using (ObjectContext ctx = new ObjectContext(cs))
+		{
+			JobHistory job = new JobHistoryFactory(ctx).CreateObject();
+			new ERAMessageProcessor().StartJob(job, new DBContext(cs), "");
+			Console.WriteLine(job.JobInfo);
+		}
+		return 0;
+	case "emedix": // emedix CLEARINGHOUSE_UID: the service-task host's run of the eMedix ERA download task
+		EmedixERAProcessor task = new EmedixERAProcessor();
+		task.Start(new object[] { Guid.Parse(args[1]) }, new IContext[] { new DBContext(cs) });
+		Console.WriteLine(task.StatusPercentComplete + "% " + task.StatusMessage);
+		return 0;
 	default:
 		Console.WriteLine("usage: Host <command> [args]");
 		return 1;

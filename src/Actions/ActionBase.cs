@@ -8,7 +8,6 @@ using cyviRix.Prm.BusinessObject.Interfaces;
 using cyviRix.Prm.BusinessObject.Exceptions;
 using cyviRix.Framework.Util;
 using cyviRix.Framework.Context;
-using Neo;
 using Neo.Core;
 
 namespace cyviRix.Framework.eRARules.Actions

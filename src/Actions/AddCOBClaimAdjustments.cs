@@ -1,11 +1,6 @@
 using System;
-using Neo.Core;
-using Neo.Framework;
 using cyviRix.Prm.BusinessObject;
-using cyviRix.Prm.BusinessObject.Interfaces;
 using cyviRix.Prm.BusinessObject.Exceptions;
-using cyviRix.Framework.Util;
-using cyviRix.Framework.Context;
 
 namespace cyviRix.Framework.eRARules.Actions
 {

@@ -1,9 +1,5 @@
 using System;
-using Neo.Framework;
-using cyviRix.Framework.eRARules;
 using cyviRix.Prm.BusinessObject;
-using Neo;
-using Neo.ApplicationServices;
 using cyviRix.Prm.BusinessObject.Exceptions;
 
 namespace cyviRix.Framework.eRARules.Actions
@@ -146,9 +142,8 @@ namespace cyviRix.Framework.eRARules.Actions
 				{
 					lineAdjustment.CreditTypeUid = CreditTypeUidGuid;
 				}
-				// Quantity is copied only when the new record's own Quantity is not null, so a new
-				// record with a null Quantity keeps it null.
-				if (!lineAdjustment.IsDBNullValue("Quantity"))
+				// Quantity is copied only when the ERA adjustment has one.
+				if (!theERAServiceAdjustment.IsDBNullValue("Quantity"))
 				{
 					lineAdjustment.Quantity = theERAServiceAdjustment.Quantity;
 				}
@@ -219,7 +214,7 @@ namespace cyviRix.Framework.eRARules.Actions
 					{
 						lineAdjustment.CreditTypeUid = CreditTypeUidGuid;
 					}
-					if (!lineAdjustment.IsDBNullValue("Quantity"))
+					if (!theERAServiceAdjustment.IsDBNullValue("Quantity"))
 					{
 						lineAdjustment.Quantity = theERAServiceAdjustment.Quantity;
 					}
@@ -312,7 +307,7 @@ namespace cyviRix.Framework.eRARules.Actions
 						{
 							lineAdjustment.CreditTypeUid = CreditTypeUidGuid;
 						}
-						if (!lineAdjustment.IsDBNullValue("Quantity"))
+						if (!theERAServiceAdjustment.IsDBNullValue("Quantity"))
 						{
 							lineAdjustment.Quantity = theERAServiceAdjustment.Quantity;
 						}

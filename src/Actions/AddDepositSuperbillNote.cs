@@ -1,9 +1,5 @@
 using System;
-using Neo.Framework;
-using cyviRix.Framework.eRARules;
 using cyviRix.Prm.BusinessObject;
-using Neo;
-using Neo.ApplicationServices;
 using cyviRix.Prm.BusinessObject.Exceptions;
 
 namespace cyviRix.Framework.eRARules.Actions

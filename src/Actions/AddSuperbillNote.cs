@@ -1,7 +1,6 @@
 using System;
 using cyviRix.Prm.BusinessObject;
 using cyviRix.Prm.BusinessObject.Exceptions;
-using cyviRix.Framework.eRARules.Actions;
 using Neo.Core;
 
 namespace cyviRix.Framework.eRARules.Actions

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 
 using Neo.Core;
-using Neo.Framework;
 
 using cyviRix.Prm.BusinessObject;
 using cyviRix.Prm.BusinessObject.Exceptions;
@@ -85,7 +84,7 @@ namespace cyviRix.Framework.eRARules.Actions
 				if (_UseAbs)
 					amount = Math.Abs(amount);
 				if (_UseAmountAllowed)
-					amount = spi.SuperbillProcedure.TotalAllowedNull.GetValueOrDefault(decimal.Zero);
+					amount = (spi.SuperbillProcedure?.TotalAllowedNull).GetValueOrDefault(decimal.Zero);
 				//When we are making an adjustment, there has to be a superbill procedure 
 				//since the LiabilityOwner of the charge has to be known.
 				if (spi.SuperbillProcedure == null)
@@ -163,9 +162,9 @@ namespace cyviRix.Framework.eRARules.Actions
 				if (creditTypeUid != Guid.Empty)
 				{
 					ListCreditType ct = new ListCreditTypeFactory(sa.Context).FindObject(creditTypeUid);
-					if (ct != null && ct.TransactionTypeUid == SystemGuid.ListCreditType_ContractualInsuranceAdjustmentType)
+					if (ct != null && creditTypeUid == SystemGuid.ListCreditType_ContractualInsuranceAdjustmentType)
 					{
-						sbpPreviousContractualAdjustments = spi.SuperbillProcedure.SumOfContractuals(transaction.creditToLiability).Value;
+						sbpPreviousContractualAdjustments = spi.SuperbillProcedure.SumOfContractuals(transaction.creditToLiability).GetValueOrDefault();
 					}
 				}
 

@@ -1,9 +1,7 @@
 using System;
-using System.Collections.Generic;
 using cyviRix.Prm.BusinessObject;
 using cyviRix.Prm.BusinessObject.Exceptions;
 using Neo.Core;
-using Neo.Framework;
 
 namespace cyviRix.Framework.eRARules.Actions
 {

@@ -1,9 +1,7 @@
 using System;
-using System.Linq;
 using cyviRix.Prm.BusinessObject;
 using cyviRix.Prm.BusinessObject.Exceptions;
 using Neo.Core;
-using Neo.Framework;
 
 namespace cyviRix.Framework.eRARules.Actions
 {
@@ -141,12 +139,12 @@ namespace cyviRix.Framework.eRARules.Actions
             }
             else if (BusinessObject is ERAServicePaymentInfo)
             {
-                return new ApplyCredit().Execute(BusinessObject);
+                return new ApplyCredit { Action = Action, XmlParameters = XmlParameters }.Execute(BusinessObject);
             }
 
             else if (BusinessObject is ERAServiceAmount)
             {
-                return new ApplyCredit().Execute(BusinessObject);
+                return new ApplyCredit { Action = Action, XmlParameters = XmlParameters }.Execute(BusinessObject);
             }
             else
             {

@@ -2,10 +2,8 @@ namespace cyviRix.Framework.eRARules.Actions
 {
     using cyviRix.Prm.BusinessObject;
 	using cyviRix.Prm.BusinessObject.Exceptions;
-    using Neo;
     using Neo.Core;
     using Neo.Core.Qualifiers;
-    using Neo.Framework;
     using System;
     using System.Collections.Generic;
     using System.Linq;
@@ -86,11 +84,11 @@ namespace cyviRix.Framework.eRARules.Actions
 							// lowers the insurance balance.
 							if (ld.AccountResponsiblePartyUid != Guid.Empty)
 							{
-								r.PtBal -= ld.Amount;
+								r.PtBal += ld.Amount;
 							}
 							else
 							{
-								r.InsBal -= ld.Amount;
+								r.InsBal += ld.Amount;
 							}
 
 							// Only insurance payments feed the transaction totals, with the sign

@@ -1,5 +1,4 @@
 using System;
-using cyviRix.Prm.BusinessObject;
 using cyviRix.Prm.BusinessObject.Exceptions;
 
 namespace cyviRix.Framework.eRARules.Actions

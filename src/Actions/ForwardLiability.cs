@@ -1,13 +1,7 @@
 #region using
 
-using Neo.Core;
-using Neo.Framework;
-using Neo.Framework.Interfaces;
-using cyviRix.Framework;
-using cyviRix.Prm.BusinessObject;
 using cyviRix.Prm.BusinessObject.Exceptions;
 using System;
-using NeoCore = Neo.Core;
 
 #endregion
 

@@ -1,12 +1,5 @@
 #region using
 
-using Neo.Core;
-using Neo.Framework;
-using Neo.Framework.Interfaces;
-using cyviRix.Framework;
-using cyviRix.Prm.BusinessObject;
-using cyviRix.Prm.BusinessObject.Exceptions;
-using NeoCore = Neo.Core;
 
 #endregion
 

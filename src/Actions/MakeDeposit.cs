@@ -1,13 +1,8 @@
 #region using
 using Neo.Core;
 using Neo.Core.Qualifiers;
-using Neo.Framework;
-using cyviRix.Framework;
-using cyviRix.Framework.Lookup;
 using cyviRix.Prm.BusinessObject;
 using cyviRix.Prm.BusinessObject.Exceptions;
-using cyviRix.Prm.BusinessObject.TM;
-using log4net;
 using System;
 #endregion
 

@@ -1,8 +1,6 @@
 using System;
 using System.Collections.Generic;
-using System.Linq;
 using cyviRix.Prm.BusinessObject;
-using Neo.Framework;
 using Neo.Core;
 using Neo.Core.Qualifiers;
 
@@ -132,6 +130,8 @@ namespace cyviRix.Framework.eRARules.Actions
                                         break;
                                     }
                                 }
+                                if (payer_uid.HasValue)
+                                    break;
                             }
 
                             if (payer_uid.HasValue)

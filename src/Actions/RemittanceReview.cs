@@ -1,14 +1,8 @@
 #region using
 
-using Neo.Core;
-using Neo.Framework;
-using Neo.Framework.Interfaces;
-using cyviRix.Framework;
 using cyviRix.Prm.BusinessObject;
 using cyviRix.Prm.BusinessObject.Exceptions;
-using cyviRix.Prm.BusinessObject.TM;
 using System;
-using NeoCore = Neo.Core;
 
 #endregion
 

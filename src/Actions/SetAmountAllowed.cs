@@ -1,6 +1,4 @@
-using System;
 using cyviRix.Prm.BusinessObject;
-using Neo.Core;
 using cyviRix.Prm.BusinessObject.Exceptions;
 
 namespace cyviRix.Framework.eRARules.Actions

@@ -1,5 +1,3 @@
-using cyviRix.Prm.BusinessObject;
-using cyviRix.Prm.BusinessObject.Exceptions;
 
 namespace cyviRix.Framework.eRARules.Actions
 {

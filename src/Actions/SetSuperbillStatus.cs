@@ -1,5 +1,4 @@
 using System;
-using System.Linq;
 using cyviRix.Prm.BusinessObject;
 using cyviRix.Prm.BusinessObject.Exceptions;
 
@@ -70,7 +69,7 @@ namespace cyviRix.Framework.eRARules.Actions
                 // The status is only recorded as a flag here for later processing; the superbill
                 // itself is not changed.
                 _eraContext.flag["_CLP_SetSuperbillStatus_"] = status_uid.ToString();
-                _eraContext.flag["_CLP_SetSuperbillStatusNote_"] = String.Format("ERA {0} changed status from {1} to {2}",
+                _eraContext.flag["_CLP_SetSuperbillStatusNote"] = String.Format("ERA {0} changed status from {1} to {2}",
                                                                                     claim.ERAHeader.ERATransactionSet.ReferenceID,
                                                                                     superbill.SuperbillStatus.Name,
                                                                                     newstatus == null ? status_uid.ToString() : newstatus.Name);

@@ -9,7 +9,6 @@ using cyviRix.FrameworkBO.Interfaces;
 using cyviRix.Framework.Util;
 using cyviRix.Prm.BusinessObject.Exceptions;
 using cyviRix.Framework.Context;
-using System.Diagnostics;
 
 namespace cyviRix.Framework.eRARules.BP
 {
@@ -849,7 +848,7 @@ namespace cyviRix.Framework.eRARules.BP
 			}
 			//CPI
 			eraContext.flag["_CLP_SetSuperbillStatus_"] = "";
-			eraContext.flag["_CLP_SetSuperbillStatusNote_"] = "";
+			eraContext.flag["_CLP_SetSuperbillStatusNote"] = "";
 			eraContext.flag["_CLP_ForwardLiability"] = "";
 		}
 

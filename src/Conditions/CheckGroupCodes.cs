@@ -1,14 +1,10 @@
 #region Namespaces
 
 
-using Neo.Core;
-using Neo.Framework;
 
 using cyviRix.Prm.BusinessObject;
 using cyviRix.Prm.BusinessObject.Exceptions;
 
-using cyviRix.Framework.Util;
-using cyviRix.Framework.Context;
 
 #endregion
 

@@ -1,15 +1,6 @@
 using System;
-using cyviRix.Framework.Context;
-using cyviRix.Framework.Context.ER;
-using cyviRix.Framework.Interface;
-using cyviRix.Framework.Message;
-using cyviRix.Framework.BaseCollection;
-using cyviRix.Framework.Utilities;
-using Neo.Core;
-using ApplicationBaseObjects;
 using cyviRix.Prm.BusinessObject;
 using cyviRix.Prm.BusinessObject.Exceptions;
-using cyviRix.Framework.eRARules.JobTask.ERAController;
 
 
 namespace cyviRix.Framework.eRARules.Conditions

@@ -1,8 +1,6 @@
 using Neo.Core;
 using Neo.Core.Qualifiers;
-using Neo.Framework;
 using cyviRix.Prm.BusinessObject;
-using System.Collections;
 
 namespace cyviRix.Framework.eRARules.Conditions
 {
@@ -93,8 +91,8 @@ namespace cyviRix.Framework.eRARules.Conditions
 					// duplicate set with no deposit result is not treated as applied.
 					foreach (ERATransactionSet ts in transactionList)
 					{
-						string filter = "DepositUid != {0}";
-						object tobj = setDepFactory.FindFirst(filter, null);
+						string filter = "ERATransactionSetUid = {0} AND DepositUid != {1}";
+						object tobj = setDepFactory.FindFirst(filter, ts.ERATransactionSetUid, null);
 						if (tobj != null)
 							return true;
 					}

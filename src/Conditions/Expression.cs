@@ -1,10 +1,9 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using Neo.Framework;
 using cyviRix.Prm.BusinessObject;
 using cyviRix.Prm.BusinessObject.Exceptions;
-using System.Linq.Dynamic;
+using System.Linq.Dynamic.Core;
 
 namespace cyviRix.Framework.eRARules.Conditions
 {
@@ -70,7 +69,7 @@ namespace cyviRix.Framework.eRARules.Conditions
                 if (iqrslt.Count() > 0)
                     return true;
             }
-            catch (System.Linq.Dynamic.ParseException ex)
+            catch (System.Linq.Dynamic.Core.Exceptions.ParseException ex)
             {
                 // Parse errors are rethrown as ERAException with the parser message; other
                 // exceptions from evaluation pass through unchanged.

@@ -1,8 +1,6 @@
 using cyviRix.Prm.BusinessObject;
 using cyviRix.Prm.BusinessObject.Exceptions;
 using System;
-using Neo.Core;
-using Neo.Framework;
 
 namespace cyviRix.Framework.eRARules.Conditions
 {

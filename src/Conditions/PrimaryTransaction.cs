@@ -2,13 +2,10 @@
 
 
 using Neo.Core;
-using Neo.Framework;
 
 using cyviRix.Prm.BusinessObject;
 using cyviRix.Prm.BusinessObject.Exceptions;
 
-using cyviRix.Framework.Util;
-using cyviRix.Framework.Context;
 using cyviRix.Framework.eRARules.Actions;
 
 #endregion

@@ -2,14 +2,10 @@
 
 using System;
 
-using Neo.Core;
-using Neo.Framework;
 
 using cyviRix.Prm.BusinessObject;
 using cyviRix.Prm.BusinessObject.Exceptions;
 
-using cyviRix.Framework.Util;
-using cyviRix.Framework.Context;
 
 #endregion
 

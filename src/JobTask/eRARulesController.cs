@@ -1,21 +1,13 @@
 using System;
-using System.Linq;
 using cyviRix.Prm.BusinessObject;
 using cyviRix.Prm.BusinessObject.Exceptions;
 using cyviRix.JobEngine.Jobs;
 using cyviRix.Framework.Interfaces;
 using Neo.Core;
-using Neo.Framework;
 using cyviRix.Framework.Exceptions;
-using cyviRix.Framework.SystemAlarm.Log;
-using cyviRix.Prm.BusinessObject.MessageManagement;
-using ApplicationServer.Interfaces;
 using cyviRix.Framework.eRARules.Processor;
 using cyviRix.Framework.eRARules.JobTask.ERAController;
-using cyviRix.Framework.Util;
 using System.Diagnostics;
-using cyviRix.Prm.BusinessObject.Exceptions.M275;
-using cyviRix.Framework.Context;
 using log4net;
 
 namespace cyviRix.Framework.eRARules.JobTask
@@ -828,7 +820,7 @@ namespace cyviRix.Framework.eRARules.JobTask
                                                 if (cpi.GetAccountInsuranceForPayer() == null) // Superbill does not have a matching insurance with the ERA Payer.  ERR...
                                                 {
                                                     // Enter Error
-                                                    ERAClaimPaymentInfoError cpiError = new ERAClaimPaymentInfoErrorFactory(cpi2.Context).CreateObject();
+                                                    ERAClaimPaymentInfoError cpiError = new ERAClaimPaymentInfoErrorFactory(eraContext.ERAErrorContext).CreateObject();
                                                     cpiError.ERAClaimPaymentInfoUid = cpi.ERAClaimPaymentInfoUid;
                                                     cpiError.ErrorText = string.Format("Claim cannot be processed.  Verify insurance and patient account information with current ERA.");
                                                     bCPIPosted = false;

@@ -105,12 +105,12 @@ namespace cyviRix.Framework.eRARules.Parser
                 index++;
 
                 // If there is already a "LX" then no point of ading LX. Ignore.
-                if (msg.StartsWith("LX"))
+                if (msg.TrimStart().StartsWith("LX"))
                 {
                     LXAlreadyExists = true;
                 }
 
-                if (msg.StartsWith("CLP") && !LXAlreadyExists)
+                if (msg.TrimStart().StartsWith("CLP") && !LXAlreadyExists)
                 {
                     // The LX is inserted before the first CLP only. Insert shifts the list while
                     // it is being enumerated, so the break is required to stop List from throwing.

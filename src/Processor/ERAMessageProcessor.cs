@@ -1,5 +1,3 @@
-using System;
-using ApplicationServer.Interfaces;
 using cyviRix.Prm.BusinessObject;
 using cyviRix.JobEngine.Jobs;
 using cyviRix.Framework.Interfaces;

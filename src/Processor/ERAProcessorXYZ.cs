@@ -2,7 +2,6 @@ using System;
 using Neo.Core;
 using cyviRix.Prm.BusinessObject;
 using System.Xml;
-using log4net;
 using cyviRix.Framework.InterfaceEngine;
 
 namespace cyviRix.Framework.eRARules.Processor

@@ -5,7 +5,6 @@ using Neo.Core;
 using cyviRix.Prm.BusinessObject;
 using cyviRix.Framework.Interfaces;
 using cyviRix.Framework.Context;
-using cyviRix.FrameworkBO.Services.Financials.Models;
 using cyviRix.FrameworkBO.TransactionPortal;
 using FrameworkBO.Server.Financials.Clearinghouse.eMedix;
 
@@ -127,7 +126,7 @@ namespace cyviRix.Framework.eRARules.Processor
             td.TransmissionReceivedDate = now;
             // RawMessage is a status summary only; the 835 content itself is stored in
             // DataContent.
-            td.RawMessage = string.Format("<Response>{0}<Type>HL7 Interface Message(ERA) file</Type>{0}<DateTime_Created>{1}</DateTime_Created>{0}<Filename>{2}<Filename/>{0}<Content>Download Complete</Content>{0}</Response>", newLine, now, file.FauxFileName);
+            td.RawMessage = string.Format("<Response>{0}<Type>HL7 Interface Message(ERA) file</Type>{0}<DateTime_Created>{1}</DateTime_Created>{0}<Filename>{2}</Filename>{0}<Content>Download Complete</Content>{0}</Response>", newLine, now, file.FauxFileName);
             return td.TransmissionDataUid;
         }
 

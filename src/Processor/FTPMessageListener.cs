@@ -3,7 +3,6 @@ using System.IO;
 using System.Text;
 using Neo.Core;
 using log4net;
-using ApplicationServer.Interfaces;
 using cyviRix.Prm.BusinessObject;
 using cyviRix.Framework.InterfaceEngine.Transmission;
 using cyviRix.Framework.Interfaces;
@@ -54,7 +53,7 @@ namespace cyviRix.Framework.eRARules.Processor
 
             // Each server or user and database pair gets its own download folder under common
             // application data, created on first use.
-            string sTempDir = com + "\\Downloaded\\" + sServerName + "_" + sDBName;
+            string sTempDir = Path.Combine(com, "Downloaded", sServerName + "_" + sDBName);
             if (!System.IO.Directory.Exists(sTempDir))
                 System.IO.Directory.CreateDirectory(sTempDir);
             return sTempDir;
@@ -82,7 +81,7 @@ namespace cyviRix.Framework.eRARules.Processor
                 td.Description = "Claim Download file";
                 // The Filename element here holds the full local path, while td.Filename keeps
                 // only the file name.
-                td.RawMessage = string.Format("<Response>  <Type>{0}</Type>  <DateTime_Created>{1}</DateTime_Created>  <Filename>{2}<Filename />  <Content>Download Complete</Content></Response>   ", "Claim file", System.DateTime.Now.ToString(), file);
+                td.RawMessage = string.Format("<Response>  <Type>{0}</Type>  <DateTime_Created>{1}</DateTime_Created>  <Filename>{2}</Filename>  <Content>Download Complete</Content></Response>   ", "Claim file", System.DateTime.Now.ToString(), file);
                 td.DataContent = content;
                 td.IsUploadComplete = false;
                 td.IsDownloadComplete = false;

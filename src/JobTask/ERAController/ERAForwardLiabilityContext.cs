@@ -1,6 +1,4 @@
-using System;
 using cyviRix.Framework.Context;
-using cyviRix.Prm.BusinessObject;
 
 
 namespace cyviRix.Framework.eRARules.JobTask.ERAController

@@ -57,6 +57,7 @@ namespace Neo.Core
 				case null: case DBNull _: return null;
 				case NeoDate d: return d.Value;
 				case Enum e: return Convert.ToDecimal(e);
+				case bool b: return b ? 1m : 0m;
 				case byte _: case short _: case int _: case long _: case float _: case double _: case decimal _:
 					return Convert.ToDecimal(value);
 				default: return value;

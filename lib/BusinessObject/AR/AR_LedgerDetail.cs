@@ -1,0 +1,44 @@
+using System;
+using Neo.Core;
+using Neo.Framework;
+
+namespace cyviRix.Prm.BusinessObject
+{
+	/// <summary>A line of a ledger: an amount for a superbill procedure and liability owner (0 = patient, n = the insurance with display order n), or a deposit's payment (IsCredit) and the offsets of its distributions.</summary>
+	[PrimaryKey("LedgerDetailUid")]
+	public partial class AR_LedgerDetail : EntityObject
+	{
+		public Guid LedgerDetailUid => Get<Guid>();
+		public Guid LedgerUid { get => Get<Guid>(); set => Set(value); }
+		public Guid SuperbillProcedureUid => Get<Guid>();
+		public int LiabilityOwner { get => Get<int>(); set => Set(value); }
+		public decimal Amount { get => Get<decimal>(); set => Set(value); }
+		public bool IsCredit { get => Get<bool>(); set => Set(value); }
+		public Guid DepositUid { get => Get<Guid>(); set => Set(value); }
+		public Guid InsurancePayerUid { get => Get<Guid>(); set => Set(value); }
+		public Guid AccountResponsiblePartyUid => Get<Guid>();
+		public AR_Ledger Ledger => GetRelated<AR_Ledger>("LedgerUid");
+		public Deposit Deposit => GetRelated<Deposit>("DepositUid");
+		public SuperbillProcedure SuperbillProcedure { get => GetRelated<SuperbillProcedure>("SuperbillProcedureUid"); set => SetRelated("SuperbillProcedureUid", value); }
+		public AR_RelLedgerDetailModifier AR_RelLedgerDetailModifierLedgerDetail => GetRelated<AR_RelLedgerDetailModifier>("LedgerDetailUid");
+		public decimal? AmountAllowedNull => AR_RelLedgerDetailModifierLedgerDetail?.ActualAmountAllowedNull;
+
+		/// <summary>The allowed amount, kept on the detail's modifier row, which the first set makes (with it as the original).</summary>
+		public decimal? ActualAmountAllowedNull
+		{
+			get => AmountAllowedNull;
+			set
+			{
+				AR_RelLedgerDetailModifier m = AR_RelLedgerDetailModifierLedgerDetail;
+				if (m == null)
+				{
+					m = new AR_RelLedgerDetailModifierFactory(Context).CreateObject(LedgerDetailUid);
+					m.OriginalAmountAllowed = value ?? 0;
+				}
+				m.ActualAmountAllowedNull = value;
+			}
+		}
+	}
+
+	public class AR_LedgerDetailFactory : ObjectFactory<AR_LedgerDetail> { public AR_LedgerDetailFactory(ObjectContext context) : base(context) { } }
+}

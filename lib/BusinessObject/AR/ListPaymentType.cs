@@ -1,0 +1,15 @@
+using System;
+using Neo.Core;
+using Neo.Framework;
+
+namespace cyviRix.Prm.BusinessObject
+{
+	/// <summary>A payment type (check ...).</summary>
+	[PrimaryKey("PaymentTypeUid")]
+	public partial class ListPaymentType : EntityObject
+	{
+		public string Name => Get<string>();
+	}
+
+	public class ListPaymentTypeFactory : ObjectFactory<ListPaymentType> { public ListPaymentTypeFactory(ObjectContext context) : base(context) { } }
+}

@@ -1,0 +1,13 @@
+using Neo.Core;
+using Neo.Framework;
+
+namespace cyviRix.Prm.BusinessObject
+{
+	/// <summary>A claim amount (AMT in loop 2100).</summary>
+	public partial class ERAClaimAmount : EntityObject
+	{
+		public decimal Amount { get => Get<decimal>(); set => Set(value); }
+	}
+
+	public class ERAClaimAmountFactory : ObjectFactory<ERAClaimAmount> { public ERAClaimAmountFactory(ObjectContext context) : base(context) { } }
+}

@@ -1,0 +1,15 @@
+using System;
+using Neo.Core;
+using Neo.Framework;
+
+namespace cyviRix.Prm.BusinessObject
+{
+	/// <summary>A person's membership in an insurance plan.</summary>
+	public partial class PersonInsurancePlan : EntityObject
+	{
+		public string PlanMemberID => Get<string>();
+		public InsurancePlan InsurancePlan => GetRelated<InsurancePlan>("InsurancePlanUid");
+	}
+
+	public class PersonInsurancePlanFactory : ObjectFactory<PersonInsurancePlan> { public PersonInsurancePlanFactory(ObjectContext context) : base(context) { } }
+}

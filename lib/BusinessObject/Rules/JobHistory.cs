@@ -1,0 +1,15 @@
+using System;
+using Neo.Core;
+using Neo.Framework;
+
+namespace cyviRix.Prm.BusinessObject
+{
+	/// <summary>One run of a scheduled job; JobInfo collects what the job reports.</summary>
+	public partial class JobHistory : EntityObject
+	{
+		public Guid JobHistoryUid { get => Get<Guid>(); set => Set(value); }
+		public string JobInfo { get => Get<string>(); set => Set(value); }
+	}
+
+	public class JobHistoryFactory : ObjectFactory<JobHistory> { public JobHistoryFactory(ObjectContext context) : base(context) { } }
+}

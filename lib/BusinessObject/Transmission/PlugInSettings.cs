@@ -1,0 +1,16 @@
+using System;
+using Neo.Core;
+using Neo.Framework;
+
+namespace cyviRix.Prm.BusinessObject
+{
+	/// <summary>A named setting of a clearinghouse's plug-in; the newest row of a name wins.</summary>
+	public partial class PlugInSettings : EntityObject
+	{
+		public Guid ClaimClearingHouseUid { get => Get<Guid>(); set => Set(value); }
+		public string Name { get => Get<string>(); set => Set(value); }
+		public string Value { get => Get<string>(); set => Set(value); }
+	}
+
+	public class PlugInSettingsFactory : ObjectFactory<PlugInSettings> { public PlugInSettingsFactory(ObjectContext context) : base(context) { } }
+}

@@ -1,0 +1,12 @@
+// Stands in for the service-task host's contract: a task the host starts with its parameters and contexts,
+// polling StatusMessage and StatusPercentComplete while it runs.
+namespace cyviRix.Framework.Interfaces
+{
+	public interface IServiceTask
+	{
+		bool Cancel { get; set; }
+		int StatusPercentComplete { get; }
+		string StatusMessage { get; }
+		object Start(object[] parameters, IContext[] contexts);
+	}
+}

@@ -1,8 +1,6 @@
 using System;
 using System.Xml;
-using System.Text.RegularExpressions;
 using System.Collections.Generic;
-using System.Linq;
 
 namespace cyviRix.Framework.eRARules.Parser
 {

@@ -28,11 +28,11 @@ INSERT INTO "PrmRuleLevel" VALUES ('10000201-0000-0000-0000-000000000001', 'ERAT
 	('10000201-0000-0000-0000-000000000007', 'Claim_Complete', NULL),
 	('10000201-0000-0000-0000-000000000008', 'ERAServiceAdjustment', 'ERAServiceAmount');
 
--- The sets still waiting for rules: RuleStatus null, 0 or 1 (2 done, -1 error, 3 hold, 4 locked, 99 busy stay out, so the
--- job's loop ends); with a set uid that set whatever its status (the preload form's claim uid adds nothing).
+-- The sets still waiting for rules: RuleStatus null, 0, 1 or 3 (as imported); the job leaves each at 2 or -1, so its loop
+-- ends. With a set uid that set, whatever its status (the preload form's claim uid adds nothing).
 CREATE FUNCTION "Rules_GetERAMessagesToProcess"("ERATransactionSetUid" uuid DEFAULT NULL, "ERAClaimPaymentInfoUid" uuid DEFAULT NULL)
 RETURNS SETOF "ERATransactionSet" LANGUAGE sql AS $$
-	SELECT * FROM "ERATransactionSet" WHERE CASE WHEN $1 IS NULL THEN COALESCE("RuleStatus", 0) IN (0, 1)
+	SELECT * FROM "ERATransactionSet" WHERE CASE WHEN $1 IS NULL THEN COALESCE("RuleStatus", 0) IN (0, 1, 3)
 		ELSE "ERATransactionSetUid" = $1 END $$;
 
 -- All rules (of every level, inactive too) of the rule group of the payer's insurance carriers.

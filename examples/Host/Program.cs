@@ -2,8 +2,10 @@ using System;
 using System.IO;
 using cyviRix.Framework.Context;
 using cyviRix.Framework.Interfaces;
+using cyviRix.Framework.eRARules.JobTask;
 using cyviRix.Framework.eRARules.Processor;
 using cyviRix.Framework.eRARules.Translator;
+using cyviRix.FrameworkBO.Interfaces;
 using cyviRix.Prm.BusinessObject;
 using Neo.Core;
 
@@ -38,6 +40,35 @@ switch (args.Length > 0 ? args[0] : "")
 		EmedixERAProcessor task = new EmedixERAProcessor();
 		task.Start(new object[] { Guid.Parse(args[1]) }, new IContext[] { new DBContext(cs) });
 		Console.WriteLine(task.StatusPercentComplete + "% " + task.StatusMessage);
+		return 0;
+	case "rules": // rules: the job engine's run of the ERA rules job; the outcome is recorded on a JobHistory
+		using (ObjectContext ctx = new ObjectContext(cs))
+		{
+			JobHistory job = new JobHistoryFactory(ctx).CreateObject();
+			try { new eRARulesController().StartJob(job, new DBContext(cs), ""); job.JobInfo = "Completed"; }
+			catch (Exception ex) { job.JobInfo = "Failed: " + (ex.InnerException ?? ex).Message; }
+			ctx.SaveChanges();
+			Console.WriteLine(job.JobInfo);
+			return job.JobInfo == "Completed" ? 0 : 1;
+		}
+	case "batch": // batch TRANSACTION_SET_UID: the batch-process framework's run of the set's ERA batch process
+		using (ObjectContext ctx = new ObjectContext(cs))
+		{
+			BatchProcess bp = new BatchProcessFactory(ctx).FindObject(Guid.Parse(args[1]));
+			var type = new ListBatchProcessTypeFactory(ctx).FindObject(bp.BatchProcessTypeUid);
+			object handler = Framework.Activation.TypeResolver.CreateInstance((string)type.GetProperty("HandlerTypeName"));
+			((IGenerateBatchProcessDetailHandlers)handler).GenerateBatchProcessDetail(bp, Guid.Empty, System.Threading.CancellationToken.None);
+			var handlers = (IBatchProcessHandlers)handler;
+			handlers.SetStatusAfterDetailGeneration(bp);
+			if (bp.AutoStartDetail)
+			{
+				foreach (BatchProcessDetail detail in new BatchProcessDetailFactory(ctx).Find("BatchProcessUid = {0}", bp.BatchProcessUid))
+					Console.WriteLine("detail " + detail.BatchProcessDetailUid + ": " + handlers.GenerateDetailInfo(detail));
+				handlers.CompletedDetailGeneration(bp);
+			}
+			ctx.SaveChanges();
+			Console.WriteLine("batch " + bp.Name + " " + bp.Status);
+		}
 		return 0;
 	default:
 		Console.WriteLine("usage: Host <command> [args]");

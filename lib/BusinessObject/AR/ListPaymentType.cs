@@ -1,4 +1,3 @@
-using System;
 using Neo.Core;
 using Neo.Framework;
 
@@ -8,7 +7,6 @@ namespace cyviRix.Prm.BusinessObject
 	[PrimaryKey("PaymentTypeUid")]
 	public partial class ListPaymentType : EntityObject
 	{
-		public string Name => Get<string>();
 	}
 
 	public class ListPaymentTypeFactory : ObjectFactory<ListPaymentType> { public ListPaymentTypeFactory(ObjectContext context) : base(context) { } }

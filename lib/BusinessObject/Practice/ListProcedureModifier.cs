@@ -1,4 +1,3 @@
-using System;
 using Neo.Core;
 using Neo.Framework;
 

@@ -6,7 +6,8 @@ using Neo.Framework;
 
 namespace cyviRix.Prm.BusinessObject
 {
-	/// <summary>A claim: the procedures of a visit, billed to the insurances of an account period. Its balances are sums of its procedures’ ledger details, those added in this context included.</summary>
+	/// <summary>A claim: the procedures of a visit, billed to the insurances of an account period. Its balances are sums of
+	/// its procedures' ledger details, those added in this context included.</summary>
 	public partial class Superbill : EntityObject
 	{
 		public Guid SuperbillUid => Get<Guid>();

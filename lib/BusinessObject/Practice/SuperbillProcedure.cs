@@ -9,7 +9,6 @@ namespace cyviRix.Prm.BusinessObject
 	public partial class SuperbillProcedure : EntityObject
 	{
 		public Guid SuperbillProcedureUid => Get<Guid>();
-		public Guid SuperbillUid => Get<Guid>();
 		public Guid ProcedureUid => Get<Guid>();
 		public bool IsVoid => Get<bool>();
 		public bool DontClaim => Get<bool>();

@@ -45,9 +45,11 @@ SELECT pg_temp.rule('Flag', 'SetERAFlag', '{ERA Key,_SVC_AllowUnmatched_,ERA Val
 SELECT pg_temp.rule('Stop', 'StopAction');
 SELECT pg_temp.rule('Error', 'ErrorAction', '{ErrorText,"Claim {ClaimSubmitterID} needs review"}');
 SELECT pg_temp.rule('NoType', 'ApplyCredit');
--- The payer's rules: deposit the check, post each line's payment and its CO adjustments, then forward what is left.
+-- The payer's rules: deposit the check, post each line's payment and its CO adjustments and the claim-level PR, then forward
+-- what is left.
 SELECT pg_temp.rule('J3 deposit', 'MakeDeposit', '{}', 1);
 SELECT pg_temp.rule('J3 forward', 'ForwardLiability', '{CheckForComplete,true}', 2);
+SELECT pg_temp.rule('J3 claim PR', 'ApplyClaimLevelCreditByCode', '{TransactionType,a2000000-0000-0000-0000-000000000001,GroupCode,f1000000-0000-0000-0000-000000000001,ReasonCode,f1000000-0000-0000-0000-000000000002}', 2);
 SELECT pg_temp.rule('J3 pay', 'ApplyCredit', '{TransactionType,a2000000-0000-0000-0000-000000000001}', 3);
 SELECT pg_temp.rule('J3 contractual', 'ApplyCredit', '{TransactionType,a2000000-0000-0000-0000-000000000002}', 4, 'CheckGroupCodes',
 	'{ERAGroupCode,a5000000-0000-0000-0000-000000000001}');

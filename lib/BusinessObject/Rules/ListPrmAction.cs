@@ -7,7 +7,6 @@ namespace cyviRix.Prm.BusinessObject
 	/// <summary>An action of a rule: the action class's type name and its parameter XML.</summary>
 	public partial class ListPrmAction : EntityObject
 	{
-		public Guid ListPrmActionUid { get => Get<Guid>(); set => Set(value); }
 		public Guid ListPrmRuleUid { get => Get<Guid>(); set => Set(value); }
 		public string Name { get => Get<string>(); set => Set(value); }
 		public string TypeName { get => Get<string>(); set => Set(value); }

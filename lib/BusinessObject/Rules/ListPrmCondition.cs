@@ -7,7 +7,6 @@ namespace cyviRix.Prm.BusinessObject
 	/// <summary>A condition of a rule: the condition class's type name and its parameter XML.</summary>
 	public partial class ListPrmCondition : EntityObject
 	{
-		public Guid ListPrmConditionUid { get => Get<Guid>(); set => Set(value); }
 		public Guid ListPrmRuleUid { get => Get<Guid>(); set => Set(value); }
 		public string Name { get => Get<string>(); set => Set(value); }
 		public string TypeName { get => Get<string>(); set => Set(value); }

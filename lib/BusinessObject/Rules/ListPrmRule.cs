@@ -16,7 +16,7 @@ namespace cyviRix.Prm.BusinessObject
 		public Guid ListPrmRuleUid { get => Get<Guid>(); set => Set(value); }
 		public string Name { get => Get<string>(); set => Set(value); }
 		public int SortOrder { get => Get<int>(); set => Set(value); }
-		public PrmRuleLevel PrmRuleLevel { get => GetRelated<PrmRuleLevel>("PrmRuleLevelUid"); set => SetRelated("PrmRuleLevelUid", value); }
+		public PrmRuleLevel PrmRuleLevel => GetRelated<PrmRuleLevel>("PrmRuleLevelUid");
 		public ObjectRelation<ListPrmCondition> ListPrmConditionListPrmRule => GetRelation<ListPrmCondition>("ListPrmRuleUid");
 		public ObjectRelation<ListPrmAction> ListPrmActionListPrmRule => GetRelation<ListPrmAction>("ListPrmRuleUid");
 

@@ -1,10 +1,7 @@
 using Neo.Core;
-using Neo.Framework;
 
 namespace cyviRix.Prm.BusinessObject
 {
 	/// <summary>The level a rule runs at; BusinessObject1AQN/2AQN hold the level names the jobs pass (system rows).</summary>
 	public partial class PrmRuleLevel : EntityObject { }
-
-	public class PrmRuleLevelFactory : ObjectFactory<PrmRuleLevel> { public PrmRuleLevelFactory(ObjectContext context) : base(context) { } }
 }

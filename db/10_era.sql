@@ -47,20 +47,18 @@ CREATE TABLE "ListERACode" ("ERACodeUid" uuid PRIMARY KEY, "Code" text, "Type" t
 	"InternalNote" text, "StatementNote" text, "Inactive" boolean NOT NULL DEFAULT false, "UserDefined" smallint DEFAULT 0,
 	"LastModifiedDate" timestamp DEFAULT now());
 
-CREATE TABLE "ListBatchProcessType" ("BatchProcessTypeUid" uuid PRIMARY KEY, "Name" text, "HandlerTypeName" text);
+CREATE TABLE "ListBatchProcessType" ("BatchProcessTypeUid" uuid PRIMARY KEY, "HandlerTypeName" text);
 CREATE TABLE "BatchProcess" ("BatchProcessUid" uuid PRIMARY KEY, "BatchProcessTypeUid" uuid, "Name" text, "Status" integer,
 	"Archive" boolean, "AutoStartDetail" boolean, "CreatedDateTime" timestamp, "IntermediateXml" text);
 CREATE TABLE "BatchProcessDetail" ("BatchProcessDetailUid" uuid PRIMARY KEY, "BatchProcessUid" uuid, "Uid" uuid,
 	"IntermediateXml" text, "Error" text);
-INSERT INTO "ListBatchProcessType" VALUES ('10000101-0000-0000-0000-000000000004', 'ERA',
+INSERT INTO "ListBatchProcessType" VALUES ('10000101-0000-0000-0000-000000000004',
 	'cyviRix.Framework.eRARules.BP.BP_ProcessERA, eRARules');
 
 -- Interface engine: received messages, their queue, and the message definitions with their field mapping.
 CREATE TABLE "HL7Message" ("HL7MessageUid" uuid PRIMARY KEY, "RawMessage" text, "XmlMessage" text, "Status" integer);
 CREATE TABLE "MessagesToConsume" ("MessagesToConsumeUid" uuid PRIMARY KEY, "HL7MessageUid" uuid);
 CREATE TABLE "MessagesToSend" ("MessagesToSendUid" uuid PRIMARY KEY, "RawMessage" text);
-CREATE TABLE "HL7Partner" ("HL7PartnerUid" uuid PRIMARY KEY);
-CREATE TABLE "MessageTransmission" ("MessageTransmissionUid" uuid PRIMARY KEY);
 CREATE TABLE "MessageXmlDefinition" ("MessageXmlDefinitionUid" uuid PRIMARY KEY, "Name" text, "FieldMappingTable" text);
 
 -- The ERA field mapping read by ERABaseProcessor.MapXmlDatabase. XPath is relative to the element the entity is made

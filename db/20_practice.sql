@@ -1,28 +1,26 @@
 -- Practice and accounts-receivable tables and views (patients, insurances, superbills and their procedures, deposits,
 -- AR transactions, ledgers and ledger details, COB data, fee schedules) and their system rows (SystemGuid).
 -- Charges are positive ledger-detail amounts, payments and adjustments negative; balances are sums of the details.
-CREATE TABLE "Person" ("PersonUid" uuid PRIMARY KEY, "FirstName" text, "LastName" text, "SocialSecurityNumber" text,
-	"ExternalID" text);
+CREATE TABLE "Person" ("PersonUid" uuid PRIMARY KEY, "SocialSecurityNumber" text, "ExternalID" text);
 CREATE TABLE "Provider" ("ProviderUid" uuid PRIMARY KEY, "PersonUid" uuid, "ExternalID" text);
-CREATE TABLE "ListElectronicPayer" ("ElectronicPayerUid" uuid PRIMARY KEY, "PayerOrgID" text, "Name" text, "Inactive" boolean);
+CREATE TABLE "ListElectronicPayer" ("ElectronicPayerUid" uuid PRIMARY KEY, "PayerOrgID" text, "Inactive" boolean);
 CREATE TABLE "InsuranceCarrier" ("CorporationUid" uuid PRIMARY KEY, "Name" text, "ElectronicPayerUid" uuid, "ERAPayerID" text,
 	"PrmRuleGroupUid" uuid, "Inactive" boolean);
 CREATE TABLE "InsurancePlan" ("InsurancePlanUid" uuid PRIMARY KEY, "InsuranceCarrierUid" uuid, "Name" text);
 CREATE TABLE "ChcInsurancePlan" ("ChcInsurancePlanUid" uuid PRIMARY KEY, "InsurancePlanUid" uuid);
 CREATE TABLE "PersonInsurancePlan" ("PersonInsurancePlanUid" uuid PRIMARY KEY, "PersonUid" uuid, "InsurancePlanUid" uuid,
 	"PlanMemberID" text);
-CREATE TABLE "AccountPeriod" ("AccountPeriodUid" uuid PRIMARY KEY, "PersonUid" uuid);
+CREATE TABLE "AccountPeriod" ("AccountPeriodUid" uuid PRIMARY KEY);
 CREATE TABLE "AccountInsurance" ("AccountInsuranceUid" uuid PRIMARY KEY, "AccountPeriodUid" uuid, "PersonInsurancePlanUid" uuid,
 	"DisplayOrder" integer);
 CREATE TABLE "ListSuperbillStatus" ("SuperbillStatusUid" uuid PRIMARY KEY, "Name" text, "AllowPosted" boolean,
 	"AllowUnposted" boolean, "UserDefined" smallint);
 CREATE TABLE "Superbill" ("SuperbillUid" uuid PRIMARY KEY, "PatientUid" uuid, "AccountPeriodUid" uuid, "ExternalID" text,
 	"ServiceDateStart" timestamp, "SuperbillStatusUid" uuid, "CurrentCarrierOverride" integer);
-CREATE TABLE "SuperbillNote" ("SuperbillNoteUid" uuid PRIMARY KEY, "SuperbillUid" uuid, "Note" text, "NoteTypeUid" uuid,
-	"IsSystem" boolean, "NoteDate" timestamp);
+CREATE TABLE "SuperbillNote" ("SuperbillNoteUid" uuid PRIMARY KEY, "SuperbillUid" uuid, "Note" text, "IsSystem" boolean);
 CREATE TABLE "SuperbillClaimError" ("SuperbillClaimErrorUid" uuid PRIMARY KEY, "SuperbillUid" uuid, "PayerUid" uuid,
-	"DepositUid" uuid, "Message" text, "ErrorDate" timestamp);
-CREATE TABLE "ListProcedure" ("ProcedureUid" uuid PRIMARY KEY, "Code" text, "Description" text);
+	"DepositUid" uuid, "Message" text);
+CREATE TABLE "ListProcedure" ("ProcedureUid" uuid PRIMARY KEY, "Code" text);
 CREATE TABLE "ListProcedureModifier" ("ProcedureModifierUid" uuid PRIMARY KEY, "ANSICode" text);
 CREATE TABLE "SuperbillProcedure" ("SuperbillProcedureUid" uuid PRIMARY KEY, "SuperbillUid" uuid, "ProcedureUid" uuid,
 	"DisplayOrder" integer, "Inactive" boolean, "IsVoid" boolean, "DontClaim" boolean, "ProcedureServiceDateStart" timestamp,
@@ -33,8 +31,8 @@ CREATE TABLE "FeeSchedulePeriod" ("FeeSchedulePeriodUid" uuid PRIMARY KEY, "Insu
 CREATE TABLE "FeeScheduleFee" ("FeeScheduleFeeUid" uuid PRIMARY KEY, "FeeSchedulePeriodUid" uuid, "ProcedureUid" uuid,
 	"Fee" numeric);
 
-CREATE TABLE "ListCreditType" ("CreditTypeUid" uuid PRIMARY KEY, "Name" text, "TransactionTypeUid" uuid);
-CREATE TABLE "ListPaymentType" ("PaymentTypeUid" uuid PRIMARY KEY, "Name" text);
+CREATE TABLE "ListCreditType" ("CreditTypeUid" uuid PRIMARY KEY, "TransactionTypeUid" uuid);
+CREATE TABLE "ListPaymentType" ("PaymentTypeUid" uuid PRIMARY KEY);
 CREATE TABLE "PracticeSettings" ("PracticeSettingsUid" uuid PRIMARY KEY, "DefaultSystemARBatchOwnerUid" uuid);
 CREATE TABLE "ARBatch" ("ARBatchUid" uuid PRIMARY KEY, "Name" text, "Inactive" boolean, "Notes" text, "OwnerUid" uuid);
 CREATE TABLE "Deposit" ("DepositUid" uuid PRIMARY KEY, "PaymentTypeUid" uuid, "ARBatchUid" uuid, "ReferenceNumber" text,
@@ -60,9 +58,8 @@ CREATE TABLE "COBLineAdjustments" ("COBLineAdjustmentsUid" uuid PRIMARY KEY, "Su
 	"DepositUid" uuid, "COBClaimDetailUid" uuid, "TransactionUid" uuid, "GroupCodeERACodeUid" uuid, "ReasonCodeERACodeUid" uuid,
 	"CreditTypeUid" uuid, "Quantity" numeric, "Amount" numeric, "Notes" text, "StatementNote" text);
 
-CREATE VIEW "ViewPatient" AS SELECT "PersonUid", "FirstName", "LastName", "SocialSecurityNumber", "ExternalID" FROM "Person";
-CREATE VIEW "ViewSuperbill" AS SELECT "SuperbillUid", "ExternalID", "PatientUid", "ServiceDateStart", "SuperbillStatusUid"
-	FROM "Superbill";
+CREATE VIEW "ViewPatient" AS SELECT "PersonUid", "SocialSecurityNumber", "ExternalID" FROM "Person";
+CREATE VIEW "ViewSuperbill" AS SELECT "SuperbillUid", "ExternalID" FROM "Superbill";
 -- The insurances of a superbill's account period, primary first.
 CREATE VIEW "ViewSuperbillInsurance" AS SELECT s."SuperbillUid", ai."AccountInsuranceUid", ai."DisplayOrder",
 	ip."InsuranceCarrierUid" AS "CorporationUid", ip."InsurancePlanUid"
@@ -86,12 +83,12 @@ INSERT INTO "ListSuperbillStatus" VALUES ('a1000000-0000-0000-0000-000000000001'
 	('a1000000-0000-0000-0000-000000000004', 'Pending Patient Payment', true, true, 0),
 	('a1000000-0000-0000-0000-000000000005', 'Overpaid', true, true, 0),
 	('a1000000-0000-0000-0000-000000000006', 'Pending Insurance', true, true, 0);
--- Transaction types: a3..01 adjustment, a3..02 payment, a3..03 transfer.
-INSERT INTO "ListCreditType" VALUES ('a2000000-0000-0000-0000-000000000001', 'Insurance Payment', 'a3000000-0000-0000-0000-000000000002'),
-	('a2000000-0000-0000-0000-000000000002', 'Contractual Adjustment', 'a3000000-0000-0000-0000-000000000001'),
-	('a2000000-0000-0000-0000-000000000003', 'Patient Transfer', 'a3000000-0000-0000-0000-000000000003'),
-	('a2000000-0000-0000-0000-000000000004', 'Carrier Transfer', 'a3000000-0000-0000-0000-000000000003');
-INSERT INTO "ListPaymentType" VALUES ('a4000000-0000-0000-0000-000000000001', 'Check');
-INSERT INTO "ListERACode" ("ERACodeUid", "Code", "Type", "Description") VALUES
-	('a5000000-0000-0000-0000-000000000001', 'CO', 'group', 'Contractual Obligations'),
-	('a5000000-0000-0000-0000-000000000002', '45', 'reason', 'Charge exceeds fee schedule/maximum allowable');
+-- Credit types (insurance payment, contractual, patient and carrier transfer) and their transaction types: a3..01 adjustment,
+-- a3..02 payment, a3..03 transfer; the check payment type; ERA codes CO and 45.
+INSERT INTO "ListCreditType" VALUES ('a2000000-0000-0000-0000-000000000001', 'a3000000-0000-0000-0000-000000000002'),
+	('a2000000-0000-0000-0000-000000000002', 'a3000000-0000-0000-0000-000000000001'),
+	('a2000000-0000-0000-0000-000000000003', 'a3000000-0000-0000-0000-000000000003'),
+	('a2000000-0000-0000-0000-000000000004', 'a3000000-0000-0000-0000-000000000003');
+INSERT INTO "ListPaymentType" VALUES ('a4000000-0000-0000-0000-000000000001');
+INSERT INTO "ListERACode" ("ERACodeUid", "Code", "Type") VALUES ('a5000000-0000-0000-0000-000000000001', 'CO', 'group'),
+	('a5000000-0000-0000-0000-000000000002', '45', 'reason');

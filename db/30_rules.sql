@@ -1,6 +1,5 @@
 -- Rules: a rule group per payer (InsuranceCarrier.PrmRuleGroupUid); its rules, each at a level, with their conditions and
 -- actions (class type name, parameter XML, SortOrder); the error rows rules processing writes; options and job history.
-CREATE TABLE "PrmRuleGroup" ("PrmRuleGroupUid" uuid PRIMARY KEY, "Name" text);
 CREATE TABLE "PrmRuleLevel" ("PrmRuleLevelUid" uuid PRIMARY KEY, "BusinessObject1AQN" text, "BusinessObject2AQN" text);
 CREATE TABLE "ListPrmRule" ("ListPrmRuleUid" uuid PRIMARY KEY, "PrmRuleGroupUid" uuid, "PrmRuleLevelUid" uuid, "Name" text,
 	"Inactive" boolean NOT NULL DEFAULT false, "SortOrder" integer NOT NULL DEFAULT 0);

@@ -37,7 +37,7 @@ switch (args.Length > 0 ? args[0] : "")
 		}
 		return 0;
 	case "emedix": // emedix CLEARINGHOUSE_UID: the service-task host's run of the eMedix ERA download task
-		EmedixERAProcessor task = new EmedixERAProcessor();
+		IServiceTask task = new EmedixERAProcessor();
 		task.Start(new object[] { Guid.Parse(args[1]) }, new IContext[] { new DBContext(cs) });
 		Console.WriteLine(task.StatusPercentComplete + "% " + task.StatusMessage);
 		return 0;

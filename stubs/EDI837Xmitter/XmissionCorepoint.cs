@@ -25,7 +25,6 @@ namespace EDI837Xmitter
 					td.DataContent = File.ReadAllText(file);
 					td.ClaimClearingHouseUid = claimClearingHouseUid;
 					td.TransmissionReceivedDate = DateTime.Now;
-					td.MessageProcessed = td.IsUploadComplete = td.IsDownloadComplete = td.IsError = false;
 					ctx.SaveChanges();
 					File.Delete(file);
 				}

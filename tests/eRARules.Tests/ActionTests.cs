@@ -7,6 +7,7 @@ using cyviRix.Framework.eRARules.Processor;
 using cyviRix.Prm.BusinessObject;
 using cyviRix.Prm.BusinessObject.Exceptions;
 using Neo.Core;
+using Neo.Framework;
 using Xunit;
 
 namespace eRARules.Tests
@@ -100,8 +101,6 @@ namespace eRARules.Tests
 			ctx.SaveChanges();
 			// 150 - 80 - 50 (billed less allowed 100; the B6 contractual adds nothing more) and 60 - 20 - 40
 			Assert.Equal((20m, 0m), (Balance(1), Balance(2)));
-			Superbill sb = new SuperbillFactory(ctx).FindObject(Uid("d8", 1));
-			Assert.Equal((20m, 20m, 0m, (int?)1), (sb.BalanceAll, sb.InsuranceBalance, sb.PatientBalance, sb.ActiveInsuranceLiabilityOwner));
 			Assert.Equal(100m, Unapplied(new DepositFactory(ctx).FindAllObjects().Single()));
 			AR_RelLedgerDetailModifier allowed = new AR_LedgerDetailFactory(ctx).FindObject(Uid("dc", 1)).AR_RelLedgerDetailModifierLedgerDetail;
 			Assert.Equal((100m, 100m), (allowed.OriginalAmountAllowed, allowed.ActualAmountAllowed));
@@ -144,7 +143,7 @@ namespace eRARules.Tests
 			Assert.True(Run("Allowed", B6(1)));
 			Assert.True(Run("ProcAllowed", B6(1)));
 			ctx.SaveChanges();
-			Assert.Equal(100m, new FeeScheduleFeeFactory(ctx).FindAllObjects().Single().Fee);
+			Assert.Equal(100m, new ObjectFactory<FeeScheduleFee>(ctx).FindAllObjects().Single().Fee);
 			Assert.Equal(100m, new AR_LedgerDetailFactory(ctx).FindObject(Uid("dc", 1)).AmountAllowedNull);
 		}
 

@@ -35,13 +35,14 @@ namespace eRARules.Tests
 
 		bool Holds(object bo, string condition, params string[] p)
 		{
-			var rule = new ListPrmRuleFactory(ctx).CreateObject();
+			Guid id = Guid.NewGuid();
+			var rule = new ListPrmRuleFactory(ctx).CreateObject(id);
 			var c = new ListPrmConditionFactory(ctx).CreateObject();
-			(c.ListPrmRuleUid, c.Name, c.TypeName) = (rule.ListPrmRuleUid, condition, "cyviRix.Framework.eRARules.Conditions." + condition);
+			(c.ListPrmRuleUid, c.TypeName) = (id, "cyviRix.Framework.eRARules.Conditions." + condition);
 			c.XmlParameters = "<Parameters>" + string.Concat(Enumerable.Range(0, p.Length / 2)
 				.Select(i => $"<Parameter Name=\"{p[2 * i]}\" Value=\"{SecurityElement.Escape(p[2 * i + 1])}\"/>")) + "</Parameters>";
 			var a = new ListPrmActionFactory(ctx).CreateObject();
-			(a.ListPrmRuleUid, a.TypeName) = (rule.ListPrmRuleUid, "cyviRix.Framework.eRARules.Actions.StopAction");
+			(a.ListPrmRuleUid, a.TypeName) = (id, "cyviRix.Framework.eRARules.Actions.StopAction");
 			return !rule.ApplyRule(bo, era);
 		}
 
@@ -112,7 +113,7 @@ namespace eRARules.Tests
 		public void PayerFlagAndDepositConditions()
 		{
 			Assert.True(Holds(Cas(1, "CO"), "CheckPayers", "Payer", Uid("d3", 1)));
-			Assert.False(Holds(Set, "CheckPayers", "Payer", Uid("d3", 2)));
+			Assert.False(Holds(Set, "CheckPayers", "Payer", other));
 			era.flag["Reviewed"] = "SB1001";
 			Assert.True(Holds(Claim(1), "CheckERAFlag", "ERA Key", "Reviewed", "ERA Value", "{ClaimSubmitterID}"));
 			Assert.False(Holds(Claim(2), "CheckERAFlag", "ERA Key", "Reviewed", "ERA Value", "{ClaimSubmitterID}"));

@@ -13,23 +13,23 @@ using Xunit;
 namespace eRARules.Tests
 {
 	/// <summary>J5-J7: ERAs downloaded from the eMedix portal, a vault clearinghouse and the local FTP server (scripts/ftp-up).</summary>
-	public class DownloadTests
+	public class DownloadTests : IDisposable
 	{
 		static readonly Guid Emedix = SystemGuid.ClaimClearingHouseEmedixUid;
 		static readonly string Sample = Path.Combine(TestDb.Root, "tests", "eRARules.Tests", "Data", "sample.835");
 		readonly string cs = TestDb.Create();
-		readonly string portal = Folder();
+		readonly string portal = Directory.CreateTempSubdirectory("era-").FullName;
 
 		static DownloadTests() => Process.Start("bash", Path.Combine(TestDb.Root, "scripts", "ftp-up")).WaitForExit();
 
-		static string Folder() => Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "era-" + Guid.NewGuid().ToString("N"))).FullName;
+		public void Dispose() => Directory.Delete(portal, true);
 
 		/// <summary>Adds the clearinghouse (or changes the eMedix row) with its settings given as name, value, ...</summary>
 		void ClearingHouse(Guid uid, string connectionType, bool inactive, params string[] settings)
 		{
 			using var ctx = new ObjectContext(cs);
 			var ch = new ListClaimClearingHouseFactory(ctx).FindObject(uid) ?? new ListClaimClearingHouseFactory(ctx).CreateObject(uid);
-			(ch.Name, ch.ConnectionType, ch.Inactive, ch.IsEligibility) = (connectionType, connectionType, inactive, false);
+			(ch.ConnectionType, ch.Inactive, ch.IsEligibility) = (connectionType, inactive, false);
 			for (int i = 0; i < settings.Length; i += 2)
 			{
 				var s = new PlugInSettingsFactory(ctx).CreateObject();
@@ -48,7 +48,7 @@ namespace eRARules.Tests
 		[Fact]
 		public void DownloadJobStoresPortalVaultAndFtpFilesAsEras()
 		{
-			string vault = Folder(), remote = "/j5";
+			string vault = Directory.CreateDirectory(Path.Combine(portal, "vault")).FullName, remote = "/j5";
 			File.Copy(Sample, Path.Combine(portal, "portal.835"));
 			File.Copy(Sample, Path.Combine(vault, "vault.835"));
 			using (var ftp = Ftp()) ftp.UploadFile(Sample, remote + "/ftp.835", FtpRemoteExists.Overwrite, true);
@@ -67,6 +67,7 @@ namespace eRARules.Tests
 			Assert.Single(new ERATransactionSetFactory(ctx).FindAllObjects());
 			using (var ftp = Ftp()) Assert.False(ftp.FileExists(remote + "/ftp.835"));
 			Assert.Contains("Successfully processed 1 files.", job.JobInfo);
+			Directory.Delete(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "Downloaded", "era_" + new DBContext(cs).Database));
 		}
 
 		[Fact]

@@ -68,7 +68,7 @@ namespace eRARules.Tests
 		}
 
 		[Fact]
-		public void TranslateAddsTheMissingLXOfALineBrokenFile()
+		public void TranslateAddsAMissingLX()
 		{
 			XmlDocument xml = Translate(Sample.Replace("LX*1~", ""), out string parseError);
 			Assert.Null(parseError);

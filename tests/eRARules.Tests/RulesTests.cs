@@ -52,21 +52,6 @@ namespace eRARules.Tests
 			Assert.Equal(new[] { (2, 2), (1, 0) }, Superbills(c).Select(s => (s.ActiveInsuranceLiabilityOwner.Value, s.CurrentCarrierOverride)));
 		}
 
-		[Theory]
-		[InlineData(false, "No deposit has been mapped.  Check for valid superbills for this ERA Reference ID (CHK1001).")]
-		[InlineData(true, "ERA Payer ID (ACME HEALTH PLAN) has not been mapped to any Insurance Payer's ERA Payer ID or has been mapped to multiple Rule Groups.")]
-		public void RulesJobMarksASetThatFailsValidationInError(bool hasDeposit, string error)
-		{
-			if (hasDeposit) new InsuranceCarrierFactory(ctx).FindObject(new Guid("d3000000-0000-0000-0000-000000000001")).SetProperty("PrmRuleGroupUid", null);
-			else Set(ctx).ERATransactionSetDepositERATransactionSet.Single().Delete();
-			ctx.SaveChanges();
-			new eRARulesController().StartJob(null, new DBContext(cs), null);
-
-			using var c = new ObjectContext(cs);
-			Assert.Equal(-1, Set(c).RuleStatus);
-			Assert.Equal(error, new ERATransactionSetErrorFactory(c).FindAllObjects().Single().ErrorText);
-		}
-
 		[Fact]
 		public void BatchProcessRunsTheHeaderRulesThenEachDetail()
 		{
@@ -86,6 +71,21 @@ namespace eRARules.Tests
 			Assert.Equal(new[] { (SystemGuid.ListSuperbillStatus_Pending_Insurance, 2), (SystemGuid.ListSuperbillStatus_Pending_Patient_Payment, 0) },
 				Superbills(c).Select(s => (s.SuperbillStatusUid, s.ActiveInsuranceLiabilityOwner.Value)));
 			Assert.Contains("ERA CHK1001 changed status from Pending Insurance to Pending Patient Payment", new SuperbillNoteFactory(c).FindAllObjects().Select(n => n.Note));
+		}
+
+		[Theory]
+		[InlineData(false, "No deposit has been mapped.  Check for valid superbills for this ERA Reference ID (CHK1001).")]
+		[InlineData(true, "ERA Payer ID (ACME HEALTH PLAN) has not been mapped to any Insurance Payer's ERA Payer ID or has been mapped to multiple Rule Groups.")]
+		public void RulesJobMarksASetThatFailsValidationInError(bool hasDeposit, string error)
+		{
+			if (hasDeposit) new InsuranceCarrierFactory(ctx).FindObject(new Guid("d3000000-0000-0000-0000-000000000001")).SetProperty("PrmRuleGroupUid", null);
+			else Set(ctx).ERATransactionSetDepositERATransactionSet.Single().Delete();
+			ctx.SaveChanges();
+			new eRARulesController().StartJob(null, new DBContext(cs), null);
+
+			using var c = new ObjectContext(cs);
+			Assert.Equal(-1, Set(c).RuleStatus);
+			Assert.Equal(error, new ERATransactionSetErrorFactory(c).FindAllObjects().Single().ErrorText);
 		}
 	}
 }

@@ -13,7 +13,6 @@ namespace cyviRix.Prm.BusinessObject
 		public enum EntryTypes { Charge, Payment, InsurancePayment, ERAPayment, Adjustment, Transfer, Complete, PendingPatientPayment,
 			Receipt = InsurancePayment, CreditAdjustment = Adjustment }
 
-		public Guid LedgerUid => Get<Guid>();
 		public Guid TransactionUid => Get<Guid>();
 		public EntryTypes EntryType { get => Get<EntryTypes>(); set => Set(value); }
 		public Guid CreditTypeUid { get => Get<Guid>(); set => Set(value); }
@@ -42,7 +41,7 @@ namespace cyviRix.Prm.BusinessObject
 		internal AR_LedgerDetail AddDetail(SuperbillProcedure procedure, int liabilityOwner, decimal amount)
 		{
 			AR_LedgerDetail detail = new AR_LedgerDetailFactory(Context).CreateObject();
-			detail.LedgerUid = LedgerUid;
+			detail.Ledger = this;
 			detail.SuperbillProcedure = procedure;
 			detail.LiabilityOwner = liabilityOwner;
 			detail.Amount = amount;

@@ -4,12 +4,13 @@ using Neo.Framework;
 
 namespace cyviRix.Prm.BusinessObject
 {
-	/// <summary>A line of a ledger: an amount for a superbill procedure and liability owner (0 = patient, n = the insurance with display order n), or a deposit's payment (IsCredit) and the offsets of its distributions.</summary>
+	/// <summary>A ledger line: an amount of a procedure for a liability owner (0 = patient, n = the insurance of display order
+	/// n), or a deposit's payment (IsCredit) and the offsets of its distributions.</summary>
 	[PrimaryKey("LedgerDetailUid")]
 	public partial class AR_LedgerDetail : EntityObject
 	{
 		public Guid LedgerDetailUid => Get<Guid>();
-		public Guid LedgerUid { get => Get<Guid>(); set => Set(value); }
+		public Guid LedgerUid => Get<Guid>();
 		public Guid SuperbillProcedureUid => Get<Guid>();
 		public int LiabilityOwner { get => Get<int>(); set => Set(value); }
 		public decimal Amount { get => Get<decimal>(); set => Set(value); }
@@ -17,7 +18,7 @@ namespace cyviRix.Prm.BusinessObject
 		public Guid DepositUid { get => Get<Guid>(); set => Set(value); }
 		public Guid InsurancePayerUid { get => Get<Guid>(); set => Set(value); }
 		public Guid AccountResponsiblePartyUid => Get<Guid>();
-		public AR_Ledger Ledger => GetRelated<AR_Ledger>("LedgerUid");
+		public AR_Ledger Ledger { get => GetRelated<AR_Ledger>("LedgerUid"); set => SetRelated("LedgerUid", value); }
 		public Deposit Deposit => GetRelated<Deposit>("DepositUid");
 		public SuperbillProcedure SuperbillProcedure { get => GetRelated<SuperbillProcedure>("SuperbillProcedureUid"); set => SetRelated("SuperbillProcedureUid", value); }
 		public AR_RelLedgerDetailModifier AR_RelLedgerDetailModifierLedgerDetail => GetRelated<AR_RelLedgerDetailModifier>("LedgerDetailUid");
@@ -26,7 +27,6 @@ namespace cyviRix.Prm.BusinessObject
 		/// <summary>The allowed amount, kept on the detail's modifier row, which the first set makes (with it as the original).</summary>
 		public decimal? ActualAmountAllowedNull
 		{
-			get => AmountAllowedNull;
 			set
 			{
 				AR_RelLedgerDetailModifier m = AR_RelLedgerDetailModifierLedgerDetail;

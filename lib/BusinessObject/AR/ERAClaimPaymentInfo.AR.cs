@@ -7,7 +7,7 @@ namespace cyviRix.Prm.BusinessObject
 	public partial class ERAClaimPaymentInfo
 	{
 		public Superbill Superbill => GetRelated<Superbill>("SuperbillUid");
-		public AR_Transaction Transaction => GetRelated<ClaimTransaction>("TransactionUid");
+		public ClaimTransaction Transaction => GetRelated<ClaimTransaction>("TransactionUid");
 
 		/// <summary>The insurance of the claim's superbill whose carrier has a payer row in this ERA, or null.</summary>
 		public AccountInsurance GetAccountInsuranceForPayer() => InsuranceFor(Superbill);
@@ -22,8 +22,7 @@ namespace cyviRix.Prm.BusinessObject
 		/// ERA's payers.</summary>
 		public ClaimTransaction GetClaimTransaction()
 		{
-			if (Transaction != null) return (ClaimTransaction)Transaction;
-			ClaimTransaction t = TransactionFor(Superbill);
+			ClaimTransaction t = Transaction ?? TransactionFor(Superbill);
 			if (t != null) TransactionUid = t.TransactionUid;
 			return t;
 		}

@@ -9,7 +9,7 @@ namespace cyviRix.Prm.BusinessObject
 	{
 		public enum Statuss { Incomplete, PendingDetailCompletion, OnHold }
 
-		public Guid BatchProcessUid { get => Get<Guid>(); set => Set(value); }
+		public Guid BatchProcessUid => Get<Guid>();
 		public Guid BatchProcessTypeUid { get => Get<Guid>(); set => Set(value); }
 		public string Name { get => Get<string>(); set => Set(value); }
 		public Statuss Status { get => Get<Statuss>(); set => Set(value); }

@@ -7,7 +7,7 @@ namespace cyviRix.Prm.BusinessObject
 	/// <summary>One unit of work of a batch; for an ERA, the claims of one claim submitter id.</summary>
 	public partial class BatchProcessDetail : EntityObject
 	{
-		public Guid BatchProcessDetailUid { get => Get<Guid>(); set => Set(value); }
+		public Guid BatchProcessDetailUid => Get<Guid>();
 		public Guid BatchProcessUid { get => Get<Guid>(); set => Set(value); }
 		public BatchProcess BatchProcess => GetRelated<BatchProcess>("BatchProcessUid");
 		public Guid Uid { get => Get<Guid>(); set => Set(value); }

@@ -6,7 +6,7 @@ namespace cyviRix.Prm.BusinessObject
 	/// <summary>A claim amount (AMT in loop 2100).</summary>
 	public partial class ERAClaimAmount : EntityObject
 	{
-		public decimal Amount { get => Get<decimal>(); set => Set(value); }
+		public decimal Amount => Get<decimal>();
 	}
 
 	public class ERAClaimAmountFactory : ObjectFactory<ERAClaimAmount> { public ERAClaimAmountFactory(ObjectContext context) : base(context) { } }

@@ -7,22 +7,22 @@ namespace cyviRix.Prm.BusinessObject
 	/// <summary>A claim payment (loop 2100, CLP) of an ERA header.</summary>
 	public partial class ERAClaimPaymentInfo : EntityObject
 	{
-		public Guid ERAClaimPaymentInfoUid { get => Get<Guid>(); set => Set(value); }
+		public Guid ERAClaimPaymentInfoUid => Get<Guid>();
 		public Guid ERAHeaderUid { get => Get<Guid>(); set => Set(value); }
 		public ERAHeader ERAHeader => GetRelated<ERAHeader>("ERAHeaderUid");
 		public int ERAOrder { get => Get<int>(); set => Set(value); }
 		public int? ERAOrderNull => Get<int?>("ERAOrder");
 		public int RuleStatus { get => Get<int>(); set => Set(value); }
 		public int? RuleStatusNull => Get<int?>("RuleStatus");
-		public string ClaimSubmitterID { get => Get<string>(); set => Set(value); }
+		public string ClaimSubmitterID => Get<string>();
 		public string ClaimStatusCode { get => Get<string>(); set => Set(value); }
-		public decimal ClaimPaymentAmount { get => Get<decimal>(); set => Set(value); }
-		public string PayerClaimControlNumber { get => Get<string>(); set => Set(value); }
-		public string MOARemarkCode1 { get => Get<string>(); set => Set(value); }
+		public decimal ClaimPaymentAmount => Get<decimal>();
+		public string PayerClaimControlNumber => Get<string>();
+		public string MOARemarkCode1 => Get<string>();
 		public string MOARemarkCode2 { get => Get<string>(); set => Set(value); }
-		public string MOARemarkCode3 { get => Get<string>(); set => Set(value); }
-		public string MOARemarkCode4 { get => Get<string>(); set => Set(value); }
-		public string MOARemarkCode5 { get => Get<string>(); set => Set(value); }
+		public string MOARemarkCode3 => Get<string>();
+		public string MOARemarkCode4 => Get<string>();
+		public string MOARemarkCode5 => Get<string>();
 		public Guid SuperbillUid { get => Get<Guid>(); set => Set(value); }
 		public Guid PatientUid { get => Get<Guid>(); set => Set(value); }
 		public Guid ProviderUid { get => Get<Guid>(); set => Set(value); }

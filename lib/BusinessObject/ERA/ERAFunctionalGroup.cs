@@ -7,7 +7,7 @@ namespace cyviRix.Prm.BusinessObject
 	/// <summary>A functional group (GS) of an interchange.</summary>
 	public partial class ERAFunctionalGroup : EntityObject
 	{
-		public Guid ERAFunctionalGroupUid { get => Get<Guid>(); set => Set(value); }
+		public Guid ERAFunctionalGroupUid => Get<Guid>();
 		public Guid ERAInterchangeControlUid { get => Get<Guid>(); set => Set(value); }
 		public string SenderCode { get => Get<string>(); set => Set(value); }
 		public string ReceiverCode { get => Get<string>(); set => Set(value); }

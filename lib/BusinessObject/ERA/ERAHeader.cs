@@ -7,10 +7,10 @@ namespace cyviRix.Prm.BusinessObject
 	/// <summary>A header number (loop 2000, LX) of a transaction set.</summary>
 	public partial class ERAHeader : EntityObject
 	{
-		public Guid ERAHeaderUid { get => Get<Guid>(); set => Set(value); }
+		public Guid ERAHeaderUid => Get<Guid>();
 		public Guid ERATransactionSetUid { get => Get<Guid>(); set => Set(value); }
 		public ERATransactionSet ERATransactionSet => GetRelated<ERATransactionSet>("ERATransactionSetUid");
-		public string AssignedNumber { get => Get<string>(); set => Set(value); }
+		public string AssignedNumber => Get<string>();
 		public string ReferenceID => ERATransactionSet?.ReferenceID;
 		public ObjectRelation<ERAClaimPaymentInfo> ERAClaimPaymentInfoERAHeader => GetRelation<ERAClaimPaymentInfo>("ERAHeaderUid");
 	}

@@ -7,7 +7,7 @@ namespace cyviRix.Prm.BusinessObject
 	/// <summary>An 835 interchange (ISA envelope) with its raw text.</summary>
 	public partial class ERAInterchangeControl : EntityObject
 	{
-		public Guid ERAInterchangeControlUid { get => Get<Guid>(); set => Set(value); }
+		public Guid ERAInterchangeControlUid => Get<Guid>();
 		public string SenderID { get => Get<string>(); set => Set(value); }
 		public string ReceiverID { get => Get<string>(); set => Set(value); }
 		public DateTime DateTime { get => Get<DateTime>(); set => Set(value); }

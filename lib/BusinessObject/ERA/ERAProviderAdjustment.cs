@@ -9,11 +9,11 @@ namespace cyviRix.Prm.BusinessObject
 	{
 		public Guid ERATransactionSetUid { get => Get<Guid>(); set => Set(value); }
 		public string ReasonCode1 { get => Get<string>(); set => Set(value); }
-		public string ReasonCode2 { get => Get<string>(); set => Set(value); }
-		public string ReasonCode3 { get => Get<string>(); set => Set(value); }
-		public string ReasonCode4 { get => Get<string>(); set => Set(value); }
-		public string ReasonCode5 { get => Get<string>(); set => Set(value); }
-		public string ReasonCode6 { get => Get<string>(); set => Set(value); }
+		public string ReasonCode2 => Get<string>();
+		public string ReasonCode3 => Get<string>();
+		public string ReasonCode4 => Get<string>();
+		public string ReasonCode5 => Get<string>();
+		public string ReasonCode6 => Get<string>();
 	}
 
 	public class ERAProviderAdjustmentFactory : ObjectFactory<ERAProviderAdjustment> { public ERAProviderAdjustmentFactory(ObjectContext context) : base(context) { } }

@@ -7,15 +7,14 @@ namespace cyviRix.Prm.BusinessObject
 	/// <summary>A service-line adjustment (CAS in loop 2110), one per group/reason triplet.</summary>
 	public partial class ERAServiceAdjustment : EntityObject
 	{
-		public Guid ERAServiceAdjustmentUid { get => Get<Guid>(); set => Set(value); }
-		public Guid ERAServicePaymentInfoUid { get => Get<Guid>(); set => Set(value); }
+		public Guid ERAServiceAdjustmentUid => Get<Guid>();
 		public ERAServicePaymentInfo ERAServicePaymentInfo => GetRelated<ERAServicePaymentInfo>("ERAServicePaymentInfoUid");
-		public string GroupCode { get => Get<string>(); set => Set(value); }
-		public string ReasonCode { get => Get<string>(); set => Set(value); }
-		public Guid GroupCodeERACodeUid { get => Get<Guid>(); set => Set(value); }
-		public Guid ReasonCodeERACodeUid { get => Get<Guid>(); set => Set(value); }
-		public decimal Amount { get => Get<decimal>(); set => Set(value); }
-		public decimal Quantity { get => Get<decimal>(); set => Set(value); }
+		public string GroupCode => Get<string>();
+		public string ReasonCode => Get<string>();
+		public Guid GroupCodeERACodeUid => Get<Guid>();
+		public Guid ReasonCodeERACodeUid => Get<Guid>();
+		public decimal Amount => Get<decimal>();
+		public decimal Quantity => Get<decimal>();
 		public Guid LedgerDetailUid { get => Get<Guid>(); set => Set(value); }
 	}
 

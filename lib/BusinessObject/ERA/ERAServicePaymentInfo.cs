@@ -7,24 +7,24 @@ namespace cyviRix.Prm.BusinessObject
 	/// <summary>A service line (loop 2110, SVC) of a claim payment.</summary>
 	public partial class ERAServicePaymentInfo : EntityObject
 	{
-		public Guid ERAServicePaymentInfoUid { get => Get<Guid>(); set => Set(value); }
+		public Guid ERAServicePaymentInfoUid => Get<Guid>();
 		public Guid ERAClaimPaymentInfoUid { get => Get<Guid>(); set => Set(value); }
 		public ERAClaimPaymentInfo ERAClaimPaymentInfo => GetRelated<ERAClaimPaymentInfo>("ERAClaimPaymentInfoUid");
 		public Guid SuperbillProcedureUid { get => Get<Guid>(); set => Set(value); }
-		public string ProcedureCodeQualifier { get => Get<string>(); set => Set(value); }
-		public string ProcedureCode { get => Get<string>(); set => Set(value); }
-		public string ProcedureCodeModifier1 { get => Get<string>(); set => Set(value); }
-		public string ProcedureCodeModifier2 { get => Get<string>(); set => Set(value); }
-		public string ProcedureCodeModifier3 { get => Get<string>(); set => Set(value); }
-		public string ProcedureCodeModifier4 { get => Get<string>(); set => Set(value); }
-		public string SubmittedProcedureCodeQualifier { get => Get<string>(); set => Set(value); }
-		public string SubmitedProcedureCode { get => Get<string>(); set => Set(value); }
-		public string SubmittedProcedureCodeModifier1 { get => Get<string>(); set => Set(value); }
-		public string SubmittedProcedureCodeModifier2 { get => Get<string>(); set => Set(value); }
-		public string SubmittedProcedureCodeModifier3 { get => Get<string>(); set => Set(value); }
-		public string SubmittedProcedureCodeModifier4 { get => Get<string>(); set => Set(value); }
-		public NeoDate ServiceStartDate { get => Get<NeoDate>(); set => Set(value); }
-		public decimal BilledAmount { get => Get<decimal>(); set => Set(value); }
+		public string ProcedureCodeQualifier => Get<string>();
+		public string ProcedureCode => Get<string>();
+		public string ProcedureCodeModifier1 => Get<string>();
+		public string ProcedureCodeModifier2 => Get<string>();
+		public string ProcedureCodeModifier3 => Get<string>();
+		public string ProcedureCodeModifier4 => Get<string>();
+		public string SubmittedProcedureCodeQualifier => Get<string>();
+		public string SubmitedProcedureCode => Get<string>();
+		public string SubmittedProcedureCodeModifier1 => Get<string>();
+		public string SubmittedProcedureCodeModifier2 => Get<string>();
+		public string SubmittedProcedureCodeModifier3 => Get<string>();
+		public string SubmittedProcedureCodeModifier4 => Get<string>();
+		public NeoDate ServiceStartDate => Get<NeoDate>();
+		public decimal BilledAmount => Get<decimal>();
 		public decimal? BilledAmountNull => Get<decimal?>("BilledAmount");
 		public decimal ProviderPaidAmount { get => Get<decimal>(); set => Set(value); }
 		public Guid LedgerDetailUid { get => Get<Guid>(); set => Set(value); }

@@ -7,15 +7,15 @@ namespace cyviRix.Prm.BusinessObject
 	/// <summary>An 835 transaction set (ST..SE): one check or EFT of one payer.</summary>
 	public partial class ERATransactionSet : EntityObject
 	{
-		public Guid ERATransactionSetUid { get => Get<Guid>(); set => Set(value); }
+		public Guid ERATransactionSetUid => Get<Guid>();
 		public Guid ERAFunctionalGroupUid { get => Get<Guid>(); set => Set(value); }
 		public int RuleStatus { get => Get<int>(); set => Set(value); }
 		public int? RuleStatusNull => Get<int?>("RuleStatus");
-		public string ReferenceID { get => Get<string>(); set => Set(value); }
-		public DateTime CheckIssueDate { get => Get<DateTime>(); set => Set(value); }
-		public string PayerID { get => Get<string>(); set => Set(value); }
-		public string PayerName { get => Get<string>(); set => Set(value); }
-		public decimal TotalMonetaryAmount { get => Get<decimal>(); set => Set(value); }
+		public string ReferenceID => Get<string>();
+		public DateTime CheckIssueDate => Get<DateTime>();
+		public string PayerID => Get<string>();
+		public string PayerName => Get<string>();
+		public decimal TotalMonetaryAmount => Get<decimal>();
 		public Address PayerAddress => GetAddress("PayerAddressUid");
 		public Address PayeeAddress => GetAddress("PayeeAddressUid");
 		public ObjectRelation<ERAHeader> ERAHeaderERATransactionSet => GetRelation<ERAHeader>("ERATransactionSetUid");
@@ -26,10 +26,7 @@ namespace cyviRix.Prm.BusinessObject
 		{
 			Address address = GetRelated<Address>(foreignKey);
 			if (address == null)
-			{
-				address = new AddressFactory(Context).CreateObject();
-				SetRelated(foreignKey, address);
-			}
+				SetRelated(foreignKey, address = new AddressFactory(Context).CreateObject());
 			return address;
 		}
 	}

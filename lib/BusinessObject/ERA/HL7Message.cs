@@ -7,7 +7,7 @@ namespace cyviRix.Prm.BusinessObject
 	/// <summary>A message received by the interface engine.</summary>
 	public partial class HL7Message : EntityObject
 	{
-		public Guid HL7MessageUid { get => Get<Guid>(); set => Set(value); }
+		public Guid HL7MessageUid => Get<Guid>();
 		public string RawMessage { get => Get<string>(); set => Set(value); }
 		public string XmlMessage { get => Get<string>(); set => Set(value); }
 		public HL7MessageStatus Status { get => Get<HL7MessageStatus>(); set => Set(value); }

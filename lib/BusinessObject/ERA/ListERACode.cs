@@ -8,13 +8,13 @@ namespace cyviRix.Prm.BusinessObject
 	[PrimaryKey("ERACodeUid")]
 	public partial class ListERACode : EntityObject
 	{
-		public Guid ERACodeUid { get => Get<Guid>(); set => Set(value); }
+		public Guid ERACodeUid => Get<Guid>();
 		public string Code { get => Get<string>(); set => Set(value); }
 		public string Type { get => Get<string>(); set => Set(value); }
 		public string Description { get => Get<string>(); set => Set(value); }
 		public string Notes { get => Get<string>(); set => Set(value); }
-		public string InternalNote { get => Get<string>(); set => Set(value); }
-		public string StatementNote { get => Get<string>(); set => Set(value); }
+		public string InternalNote => Get<string>();
+		public string StatementNote => Get<string>();
 		public bool Inactive { get => Get<bool>(); set => Set(value); }
 		public short UserDefined { get => Get<short>(); set => Set(value); }
 	}

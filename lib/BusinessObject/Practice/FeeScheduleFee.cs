@@ -1,5 +1,4 @@
 using Neo.Core;
-using Neo.Framework;
 
 namespace cyviRix.Prm.BusinessObject
 {
@@ -11,6 +10,4 @@ namespace cyviRix.Prm.BusinessObject
 		/// <summary>Stores the fee per unit for the procedure (no fee rules apply here).</summary>
 		public void SetFeeUsingFeeRulesNull(SuperbillProcedure procedure, decimal costPerUnit, bool applyFeeRules) => Fee = costPerUnit;
 	}
-
-	public class FeeScheduleFeeFactory : ObjectFactory<FeeScheduleFee> { public FeeScheduleFeeFactory(ObjectContext context) : base(context) { } }
 }

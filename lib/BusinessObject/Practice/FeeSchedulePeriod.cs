@@ -8,9 +8,7 @@ namespace cyviRix.Prm.BusinessObject
 	public partial class FeeSchedulePeriod : EntityObject
 	{
 		public DateTime StartDate => Get<DateTime>();
-		public ObjectRelation<FeeScheduleFee> FeeScheduleFeeFeeSchedulePeriod => GetRelation<FeeScheduleFee>("FeeSchedulePeriodUid");
-
-		public FeeScheduleFee GetProcedureFeeScheduleFee(Guid procedureUid) => FeeScheduleFeeFeeSchedulePeriod.FindFirst("ProcedureUid = {0}", procedureUid);
+		public FeeScheduleFee GetProcedureFeeScheduleFee(Guid procedureUid) => GetRelation<FeeScheduleFee>("FeeSchedulePeriodUid").FindFirst("ProcedureUid = {0}", procedureUid);
 	}
 
 	public class FeeSchedulePeriodFactory : ObjectFactory<FeeSchedulePeriod> { public FeeSchedulePeriodFactory(ObjectContext context) : base(context) { } }

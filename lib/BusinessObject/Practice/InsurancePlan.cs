@@ -1,6 +1,5 @@
 using System;
 using Neo.Core;
-using Neo.Framework;
 
 namespace cyviRix.Prm.BusinessObject
 {
@@ -9,6 +8,4 @@ namespace cyviRix.Prm.BusinessObject
 	{
 		public Guid InsuranceCarrierUid => Get<Guid>();
 	}
-
-	public class InsurancePlanFactory : ObjectFactory<InsurancePlan> { public InsurancePlanFactory(ObjectContext context) : base(context) { } }
 }

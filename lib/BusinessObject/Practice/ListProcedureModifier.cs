@@ -1,5 +1,4 @@
 using Neo.Core;
-using Neo.Framework;
 
 namespace cyviRix.Prm.BusinessObject
 {
@@ -9,6 +8,4 @@ namespace cyviRix.Prm.BusinessObject
 	{
 		public string ANSICode => Get<string>();
 	}
-
-	public class ListProcedureModifierFactory : ObjectFactory<ListProcedureModifier> { public ListProcedureModifierFactory(ObjectContext context) : base(context) { } }
 }

@@ -1,5 +1,5 @@
 namespace cyviRix.Prm.BusinessObject
 {
-	/// <summary>Who owns a list row: the system or the user.</summary>
-	public enum ListUserDefined : short { System = 0, User = 1 }
+	/// <summary>Who owns a list row: UserDefined 1 is the user.</summary>
+	public enum ListUserDefined : short { User = 1 }
 }

@@ -1,5 +1,4 @@
 using Neo.Core;
-using Neo.Framework;
 
 namespace cyviRix.Prm.BusinessObject
 {
@@ -9,6 +8,4 @@ namespace cyviRix.Prm.BusinessObject
 		public string PlanMemberID => Get<string>();
 		public InsurancePlan InsurancePlan => GetRelated<InsurancePlan>("InsurancePlanUid");
 	}
-
-	public class PersonInsurancePlanFactory : ObjectFactory<PersonInsurancePlan> { public PersonInsurancePlanFactory(ObjectContext context) : base(context) { } }
 }

@@ -49,15 +49,13 @@ namespace cyviRix.Prm.BusinessObject
 				: balance < 0 ? SystemGuid.ListSuperbillStatus_Overpaid : SystemGuid.ListSuperbillStatus_Complete);
 		}
 
-		/// <summary>Adds a note to the superbill, in the superbill's context.</summary>
+		/// <summary>Adds a note to the superbill, in the superbill's context; the note type is not kept.</summary>
 		public void AddSuperbillNote(string note, Guid? noteTypeUid = null, bool isSystem = false)
 		{
 			SuperbillNote n = new SuperbillNoteFactory(Context).CreateObject();
 			n.SuperbillUid = SuperbillUid;
 			n.Note = note;
-			n.NoteTypeUid = noteTypeUid;
 			n.IsSystem = isSystem;
-			n.NoteDate = DateTime.Now;
 		}
 
 		public SuperbillClaimError AddMessageClaimError(string message)
@@ -65,16 +63,10 @@ namespace cyviRix.Prm.BusinessObject
 			SuperbillClaimError e = new SuperbillClaimErrorFactory(Context).CreateObject();
 			e.SuperbillUid = SuperbillUid;
 			e.Message = message;
-			e.ErrorDate = DateTime.Now;
 			return e;
 		}
 
-		public SuperbillClaimError AddClaimError(Guid payerUid, string message)
-		{
-			SuperbillClaimError e = AddMessageClaimError(message);
-			e.PayerUid = payerUid;
-			return e;
-		}
+		public void AddClaimError(Guid payerUid, string message) => AddMessageClaimError(message).PayerUid = payerUid;
 	}
 
 	public class SuperbillFactory : ObjectFactory<Superbill> { public SuperbillFactory(ObjectContext context) : base(context) { } }

@@ -1,6 +1,5 @@
 using System;
 using Neo.Core;
-using Neo.Framework;
 
 namespace cyviRix.Prm.BusinessObject
 {
@@ -10,6 +9,4 @@ namespace cyviRix.Prm.BusinessObject
 	{
 		public Guid CurrentInsurancePlanUid => Get<Guid>();
 	}
-
-	public class SuperbillAggregateFactory : ObjectFactory<SuperbillAggregate> { public SuperbillAggregateFactory(ObjectContext context) : base(context) { } }
 }

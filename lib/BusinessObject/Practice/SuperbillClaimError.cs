@@ -11,7 +11,6 @@ namespace cyviRix.Prm.BusinessObject
 		public Guid PayerUid { get => Get<Guid>(); set => Set(value); }
 		public Deposit Deposit { get => GetRelated<Deposit>("DepositUid"); set => SetRelated("DepositUid", value); }
 		public string Message { get => Get<string>(); set => Set(value); }
-		public DateTime ErrorDate { get => Get<DateTime>(); set => Set(value); }
 	}
 
 	public class SuperbillClaimErrorFactory : ObjectFactory<SuperbillClaimError> { public SuperbillClaimErrorFactory(ObjectContext context) : base(context) { } }

@@ -9,9 +9,7 @@ namespace cyviRix.Prm.BusinessObject
 	{
 		public Guid SuperbillUid { get => Get<Guid>(); set => Set(value); }
 		public string Note { get => Get<string>(); set => Set(value); }
-		public Guid? NoteTypeUid { get => Get<Guid?>(); set => Set(value); }
 		public bool IsSystem { get => Get<bool>(); set => Set(value); }
-		public DateTime NoteDate { get => Get<DateTime>(); set => Set(value); }
 	}
 
 	public class SuperbillNoteFactory : ObjectFactory<SuperbillNote> { public SuperbillNoteFactory(ObjectContext context) : base(context) { } }

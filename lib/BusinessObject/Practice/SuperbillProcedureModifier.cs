@@ -1,5 +1,4 @@
 using Neo.Core;
-using Neo.Framework;
 
 namespace cyviRix.Prm.BusinessObject
 {
@@ -8,6 +7,4 @@ namespace cyviRix.Prm.BusinessObject
 	{
 		public ListProcedureModifier ProcedureModifier => GetRelated<ListProcedureModifier>("ProcedureModifierUid");
 	}
-
-	public class SuperbillProcedureModifierFactory : ObjectFactory<SuperbillProcedureModifier> { public SuperbillProcedureModifierFactory(ObjectContext context) : base(context) { } }
 }

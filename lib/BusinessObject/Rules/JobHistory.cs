@@ -1,4 +1,3 @@
-using System;
 using Neo.Core;
 using Neo.Framework;
 
@@ -7,7 +6,6 @@ namespace cyviRix.Prm.BusinessObject
 	/// <summary>One run of a scheduled job; JobInfo collects what the job reports.</summary>
 	public partial class JobHistory : EntityObject
 	{
-		public Guid JobHistoryUid { get => Get<Guid>(); set => Set(value); }
 		public string JobInfo { get => Get<string>(); set => Set(value); }
 	}
 

@@ -13,7 +13,6 @@ namespace cyviRix.Prm.BusinessObject
 	/// <summary>A rule of a payer's rule group: at one level, its conditions and then its actions, in their SortOrder.</summary>
 	public partial class ListPrmRule : EntityObject
 	{
-		public Guid ListPrmRuleUid { get => Get<Guid>(); set => Set(value); }
 		public string Name { get => Get<string>(); set => Set(value); }
 		public int SortOrder { get => Get<int>(); set => Set(value); }
 		public PrmRuleLevel PrmRuleLevel => GetRelated<PrmRuleLevel>("PrmRuleLevelUid");

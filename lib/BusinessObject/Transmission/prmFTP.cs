@@ -15,7 +15,7 @@ namespace cyviRix.Framework.InterfaceEngine.Transmission
 
 	public class prmFTPDirItem
 	{
-		public enum EnumTypes { prmFile, prmDirectory, prmLink }
+		public enum EnumTypes { prmFile }
 		public EnumTypes Type { get; set; }
 		public string Name { get; set; }
 	}
@@ -57,7 +57,7 @@ namespace cyviRix.Framework.InterfaceEngine.Transmission
 		public int port { get; set; }
 		public string LocalPath { get; set; }
 		public string RemotePath { get; set; }
-		public IEnumerable<prmFTPDirItem> DirItems { get; private set; } = new List<prmFTPDirItem>();
+		public IEnumerable<prmFTPDirItem> DirItems { get; private set; }
 
 		public void Connect() => Run(() => { client = new FtpClient(hostName, login, password, port); client.Connect(); });
 

@@ -4,7 +4,6 @@ namespace cyviRix.Framework.Interfaces
 {
 	public interface IServiceTask
 	{
-		bool Cancel { get; set; }
 		int StatusPercentComplete { get; }
 		string StatusMessage { get; }
 		object Start(object[] parameters, IContext[] contexts);

@@ -43,7 +43,7 @@ namespace Neo.Core
 		public ObjectContext Context { get; internal set; }
 		public DataRowState RowState => state;
 		public bool IsDeleted => state == DataRowState.Deleted;
-		public Guid PrimaryKeyValue => (Guid)values[table.PrimaryKey];
+		internal Guid PrimaryKeyValue => (Guid)values[table.PrimaryKey];
 
 		internal void Attach(ObjectContext context, TableInfo info, Dictionary<string, object> row, DataRowState rowState)
 		{

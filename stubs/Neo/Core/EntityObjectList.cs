@@ -69,11 +69,9 @@ namespace Neo.Core
 		IEntityObjectList<T> Load() => owner.Context.Query<T>(new Comparison(foreignKey, "=", owner.PrimaryKeyValue));
 
 		public int Count => Load().Count;
-		public T this[int index] => Load()[index];
 		public IEntityObjectList<T> GetReadOnlyList() => Load();
 		public IEntityObjectList<T> Find(string qualifier, params object[] args) => Load().Find(qualifier, args);
 		public T FindFirst(string qualifier, params object[] args) => Load().FindFirst(qualifier, args);
-		public void Add(T item) => item.SetColumn(foreignKey, owner.PrimaryKeyValue);
 
 		public IEntityObjectList<T> GetSortedList(string propertyName, SortDirection direction)
 		{

@@ -176,8 +176,8 @@ namespace Neo.Core.Qualifiers
 	/// <summary>Builds an AND-ed qualifier in code.</summary>
 	public class DynamicQualifier
 	{
-		public enum ComparisonType { EqualTo, NotEqualTo, LessThan, GreaterThan, LessThanOrEqualTo, GreaterThanOrEqualTo }
-		static readonly string[] operators = { "=", "!=", "<", ">", "<=", ">=" };
+		public enum ComparisonType { EqualTo, NotEqualTo }
+		static readonly string[] operators = { "=", "!=" };
 		readonly List<Qualifier> parts = new List<Qualifier>();
 		readonly List<object> parameters = new List<object>();
 

@@ -13,7 +13,7 @@ namespace Neo.Core
 	}
 
 	/// <summary>A date value of the ORM; compares by value.</summary>
-	public class NeoDate : IComparable
+	public class NeoDate
 	{
 		public DateTime Value { get; }
 		public NeoDate(DateTime value) { Value = value; }
@@ -24,7 +24,6 @@ namespace Neo.Core
 		public static bool operator !=(NeoDate a, NeoDate b) => !(a == b);
 		public override bool Equals(object obj) => obj is NeoDate d && d.Value == Value;
 		public override int GetHashCode() => Value.GetHashCode();
-		public int CompareTo(object obj) => Value.CompareTo(((NeoDate)obj).Value);
 		public override string ToString() => Value.ToString(CultureInfo.CurrentCulture);
 	}
 

@@ -1,5 +1,5 @@
 -- Rules for the action tests (ActionTests.cs), on top of practice.sql. rule(name, action class, parameter name/value pairs
--- [, level n, condition class, its pairs]): a rule without a level is in group e1..02 and run by name; a rule with one is
+-- [, level n, condition class, its pairs]): each is run by name; a rule without a level is in group e1..02, a rule with one
 -- in the payer's group e1..01 at level 10000201-..-n, for the rules run (J3).
 CREATE FUNCTION pg_temp.x(p text[]) RETURNS text LANGUAGE sql AS $$ SELECT '<Parameters>' ||
 	string_agg(format('<Parameter Name="%s" Value="%s"/>', p[i], p[i + 1]), '') || '</Parameters>' FROM generate_series(1, array_length(p, 1), 2) i $$;
@@ -13,19 +13,20 @@ RETURNS void LANGUAGE sql AS $$
 -- Credit types: a2..01 insurance payment, a2..02 contractual; CO/45 are a5..01/02; PR/2 (f1..01/02) so that the import uses them.
 INSERT INTO "ListERACode" ("ERACodeUid", "Code", "Type") VALUES ('f1000000-0000-0000-0000-000000000001', 'PR', 'group'),
 	('f1000000-0000-0000-0000-000000000002', '2', 'reason');
-INSERT INTO "ListPaymentType" VALUES ('a4000000-0000-0000-0000-000000000002', 'Adjustment credit');
+INSERT INTO "ListPaymentType" VALUES ('a4000000-0000-0000-0000-000000000002');
 INSERT INTO "FeeSchedulePeriod" VALUES ('f2000000-0000-0000-0000-000000000001', 'd4000000-0000-0000-0000-000000000001', '2026-01-01');
 INSERT INTO "FeeScheduleFee" VALUES ('f3000000-0000-0000-0000-000000000001', 'f2000000-0000-0000-0000-000000000001',
 	'd9000000-0000-0000-0000-000000000001', 90);
-SELECT pg_temp.rule('Deposit', 'MakeDeposit');
+SELECT pg_temp.rule('Deposit', 'MakeDeposit', '{}', 1);
 SELECT pg_temp.rule('AdjDeposit', 'MakeDepositForAdjustment', '{ERAGroupCode,a5000000-0000-0000-0000-000000000001,ERAReasonCode,a5000000-0000-0000-0000-000000000002,PaymentType,a4000000-0000-0000-0000-000000000002}');
-SELECT pg_temp.rule('Pay', 'ApplyCredit', '{TransactionType,a2000000-0000-0000-0000-000000000001}');
-SELECT pg_temp.rule('Contractual', 'ApplyCredit', '{TransactionType,a2000000-0000-0000-0000-000000000002}');
+SELECT pg_temp.rule('Pay', 'ApplyCredit', '{TransactionType,a2000000-0000-0000-0000-000000000001}', 3);
+SELECT pg_temp.rule('Contractual', 'ApplyCredit', '{TransactionType,a2000000-0000-0000-0000-000000000002}', 4, 'CheckGroupCodes',
+	'{ERAGroupCode,a5000000-0000-0000-0000-000000000001}');
 SELECT pg_temp.rule('ContractualOnly', 'ApplyCreditContractualAdjustments', '{TransactionType,a2000000-0000-0000-0000-000000000002}');
 SELECT pg_temp.rule('SimplePay', 'ApplySimpleCredit', '{TransactionType,a2000000-0000-0000-0000-000000000001}');
 SELECT pg_temp.rule('ClaimCredit', 'ApplyClaimLevelCredit', '{TransactionType,a2000000-0000-0000-0000-000000000001}');
 SELECT pg_temp.rule('ClaimCreditSB', 'ApplyClaimLevelCreditForSuperbill', '{TransactionType,a2000000-0000-0000-0000-000000000001}');
-SELECT pg_temp.rule('ClaimCreditByCode', 'ApplyClaimLevelCreditByCode', '{TransactionType,a2000000-0000-0000-0000-000000000001,GroupCode,f1000000-0000-0000-0000-000000000001,ReasonCode,f1000000-0000-0000-0000-000000000002}');
+SELECT pg_temp.rule('ClaimCreditByCode', 'ApplyClaimLevelCreditByCode', '{TransactionType,a2000000-0000-0000-0000-000000000001,GroupCode,f1000000-0000-0000-0000-000000000001,ReasonCode,f1000000-0000-0000-0000-000000000002}', 2);
 SELECT pg_temp.rule('NonCash', 'ApplyNonCashPayment', '{Payment Type,a4000000-0000-0000-0000-000000000002,ERAGroupCode,a5000000-0000-0000-0000-000000000001,ERAReasonCode,a5000000-0000-0000-0000-000000000002}');
 SELECT pg_temp.rule('COBLine', 'AddCOBLineAdjustments');
 SELECT pg_temp.rule('COBClaim', 'AddCOBClaimAdjustments');
@@ -45,11 +46,5 @@ SELECT pg_temp.rule('Flag', 'SetERAFlag', '{ERA Key,_SVC_AllowUnmatched_,ERA Val
 SELECT pg_temp.rule('Stop', 'StopAction');
 SELECT pg_temp.rule('Error', 'ErrorAction', '{ErrorText,"Claim {ClaimSubmitterID} needs review"}');
 SELECT pg_temp.rule('NoType', 'ApplyCredit');
--- The payer's rules: deposit the check, post each line's payment and its CO adjustments and the claim-level PR, then forward
--- what is left.
-SELECT pg_temp.rule('J3 deposit', 'MakeDeposit', '{}', 1);
+-- With the rules above that have a level, the payer's rules: deposit, claim-level PR, pay, CO adjustments, then forward.
 SELECT pg_temp.rule('J3 forward', 'ForwardLiability', '{CheckForComplete,true}', 2);
-SELECT pg_temp.rule('J3 claim PR', 'ApplyClaimLevelCreditByCode', '{TransactionType,a2000000-0000-0000-0000-000000000001,GroupCode,f1000000-0000-0000-0000-000000000001,ReasonCode,f1000000-0000-0000-0000-000000000002}', 2);
-SELECT pg_temp.rule('J3 pay', 'ApplyCredit', '{TransactionType,a2000000-0000-0000-0000-000000000001}', 3);
-SELECT pg_temp.rule('J3 contractual', 'ApplyCredit', '{TransactionType,a2000000-0000-0000-0000-000000000002}', 4, 'CheckGroupCodes',
-	'{ERAGroupCode,a5000000-0000-0000-0000-000000000001}');

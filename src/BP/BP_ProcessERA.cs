@@ -423,8 +423,8 @@ namespace cyviRix.Framework.eRARules.BP
 					"SuperbillProcedureUid = {0} AND LiabilityOwner = {1} AND ( Ledger.EntryType IN ({2}, {3}))",
 					p.SuperbillProcedureUid,
 					originalLiabilityOwner.GetValueOrDefault(1),
-					AR_Ledger.EntryTypes.Complete,
-					AR_Ledger.EntryTypes.PendingPatientPayment
+					AR_Ledger.EntryTypes.Receipt,
+					AR_Ledger.EntryTypes.CreditAdjustment
 				) == null)
 				{
 					COBLineAdjustmentsFactory cobLnAdjFactory = new COBLineAdjustmentsFactory(sb.Context);

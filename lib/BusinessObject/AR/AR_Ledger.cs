@@ -10,7 +10,7 @@ namespace cyviRix.Prm.BusinessObject
 	public partial class AR_Ledger : EntityObject
 	{
 		/// <summary>Receipt and CreditAdjustment are the job's names for insurance payments and adjustments on a procedure.</summary>
-		public enum EntryTypes { Charge, Payment, InsurancePayment, ERAPayment, Adjustment, Transfer, Complete, PendingPatientPayment,
+		public enum EntryTypes { Charge, Payment, InsurancePayment, ERAPayment, Adjustment, Transfer,
 			Receipt = InsurancePayment, CreditAdjustment = Adjustment }
 
 		public Guid TransactionUid => Get<Guid>();

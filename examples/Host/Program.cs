@@ -32,12 +32,14 @@ switch (args.Length > 0 ? args[0] : "")
 		using (ObjectContext ctx = new ObjectContext(cs))
 		{
 			JobHistory job = new JobHistoryFactory(ctx).CreateObject();
-			new ERAMessageProcessor().StartJob(job, new DBContext(cs), "");
+			try { new ERAMessageProcessor().StartJob(job, new DBContext(cs), ""); }
+			catch (Exception ex) { job.JobInfo = "Failed: " + (ex.InnerException ?? ex).Message; }
 			Console.WriteLine(job.JobInfo);
+			return job.JobInfo != null && job.JobInfo.StartsWith("Failed: ") ? 1 : 0;
 		}
-		return 0;
 	case "emedix": // emedix CLEARINGHOUSE_UID: the service-task host's run of the eMedix ERA download task
-		IServiceTask task = new EmedixERAProcessor();
+	case "emedix835": // emedix835 CLEARINGHOUSE_UID: the service-task host's run of the eMedix 835 import task
+		IServiceTask task = args[0] == "emedix835" ? new Emedix835Processor() : new EmedixERAProcessor();
 		task.Start(new object[] { Guid.Parse(args[1]) }, new IContext[] { new DBContext(cs) });
 		Console.WriteLine(task.StatusPercentComplete + "% " + task.StatusMessage);
 		return 0;

@@ -219,7 +219,7 @@ namespace cyviRix.Framework.eRARules.Processor
 				sbBP.Status = cyviRix.Prm.BusinessObject.BatchProcess.Statuss.Incomplete;
 				sbBP.Archive = false;
 				sbBP.AutoStartDetail = true;
-				sbBP.CreatedDateTime = System.DateTime.Now;
+				sbBP.CreatedDateTime = ERATransactionSet.LastModifiedDate;
 			}
 
 			foreach (System.Xml.XmlNode loop2000 in loopHeaderNode.SelectNodes("loop2000"))

@@ -135,6 +135,7 @@ namespace eRARules.Tests
 			Assert.Equal((-50m, detail.COBClaimDetailUid, Uid("da", 1), Claim(1).TransactionUid), (line.Amount, line.COBClaimDetailUid, line.SuperbillProcedureUid, line.TransactionUid));
 			COBClaimAdjustments claim = new COBClaimAdjustmentsFactory(ctx).FindAllObjects().Single();
 			Assert.Equal((10m, Uid("f1", 1)), (claim.Amount, claim.GroupCodeERACodeUid));
+			Assert.True(new COBClaimDetailFactory(ctx).FindFirst("SuperbillUid = {0}", Uid("d8", 2)).IsDBNullValue("MOARemarkCode1Uid"));
 		}
 
 		[Fact]

@@ -38,11 +38,13 @@ namespace eRARules.Tests
 			Guid id = Guid.NewGuid();
 			var rule = new ListPrmRuleFactory(ctx).CreateObject(id);
 			var c = new ListPrmConditionFactory(ctx).CreateObject();
-			(c.ListPrmRuleUid, c.TypeName) = (id, "cyviRix.Framework.eRARules.Conditions." + condition);
-			c.XmlParameters = "<Parameters>" + string.Concat(Enumerable.Range(0, p.Length / 2)
-				.Select(i => $"<Parameter Name=\"{p[2 * i]}\" Value=\"{SecurityElement.Escape(p[2 * i + 1])}\"/>")) + "</Parameters>";
+			c.SetProperty("ListPrmRuleUid", id);
+			c.SetProperty("TypeName", "cyviRix.Framework.eRARules.Conditions." + condition);
+			c.SetProperty("XmlParameters", "<Parameters>" + string.Concat(Enumerable.Range(0, p.Length / 2)
+				.Select(i => $"<Parameter Name=\"{p[2 * i]}\" Value=\"{SecurityElement.Escape(p[2 * i + 1])}\"/>")) + "</Parameters>");
 			var a = new ListPrmActionFactory(ctx).CreateObject();
-			(a.ListPrmRuleUid, a.TypeName) = (id, "cyviRix.Framework.eRARules.Actions.StopAction");
+			a.SetProperty("ListPrmRuleUid", id);
+			a.SetProperty("TypeName", "cyviRix.Framework.eRARules.Actions.StopAction");
 			return !rule.ApplyRule(bo, era);
 		}
 
@@ -75,7 +77,7 @@ namespace eRARules.Tests
 			Assert.True(Holds(Line(1), "RemarkCodes", "ERARemarkCode", n130));
 			Assert.False(Holds(Claim(2), "RemarkCodes", "ERARemarkCode", n130));
 			Assert.False(Holds(Amt(3), "MOARemarkCodes", "ERARemarkCode", n130));
-			Claim(2).MOARemarkCode2 = "N130";
+			Claim(2).SetProperty("MOARemarkCode2", "N130");
 			Assert.True(Holds(Amt(3), "MOARemarkCodes", "ERARemarkCode", n130));
 			Assert.True(Holds(Claim(1), "CheckProcedureCodes", "ProcedureCodes", Uid("d9", 2)));
 			Assert.False(Holds(Claim(2), "CheckProcedureCodes", "ProcedureCodes", Uid("d9", 2)));
@@ -83,7 +85,8 @@ namespace eRARules.Tests
 			ListERACode wo = new ListERACodeFactory(ctx).CreateObject();
 			wo.Code = "WO";
 			ERAProviderAdjustment plb = new ERAProviderAdjustmentFactory(ctx).CreateObject();
-			(plb.ERATransactionSetUid, plb.ReasonCode1) = (Set.ERATransactionSetUid, "WO");
+			plb.ERATransactionSetUid = Set.ERATransactionSetUid;
+			plb.SetProperty("ReasonCode1", "WO");
 			Assert.True(Holds(Claim(1), "CheckPLB", "ERAPLBCode", other + "," + wo.ERACodeUid));
 			Assert.False(Holds(Set, "CheckPLB", "ERAPLBCode", other));
 			Assert.Equal("Check PLB must have a PLB code.", Assert.Throws<ERAException>(() => Holds(Set, "CheckPLB")).Message);
@@ -97,7 +100,7 @@ namespace eRARules.Tests
 			Assert.True(Holds(new ERAServiceAdjustmentFactory(ctx).CreateObject(), "IsZeroPayment"));
 			Assert.False(Holds(Claim(1), "IsZeroPayment"));
 			Assert.False(Holds(Line(2), "ZeroPayment"));
-			Line(2).ProviderPaidAmount = -5;
+			Line(2).SetProperty("ProviderPaidAmount", -5m);
 			Assert.True(Holds(Line(2), "ZeroPayment"));
 			Assert.True(Holds(Set, "HasSVCInfo"));
 			Assert.False(Holds(new ERAClaimPaymentInfoFactory(ctx).CreateObject(), "HasSVCInfo"));
@@ -105,7 +108,7 @@ namespace eRARules.Tests
 			new AR_LedgerDetailFactory(ctx).FindObject(Guid.Parse(Uid("dc", 1))).ActualAmountAllowedNull = 100;
 			Assert.True(Holds(Amt(1), "CompareAllowedAmounts"));
 			Assert.True(Holds(Line(1), "PrimaryTransaction"));
-			Claim(1).ClaimStatusCode = "2";
+			Claim(1).SetProperty("ClaimStatusCode", "2");
 			Assert.False(Holds(Line(1), "PrimaryTransaction"));
 		}
 

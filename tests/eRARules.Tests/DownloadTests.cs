@@ -29,11 +29,15 @@ namespace eRARules.Tests
 		{
 			using var ctx = new ObjectContext(cs);
 			var ch = new ListClaimClearingHouseFactory(ctx).FindObject(uid) ?? new ListClaimClearingHouseFactory(ctx).CreateObject(uid);
-			(ch.ConnectionType, ch.Inactive, ch.IsEligibility) = (connectionType, inactive, false);
+			ch.SetProperty("ConnectionType", connectionType);
+			ch.SetProperty("Inactive", inactive);
+			ch.SetProperty("IsEligibility", false);
 			for (int i = 0; i < settings.Length; i += 2)
 			{
 				var s = new PlugInSettingsFactory(ctx).CreateObject();
-				(s.ClaimClearingHouseUid, s.Name, s.Value) = (uid, settings[i], settings[i + 1]);
+				s.SetProperty("ClaimClearingHouseUid", uid);
+				s.SetProperty("Name", settings[i]);
+				s.SetProperty("Value", settings[i + 1]);
 			}
 			ctx.SaveChanges();
 		}

@@ -56,14 +56,21 @@ namespace eRARules.Tests
 		{
 			XmlDocument xml = Translate(Sample, out string parseError);
 			Assert.Null(parseError);
-			Assert.Equal("SB1002", xml.SelectSingleNode("//loop2100[2]/CLP/CLP.1").InnerText);
+			string V(string xpath) => xml.SelectSingleNode("/ISA/loopGS/loopHeader/" + xpath).InnerText;
+			Assert.Equal("ACMEHP", xml.DocumentElement.GetAttribute("SenderID"));
+			Assert.Equal(("CHK1001", "ACME HEALTH PLAN", "12345", "0001"), (V("TRN/TRN.2"), V("loop1000A/N1/N1.2"), V("loop1000A/REF/REF.2"), V("SE/SE.2")));
+			Assert.Equal(2, xml.SelectNodes("//loop2000/loop2100").Count);
+			Assert.Equal(2, xml.SelectNodes("//loop2100[CLP/CLP.1='SB1001']/loop2110").Count);
+			Assert.Equal(("85025", "PR"), (V("loop2000/loop2100[1]/loop2110[2]/SVC/SVC.1/SVC.1.2"), V("loop2000/loop2100[1]/loop2110[1]/CAS[2]/CAS.1")));
+			Assert.Equal(("SB1002", "ROE", "10"), (V("loop2000/loop2100[2]/CLP/CLP.1"), V("loop2000/loop2100[2]/NM1/NM1.3"), V("loop2000/loop2100[2]/CAS/CAS.3")));
 		}
 
 		[Fact]
 		public void TranslateOfABadMessageGivesTheErrorXml()
 		{
-			XmlDocument xml = Translate("not an 835", out string parseError);
-			Assert.NotNull(parseError);
+			string msg837 = Sample.Substring(0, 106) + "GS*HC*ACMEHP*SUNRISECLINIC*20261105*1200*101*X*005010X222A1~ST*837*0001~BHT*0019*00*1*20261105*1200*CH~SE*3*0001~GE*1*101~IEA*1*000000101~";
+			XmlDocument xml = Translate(msg837, out string parseError);
+			Assert.StartsWith("Parser error at segment number (2):BHT", parseError);
 			Assert.Contains(parseError, xml.SelectSingleNode("/Error/Message").InnerText);
 		}
 

@@ -15,11 +15,11 @@ namespace cyviRix.Prm.BusinessObject
 		public int RuleStatus { get => Get<int>(); set => Set(value); }
 		public int? RuleStatusNull => Get<int?>("RuleStatus");
 		public string ClaimSubmitterID => Get<string>();
-		public string ClaimStatusCode { get => Get<string>(); set => Set(value); }
+		public string ClaimStatusCode => Get<string>();
 		public decimal ClaimPaymentAmount => Get<decimal>();
 		public string PayerClaimControlNumber => Get<string>();
 		public string MOARemarkCode1 => Get<string>();
-		public string MOARemarkCode2 { get => Get<string>(); set => Set(value); }
+		public string MOARemarkCode2 => Get<string>();
 		public string MOARemarkCode3 => Get<string>();
 		public string MOARemarkCode4 => Get<string>();
 		public string MOARemarkCode5 => Get<string>();

@@ -8,7 +8,7 @@ namespace cyviRix.Prm.BusinessObject
 	public partial class ERAProviderAdjustment : EntityObject
 	{
 		public Guid ERATransactionSetUid { get => Get<Guid>(); set => Set(value); }
-		public string ReasonCode1 { get => Get<string>(); set => Set(value); }
+		public string ReasonCode1 => Get<string>();
 		public string ReasonCode2 => Get<string>();
 		public string ReasonCode3 => Get<string>();
 		public string ReasonCode4 => Get<string>();

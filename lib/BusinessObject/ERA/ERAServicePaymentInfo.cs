@@ -26,7 +26,7 @@ namespace cyviRix.Prm.BusinessObject
 		public NeoDate ServiceStartDate => Get<NeoDate>();
 		public decimal BilledAmount => Get<decimal>();
 		public decimal? BilledAmountNull => Get<decimal?>("BilledAmount");
-		public decimal ProviderPaidAmount { get => Get<decimal>(); set => Set(value); }
+		public decimal ProviderPaidAmount => Get<decimal>();
 		public Guid LedgerDetailUid { get => Get<Guid>(); set => Set(value); }
 		public ObjectRelation<ERAServiceAdjustment> ERAServiceAdjustmentERAServicePaymentInfo => GetRelation<ERAServiceAdjustment>("ERAServicePaymentInfoUid");
 		public ObjectRelation<ERAServiceAmount> ERAServiceAmountERAServicePaymentInfo => GetRelation<ERAServiceAmount>("ERAServicePaymentInfoUid");

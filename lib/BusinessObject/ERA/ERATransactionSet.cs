@@ -16,6 +16,7 @@ namespace cyviRix.Prm.BusinessObject
 		public string PayerID => Get<string>();
 		public string PayerName => Get<string>();
 		public decimal TotalMonetaryAmount => Get<decimal>();
+		public DateTime LastModifiedDate => Get<DateTime>();
 		public Address PayerAddress => GetAddress("PayerAddressUid");
 		public Address PayeeAddress => GetAddress("PayeeAddressUid");
 		public ObjectRelation<ERAHeader> ERAHeaderERATransactionSet => GetRelation<ERAHeader>("ERATransactionSetUid");

@@ -7,10 +7,10 @@ namespace cyviRix.Prm.BusinessObject
 	/// <summary>A condition of a rule: the condition class's type name and its parameter XML.</summary>
 	public partial class ListPrmCondition : EntityObject
 	{
-		public Guid ListPrmRuleUid { get => Get<Guid>(); set => Set(value); }
-		public string Name { get => Get<string>(); set => Set(value); }
-		public string TypeName { get => Get<string>(); set => Set(value); }
-		public string XmlParameters { get => Get<string>(); set => Set(value); }
+		public Guid ListPrmRuleUid => Get<Guid>();
+		public string Name => Get<string>();
+		public string TypeName => Get<string>();
+		public string XmlParameters => Get<string>();
 	}
 
 	public class ListPrmConditionFactory : ObjectFactory<ListPrmCondition> { public ListPrmConditionFactory(ObjectContext context) : base(context) { } }

@@ -13,8 +13,8 @@ namespace cyviRix.Prm.BusinessObject
 	/// <summary>A rule of a payer's rule group: at one level, its conditions and then its actions, in their SortOrder.</summary>
 	public partial class ListPrmRule : EntityObject
 	{
-		public string Name { get => Get<string>(); set => Set(value); }
-		public int SortOrder { get => Get<int>(); set => Set(value); }
+		public string Name => Get<string>();
+		public int SortOrder => Get<int>();
 		public PrmRuleLevel PrmRuleLevel => GetRelated<PrmRuleLevel>("PrmRuleLevelUid");
 		public ObjectRelation<ListPrmCondition> ListPrmConditionListPrmRule => GetRelation<ListPrmCondition>("ListPrmRuleUid");
 		public ObjectRelation<ListPrmAction> ListPrmActionListPrmRule => GetRelation<ListPrmAction>("ListPrmRuleUid");

@@ -8,11 +8,11 @@ namespace cyviRix.Prm.BusinessObject
 	[PrimaryKey("ClaimClearingHouseUid")]
 	public partial class ListClaimClearingHouse : EntityObject
 	{
-		public Guid ClaimClearingHouseUid { get => Get<Guid>(); set => Set(value); }
-		public string Name { get => Get<string>(); set => Set(value); }
-		public bool Inactive { get => Get<bool>(); set => Set(value); }
-		public bool IsEligibility { get => Get<bool>(); set => Set(value); }
-		public string ConnectionType { get => Get<string>(); set => Set(value); }
+		public Guid ClaimClearingHouseUid => Get<Guid>();
+		public string Name => Get<string>();
+		public bool Inactive => Get<bool>();
+		public bool IsEligibility => Get<bool>();
+		public string ConnectionType => Get<string>();
 	}
 
 	public class ListClaimClearingHouseFactory : ObjectFactory<ListClaimClearingHouse> { public ListClaimClearingHouseFactory(ObjectContext context) : base(context) { } }

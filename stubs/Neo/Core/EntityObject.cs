@@ -102,7 +102,7 @@ namespace Neo.Core
 		{
 			if (state == DataRowState.Deleted) throw new NeoException("Cannot change a deleted " + table.Name);
 			Column(column);
-			object converted = TypeConvert.To(value, table.Columns[column]);
+			object converted = value == null || value is DBNull ? null : TypeConvert.To(value, table.Columns[column]);
 			if (Equals(values[column], converted)) return;
 			values[column] = converted;
 			MarkModified();

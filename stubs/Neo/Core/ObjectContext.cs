@@ -152,6 +152,7 @@ namespace Neo.Core
 			TableInfo info = Table(type);
 			var row = info.Columns.Keys.ToDictionary(c => c, c => (object)null);
 			row[info.PrimaryKey] = primaryKey == null ? Guid.NewGuid() : TypeConvert.To(primaryKey, typeof(Guid));
+			if (row.ContainsKey("LastModifiedDate")) row["LastModifiedDate"] = DateTime.Now;
 			var entity = (EntityObject)Activator.CreateInstance(type, true);
 			entity.Attach(this, info, row, DataRowState.Added);
 			Track(entity);

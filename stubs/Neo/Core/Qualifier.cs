@@ -7,15 +7,9 @@ using System.Text.RegularExpressions;
 
 namespace Neo.Core
 {
-	public interface IEntityMap
-	{
-		Type ObjectType { get; }
-	}
+	public interface IEntityMap { }
 
-	class EntityMap : IEntityMap
-	{
-		public Type ObjectType { get; set; }
-	}
+	class EntityMap : IEntityMap { }
 
 	public interface IFetchSpecification
 	{

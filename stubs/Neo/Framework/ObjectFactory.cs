@@ -9,7 +9,7 @@ namespace Neo.Framework
 		public ObjectFactory(ObjectContext context) { Context = context; }
 
 		public ObjectContext Context { get; }
-		public IEntityMap EntityMap => new EntityMap { ObjectType = typeof(T) };
+		public IEntityMap EntityMap => new EntityMap();
 
 		/// <summary>A new object registered for insert; its key is assigned at once.</summary>
 		public T CreateObject() => (T)Context.CreateObject(typeof(T), null);

@@ -63,8 +63,7 @@ CREATE TABLE "MessageXmlDefinition" ("MessageXmlDefinitionUid" uuid PRIMARY KEY,
 
 -- The ERA field mapping read by ERABaseProcessor.MapXmlDatabase. XPath is relative to the element the entity is made
 -- from (loopHeader, loop2000, loop2100, loop2110, or the PLB/CAS/AMT/NM1/REF/LQ segment); " [or] " separates fallbacks,
--- " [;] " the paths of repetitions 0, 1, ...; the last path "none" matches nothing, so no row is made past the sixth
--- CAS triplet.
+-- " [;] " the paths of repetitions 0, 1, ... (one row per path, dropped when it finds no reason code).
 INSERT INTO "MessageXmlDefinition" VALUES ('e8a00000-0000-0000-0000-000000000835', 'ERA', $$<FieldMappingTable>
 <HL7FieldMapping BusinessObject="ERATransactionSet" FieldName="ReferenceID" XPath="TRN/TRN.2"/>
 <HL7FieldMapping BusinessObject="ERATransactionSet" FieldName="TotalMonetaryAmount" XPath="BPR/BPR.2" Formatting="money"/>
@@ -103,7 +102,7 @@ INSERT INTO "MessageXmlDefinition" VALUES ('e8a00000-0000-0000-0000-000000000835
 <HL7FieldMapping BusinessObject="ERAClaimPaymentInfo" FieldName="ESRDPaymentAmount" XPath="MOA/MOA.8" Formatting="money"/>
 <HL7FieldMapping BusinessObject="ERAClaimPaymentInfo" FieldName="NonpayableProfessionalComponentAmount" XPath="MOA/MOA.9" Formatting="money"/>
 <HL7FieldMapping BusinessObject="ERAClaimAdjustment" FieldName="GroupCode" XPath="CAS.1"/>
-<HL7FieldMapping BusinessObject="ERAClaimAdjustment" FieldName="ReasonCode" XPath="CAS.2 [;] CAS.5 [;] CAS.8 [;] CAS.11 [;] CAS.14 [;] CAS.17 [;] none"/>
+<HL7FieldMapping BusinessObject="ERAClaimAdjustment" FieldName="ReasonCode" XPath="CAS.2 [;] CAS.5 [;] CAS.8 [;] CAS.11 [;] CAS.14 [;] CAS.17"/>
 <HL7FieldMapping BusinessObject="ERAClaimAdjustment" FieldName="Amount" XPath="CAS.3 [;] CAS.6 [;] CAS.9 [;] CAS.12 [;] CAS.15 [;] CAS.18" Formatting="money"/>
 <HL7FieldMapping BusinessObject="ERAClaimAdjustment" FieldName="Quantity" XPath="CAS.4 [;] CAS.7 [;] CAS.10 [;] CAS.13 [;] CAS.16 [;] CAS.19" Formatting="money"/>
 <HL7FieldMapping BusinessObject="ERAClaimAmount" FieldName="QualifierCode" XPath="AMT.1"/>
@@ -130,7 +129,7 @@ INSERT INTO "MessageXmlDefinition" VALUES ('e8a00000-0000-0000-0000-000000000835
 <HL7FieldMapping BusinessObject="ERAServicePaymentInfo" FieldName="SubmittedProcedureCodeModifier4" XPath="SVC/SVC.6/SVC.6.6"/>
 <HL7FieldMapping BusinessObject="ERAServicePaymentInfo" FieldName="ServiceStartDate" XPath="DTM[DTM.1='472']/DTM.2 [or] DTM[DTM.1='150']/DTM.2" Formatting="datetime"/>
 <HL7FieldMapping BusinessObject="ERAServiceAdjustment" FieldName="GroupCode" XPath="CAS.1"/>
-<HL7FieldMapping BusinessObject="ERAServiceAdjustment" FieldName="ReasonCode" XPath="CAS.2 [;] CAS.5 [;] CAS.8 [;] CAS.11 [;] CAS.14 [;] CAS.17 [;] none"/>
+<HL7FieldMapping BusinessObject="ERAServiceAdjustment" FieldName="ReasonCode" XPath="CAS.2 [;] CAS.5 [;] CAS.8 [;] CAS.11 [;] CAS.14 [;] CAS.17"/>
 <HL7FieldMapping BusinessObject="ERAServiceAdjustment" FieldName="Amount" XPath="CAS.3 [;] CAS.6 [;] CAS.9 [;] CAS.12 [;] CAS.15 [;] CAS.18" Formatting="money"/>
 <HL7FieldMapping BusinessObject="ERAServiceAdjustment" FieldName="Quantity" XPath="CAS.4 [;] CAS.7 [;] CAS.10 [;] CAS.13 [;] CAS.16 [;] CAS.19" Formatting="money"/>
 <HL7FieldMapping BusinessObject="ERAServiceAmount" FieldName="QualifierCode" XPath="AMT.1"/>

@@ -325,9 +325,7 @@ namespace cyviRix.Framework.eRARules.Actions
 
 						if (theEraCode != null)
 						{
-							// This claim-level branch takes notes from the code's Notes field,
-							// while the service-level branches take InternalNote.
-							lineAdjustment.Notes = theEraCode.Notes;
+							lineAdjustment.Notes = theEraCode.InternalNote;
 							lineAdjustment.StatementNote = theEraCode.StatementNote;
 						}
 					}

@@ -84,7 +84,7 @@ namespace cyviRix.Framework.eRARules.Actions
             if (BusinessObject is ERAServicePaymentInfo)
             {
                 ERAServicePaymentInfo spi = (ERAServicePaymentInfo)BusinessObject;
-                if (spi.ERAClaimPaymentInfo.Superbill == null)
+                if (spi.ERAClaimPaymentInfo?.Superbill == null)
                 {
                     throw new ERAException("ERAClaimPaymentInfo has not been mapped to a Superbill.");
                 }
@@ -94,7 +94,7 @@ namespace cyviRix.Framework.eRARules.Actions
             if (BusinessObject is ERAServiceAdjustment)
             {
                 ERAServiceAdjustment saj = (ERAServiceAdjustment)BusinessObject;
-                if (saj.ERAServicePaymentInfo.ERAClaimPaymentInfo.Superbill == null)
+                if (saj.ERAServicePaymentInfo?.ERAClaimPaymentInfo?.Superbill == null)
                 {
                     throw new ERAException("ERAClaimPaymentInfo has not been mapped to a Superbill.");
                 }
@@ -104,7 +104,7 @@ namespace cyviRix.Framework.eRARules.Actions
             if (BusinessObject is ERAServiceAmount)
             {
                 ERAServiceAmount sam = (ERAServiceAmount)BusinessObject;
-                if (sam.ERAServicePaymentInfo.ERAClaimPaymentInfo.Superbill == null)
+                if (sam.ERAServicePaymentInfo?.ERAClaimPaymentInfo?.Superbill == null)
                 {
                     throw new ERAException("ERAClaimPaymentInfo has not been mapped to a Superbill.");
                 }

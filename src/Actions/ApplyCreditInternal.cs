@@ -84,7 +84,7 @@ namespace cyviRix.Framework.eRARules.Actions
 				if (_UseAbs)
 					amount = Math.Abs(amount);
 				if (_UseAmountAllowed)
-					amount = spi.SuperbillProcedure.TotalAllowedNull.GetValueOrDefault(decimal.Zero);
+					amount = (spi.SuperbillProcedure?.TotalAllowedNull).GetValueOrDefault(decimal.Zero);
 				//When we are making an adjustment, there has to be a superbill procedure 
 				//since the LiabilityOwner of the charge has to be known.
 				if (spi.SuperbillProcedure == null)

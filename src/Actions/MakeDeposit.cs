@@ -182,7 +182,7 @@ namespace cyviRix.Framework.eRARules.Actions
 			Guid _PaymentType;
 
 			_BatchName = GetParameterValue("Payment Type");
-			if (_BatchName == null)
+			if (string.IsNullOrEmpty(_BatchName))
 				_PaymentType = SystemGuid.PaymentTypeCheckUid;
 			else
 				_PaymentType = new Guid(_BatchName);
@@ -206,9 +206,8 @@ namespace cyviRix.Framework.eRARules.Actions
 				{
 					logger.Debug("MakeDeposit:  Execute: foreach (ERATransactionSetDeposit etsd in etsdl)");
 				}
-				// Only rows without a deposit uid get a new deposit; a row with a voided deposit
-				// keeps its uid and is skipped here.
-				if (etsd.DepositUid == Guid.Empty)
+				// Rows without a deposit, or whose deposit was voided, get a new deposit.
+				if (etsd.IsDBNullValue("DepositUid") || etsd.Deposit.Void)
 				{
 					Deposit _IPDeposit = depositFactory.CreateObject();
 					_IPDeposit.Amount = etsd.MonetaryAmount;

@@ -135,15 +135,16 @@ namespace cyviRix.Framework.eRARules.Actions
 			if (_SuperbillUid != Guid.Empty)
 			{
 				Superbill _Superbill = new SuperbillFactory(errorObjectContext).FindObject(_SuperbillUid);
+				ListSuperbillStatus _NewStatus = new ListSuperbillStatusFactory(errorObjectContext).FindObject(_SuperbillStatus);
 
-				// These checks read the superbill's current status, not the new one being set.
-				if (!_Superbill.IsBatchUpdateable() && 
-					!_Superbill.SuperbillStatus.AllowPosted)
-					throw new ERAException("A posted superbill cannot be set to a status of " + _Superbill.SuperbillStatus.Name + ".");
+				// These checks read the new status being set.
+				if (!_Superbill.IsBatchUpdateable() && _NewStatus != null &&
+					!_NewStatus.AllowPosted)
+					throw new ERAException("A posted superbill cannot be set to a status of " + _NewStatus.Name + ".");
 
-				if (_Superbill.IsBatchUpdateable() && 
-					!_Superbill.SuperbillStatus.AllowUnposted)
-					throw new ERAException("An unposted superbill cannot be set to a status of " + _Superbill.SuperbillStatus.Name + ".");
+				if (_Superbill.IsBatchUpdateable() && _NewStatus != null &&
+					!_NewStatus.AllowUnposted)
+					throw new ERAException("An unposted superbill cannot be set to a status of " + _NewStatus.Name + ".");
 
 				_Superbill.SuperbillStatusUid = _SuperbillStatus;
 

@@ -29,7 +29,7 @@ namespace cyviRix.Framework.eRARules.Actions
 
         decimal? CalculateAmountAllowed(ERAServiceAmount sa)
         {
-            return sa.Amount;
+            return CalculateB6AmountAllowed(sa);
         }
 
         decimal? CalculateAmountAllowed(ERAServiceAdjustment sa)

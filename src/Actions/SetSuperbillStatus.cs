@@ -74,13 +74,13 @@ namespace cyviRix.Framework.eRARules.Actions
                                                                                     superbill.SuperbillStatus.Name,
                                                                                     newstatus == null ? status_uid.ToString() : newstatus.Name);
 
-                // These checks test the superbill's current status, and they run after the flags
-                // have already been set.
-                if (!superbill.IsBatchUpdateable() && !superbill.SuperbillStatus.AllowPosted)
-                    throw new ERAException("A posted superbill cannot be set to a status of " + superbill.SuperbillStatus.Name + ".");
+                // These checks test the new status, and they run after the flags have already
+                // been set.
+                if (!superbill.IsBatchUpdateable() && newstatus != null && !newstatus.AllowPosted)
+                    throw new ERAException("A posted superbill cannot be set to a status of " + newstatus.Name + ".");
 
-                if (superbill.IsBatchUpdateable() && !superbill.SuperbillStatus.AllowUnposted)
-                    throw new ERAException("An unposted superbill cannot be set to a status of " + superbill.SuperbillStatus.Name + ".");
+                if (superbill.IsBatchUpdateable() && newstatus != null && !newstatus.AllowUnposted)
+                    throw new ERAException("An unposted superbill cannot be set to a status of " + newstatus.Name + ".");
 
                 return true;
             }

@@ -300,6 +300,8 @@ namespace cyviRix.Framework.eRARules.BP
 					// Turn off filter flag 
 					eraContext.flag["_SVC_AllowUnmatched_"] = "True";
 
+					// check for completion, before the status is set to Busy.
+					ERAStatus _ruleStatus = (ERAStatus)(ts.IsDBNullValue("RuleStatus") ? 0 : ts.RuleStatus);
 					// To condense code we let these through and will update it at the end of processing which we
 					// are sure to make it to eventually
 					ts.RuleStatus = (int)ERAStatus.Busy;
@@ -315,8 +317,6 @@ namespace cyviRix.Framework.eRARules.BP
 					{
 						unsortedRuleList = outer.FetchEntityList<ListPrmRule>("Rules_GetRulesByPayerUid", "@PayerUid", payerUid);
 
-						// check for completion.
-						ERAStatus _ruleStatus = (ERAStatus)(ts.IsDBNullValue("RuleStatus") ? 0 : ts.RuleStatus);
 						// Only run those rules that need to be run
 						if (_ruleStatus != ERAStatus.HeaderProcessed && _ruleStatus != ERAStatus.AllProcessed)
 						{
@@ -603,7 +603,7 @@ namespace cyviRix.Framework.eRARules.BP
 			else
 			{
 				// CarrierTransfer => True | False ... undo if transfer failed
-				cpi.Transaction.CarrierTransfer(originalLiabilityOwner.Value, originalLiabilityOwner == 0 ? SystemGuid.ListCreditType_PatientTransferType : SystemGuid.ListCreditType_CarrierTransferType, cpi.Transaction.arbatch
+				cpi.Transaction.CarrierTransfer(originalLiabilityOwner.GetValueOrDefault(), originalLiabilityOwner.GetValueOrDefault() == 0 ? SystemGuid.ListCreditType_PatientTransferType : SystemGuid.ListCreditType_CarrierTransferType, cpi.Transaction.arbatch
 );
 				eraContext.flag["_CLP_SetSuperbillStatusNote"] =
 					String.Format
@@ -668,7 +668,7 @@ namespace cyviRix.Framework.eRARules.BP
 				UpdateSuperbillStatusAndNote(cpi, SBStatusUid, eraContext);
 
 				// Attempt to move liability back to the original owner.  After this has been completed, the status is still saved.
-				bool RetBool = cpi.Transaction.CarrierTransfer(originalLiabilityOwner.Value, originalLiabilityOwner == 0 ? SystemGuid.ListCreditType_PatientTransferType : SystemGuid.ListCreditType_CarrierTransferType, cpi.Transaction.arbatch
+				bool RetBool = cpi.Transaction.CarrierTransfer(originalLiabilityOwner.GetValueOrDefault(), originalLiabilityOwner.GetValueOrDefault() == 0 ? SystemGuid.ListCreditType_PatientTransferType : SystemGuid.ListCreditType_CarrierTransferType, cpi.Transaction.arbatch
 );
 				return true;
 			}
@@ -715,7 +715,7 @@ namespace cyviRix.Framework.eRARules.BP
 			}
 
 			/* Has to go here since we may have calculated the new status and not saved it */
-			if (ValidateSBStatus(cpi, cpi.Superbill.SuperbillStatusUid))
+			if (ValidateSBStatus(cpi, SBStatusUid))
 			{
 				UpdateSuperbillStatusAndNote(cpi, SBStatusUid, eraContext);
 			}
@@ -936,7 +936,9 @@ namespace cyviRix.Framework.eRARules.BP
 						int status = cpi.RuleStatusNull ?? 0;
 						if (status != (int)ERAStatus.HeaderProcessed && status != (int)ERAStatus.AllProcessed)
 						{
-							ProcessCPI(bpd, cpiGuid);
+							// A claim that ends in error or locked keeps the status ProcessCPI saved.
+							if (!ProcessCPI(bpd, cpiGuid))
+								continue;
 							cpi.RuleStatus = (int)ERAStatus.AllProcessed;
 							// The status is also written through its own sibling context and saved
 							// at once, so a later exception in this loop cannot lose the claim's
@@ -958,7 +960,7 @@ namespace cyviRix.Framework.eRARules.BP
 					String eraExc = String.Format("Message:  [{0}]\n   Stack : {1}\n", e.Message, e.StackTrace);
 					logMessage("CPI Exception:\n   " + eraExc + "\n", logLevel.Error);
 					XmlDocument xmlDoc = new XmlDocument();
-					xmlDoc.LoadXml(bpd.IntermediateXml);
+					xmlDoc.LoadXml(string.IsNullOrEmpty(bpd.IntermediateXml) ? "<Superbill/>" : bpd.IntermediateXml);
 					XmlNode sb = xmlDoc.FirstChild;
 					// This looks under a "Superbill" root, but a new Errors node is added to
 					// whatever the first child is. The recorded errors accumulate in the detail's

@@ -95,8 +95,8 @@ namespace cyviRix.Framework.eRARules.Conditions
 			if (ts == null) 
 				throw new ERAException("CheckPLB condition can only be evaluated against an ERA business object.");
 
-			// "ERAPLBCode" holds comma-separated GUIDs, e.g. "g1,g2". A null value throws, but an
-			// empty string reaches the Guid parse below.
+			// "ERAPLBCode" holds comma-separated GUIDs, e.g. "g1,g2". A null value throws; empty
+			// entries are skipped.
 			string codes = this.GetParameterValue("ERAPLBCode");
 
 			if (codes == null)
@@ -106,7 +106,7 @@ namespace cyviRix.Framework.eRARules.Conditions
 			if (plbs.Count <= 0)
 				return false;
 
-			string[] cds = codes.Split(',');
+			string[] cds = codes.Split(',', StringSplitOptions.RemoveEmptyEntries);
 			foreach (string codeGuidString in cds) 
 			{
 				// A malformed entry makes new Guid throw a FormatException. Empty GUIDs are

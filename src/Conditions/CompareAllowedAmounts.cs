@@ -134,7 +134,7 @@ namespace cyviRix.Framework.eRARules.Conditions
 
 		private decimal? CalculateAmountAllowed(ERAServiceAmount sa)
 		{
-            return sa.Amount;
+            return CalculateB6AmountAllowed(sa);
 		}
 
 		/// <summary>

@@ -322,7 +322,7 @@ namespace cyviRix.Framework.eRARules.JobTask
                 if (cpi2.GetClaimTransaction() == null) return false;
                 UpdateSuperbillStatusAndNote(cpi2, suggestedSBStatus, eraContext);
 
-                cpi2.Transaction.CarrierTransfer(originalLiabilityOwner.Value, originalLiabilityOwner == 0 
+                cpi2.Transaction.CarrierTransfer(originalLiabilityOwner.GetValueOrDefault(), originalLiabilityOwner.GetValueOrDefault() == 0 
                     ? SystemGuid.ListCreditType_PatientTransferType : SystemGuid.ListCreditType_CarrierTransferType, cpi2.Transaction.arbatch);
                 return true;
             }
@@ -359,7 +359,7 @@ namespace cyviRix.Framework.eRARules.JobTask
                 UpdateSuperbillStatusAndNote(cpi2, suggestedSBStatus, eraContext);
             }
 
-            if (ValidateSBStatus(cpi2, cpi2.Superbill.SuperbillStatusUid))
+            if (ValidateSBStatus(cpi2, suggestedSBStatus))
             {
                 UpdateSuperbillStatusAndNote(cpi2, suggestedSBStatus, eraContext);
             }
@@ -542,7 +542,7 @@ namespace cyviRix.Framework.eRARules.JobTask
                         // exception, so a clean run is never repeated.
                         i = OOMRetryCount;  // If there was no exception, continue to end of processing...(don't retry)
                     }
-                    catch (OutOfMemoryException)
+                    catch (DeveloperException ex) when (ex.InnerException is OutOfMemoryException)
                     {
                         // The pause gives the garbage collector time before the next run. It
                         // happens even on the last try, before the rethrow.

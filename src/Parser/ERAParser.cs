@@ -77,10 +77,8 @@ namespace cyviRix.Framework.eRARules.Parser
             {
                 _NextISA = true;
                 _ERAMsg = "";
-                // The segment delimiter is dropped here, so the rebuilt _ERAMsg is not split the
-                // same way again.
                 for (int i = index, loopTo = _ERAMsgArr.Length - 2; i <= loopTo; i++)
-                    _ERAMsg += _ERAMsgArr[i];
+                    _ERAMsg += _ERAMsgArr[i] + _segmentDelimiter;
             }
         }
 
@@ -156,10 +154,9 @@ namespace cyviRix.Framework.eRARules.Parser
 
                     if (_ERAMsgArr[i].StartsWith("IEA", StringComparison.CurrentCulture))
                     {
-                        // i++ passes the current index, because post-increment hands over the old
-                        // value. The remaining segments are then joined into _ERAMsg without
-                        // delimiters.
-                        InitNextISA(i++);
+                        // ++i passes the index of the segment after the IEA; the remaining segments
+                        // are then joined into _ERAMsg with their delimiters.
+                        InitNextISA(++i);
                         break;
                     }
 

@@ -160,10 +160,9 @@ namespace cyviRix.Framework.eRARules.Processor
 				}
 				catch (System.Exception ex)
 				{
-					// The wrapped exception is built but never thrown, so one bad field does not
-					// stop the other fields from mapping.
 					var newEx = new System.Exception("BusinessObject mapping error for node " + fieldMapping.Name
 						+ ": " + fieldMapping.ParentNode.OuterXml, ex);
+					throw newEx;
 				}
 			}
 		}
@@ -176,14 +175,13 @@ namespace cyviRix.Framework.eRARules.Processor
 				System.Xml.XmlNodeList FieldMappingList = fieldMappingXml.SelectNodes("//HL7FieldMapping[@BusinessObject='" + sBusinessObjectName + "']");
 				if (FieldMappingList.Count > 0)
 				{
-					var splitter = new char[] { ' ', '[', ';', ']', ' ' };
+					var splitter = new string[] { " [;] " };
 					int iMaxArray = 1;
 					foreach (System.Xml.XmlElement fieldMapping in FieldMappingList)
 					{
-						// This counts pieces from splitting on single characters, not on " [;] "
-						// tokens. The count is larger than the number of alternatives and only
-						// sets an upper bound on how many objects are created.
-						int iArrayNum = fieldMapping.GetAttribute("XPath").Split(splitter).Length;
+						// The number of repetition paths, separated by " [;] ", sets how many
+						// objects are created.
+						int iArrayNum = fieldMapping.GetAttribute("XPath").Split(splitter, System.StringSplitOptions.None).Length;
 						iMaxArray = iMaxArray < iArrayNum ? iArrayNum : iMaxArray;
 					}
 

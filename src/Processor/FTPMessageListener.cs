@@ -117,7 +117,9 @@ namespace cyviRix.Framework.eRARules.Processor
                     IGenericEDITransmission XT = global::Framework.Activation.TypeResolver.CreateInstance(sTypeName) as IGenericEDITransmission;
                     foreach (ListClaimClearingHouse lcch in lClaimClearinghouse)
                     {
-                        ProcessMessages_FTP(jobHistory, lcch);
+                        // A clearinghouse that fails is recorded and the others still run.
+                        try { ProcessMessages_FTP(jobHistory, lcch); }
+                        catch (Exception ex) { sJobError += ex.Message + Environment.NewLine; }
                         // The claim-report step runs even after an FTP pass, and a missing
                         // transmitter type adds one error line per clearinghouse.
                         if (XT == null || XT.ProcessClaimReports(_dbCntx, lcch.ClaimClearingHouseUid, ref sJobError) == false)
@@ -203,9 +205,9 @@ namespace cyviRix.Framework.eRARules.Processor
                         sServerName = GetPisValue(pisl, "FTPServer");
                         sUsername = GetPisValue(pisl, "FTPUserName");
                         sPassword = GetPisValue(pisl, "FTPPassword");
-                        // An absent or non-numeric port falls back to 22.
+                        // An absent or non-numeric port falls back to the FTP port 21.
                         if (!int.TryParse(GetPisValue(pisl, "FTPPort"), out iPort))
-                            iPort = 22; // default should be 22
+                            iPort = 21;
                         isProdMode = true;
                     }
                     else
@@ -215,7 +217,7 @@ namespace cyviRix.Framework.eRARules.Processor
                         sUsername = GetPisValue(pisl, "TestFTPUserName");
                         sPassword = GetPisValue(pisl, "TestFTPPassword");
                         if (!int.TryParse(GetPisValue(pisl, "TestFTPPort"), out iPort))
-                            iPort = 22; // default should be 22
+                            iPort = 21;
                         isProdMode = false;
                     }
 

@@ -45,6 +45,13 @@ namespace eRARules.Tests
 		decimal Balance(int n) => new AR_ViewSuperbillProcedureAggregateFactory(ctx).FindFirst("SuperbillProcedureUid = {0}", Uid("da", n)).LiabilityBalance;
 		static decimal Unapplied(Deposit d) => -d.AR_LedgerDetailDeposit.Sum(l => l.Amount);
 
+		void Row<T>(Guid uid, params object[] values) where T : EntityObject
+		{
+			T row = new ObjectFactory<T>(ctx).CreateObject(uid);
+			for (int i = 0; i < values.Length; i += 2)
+				row.SetProperty((string)values[i], values[i + 1]);
+		}
+
 		void Deposit()
 		{
 			Assert.True(Run("Deposit", Set));
@@ -56,6 +63,12 @@ namespace eRARules.Tests
 		{
 			Deposit();
 			Assert.True(Run("Deposit", Set));
+			// SB1001's second insurance is another payer with a deposit on the set: the claim still goes to the first, Acme
+			Row<InsurancePlan>(Uid("d4", 9), "InsuranceCarrierUid", Uid("d3", 9));
+			Row<PersonInsurancePlan>(Uid("d5", 9), "PersonUid", Uid("d1", 1), "InsurancePlanUid", Uid("d4", 9));
+			Row<AccountInsurance>(Uid("d7", 9), "AccountPeriodUid", Uid("d6", 1), "PersonInsurancePlanUid", Uid("d5", 9), "DisplayOrder", 2);
+			Row<ERATransactionSetDeposit>(Guid.NewGuid(), "ERATransactionSetUid", Set.ERATransactionSetUid, "PayerUid", Uid("d3", 9), "DepositUid", Set.GetProperty("DepositUid"));
+			ctx.SaveChanges();
 			Assert.True(Run("AdjDeposit", Set));
 			ctx.SaveChanges();
 			var deposits = new DepositFactory(ctx).FindAllObjects().OrderByDescending(d => d.Amount).ToList();
@@ -72,6 +85,12 @@ namespace eRARules.Tests
 			Assert.Equal(("CHK1001-SB1001", deposits[1].DepositUid, 1), (t.ReferenceNumber, t.DepositUid, t.creditToLiability));
 			AR_Ledger ledger = new AR_LedgerDetailFactory(ctx).FindObject(Line(1).LedgerDetailUid).Ledger;
 			Assert.Equal((t.TransactionUid, SystemGuid.ERA_ReasonCode_45, "CO-45"), (ledger.TransactionUid, ledger.ReasonERACodeUid, ledger.CodeNote));
+
+			// the check's deposit voided (with its payment ledger) is made again
+			deposits[0].SetProperty("Void", true);
+			Row<AR_Ledger>(Guid.NewGuid(), "VoidLedgerUid", deposits[0].AR_LedgerDetailDeposit.FindFirst("IsCredit = {0}", true).LedgerUid);
+			Assert.True(Run("Deposit", Set));
+			Assert.NotEqual(deposits[0].DepositUid, Set.ERATransactionSetDepositERATransactionSet.FindFirst("PayerUid = {0}", Uid("d3", 1)).DepositUid);
 		}
 
 		[Fact]
@@ -132,7 +151,7 @@ namespace eRARules.Tests
 			COBClaimDetail detail = new COBClaimDetailFactory(ctx).FindFirst("SuperbillUid = {0}", Uid("d8", 1));
 			Assert.Equal(("PCN1001", (short)1), (detail.ICN, detail.InsuranceOrder));
 			COBLineAdjustments line = new COBLineAdjustmentsFactory(ctx).FindAllObjects().Single();
-			Assert.Equal((-50m, detail.COBClaimDetailUid, Uid("da", 1), Claim(1).TransactionUid), (line.Amount, line.COBClaimDetailUid, line.SuperbillProcedureUid, line.TransactionUid));
+			Assert.Equal((-50m, 1m, detail.COBClaimDetailUid, Uid("da", 1), Claim(1).TransactionUid), (line.Amount, line.Quantity, line.COBClaimDetailUid, line.SuperbillProcedureUid, line.TransactionUid));
 			COBClaimAdjustments claim = new COBClaimAdjustmentsFactory(ctx).FindAllObjects().Single();
 			Assert.Equal((10m, Uid("f1", 1)), (claim.Amount, claim.GroupCodeERACodeUid));
 			Assert.True(new COBClaimDetailFactory(ctx).FindFirst("SuperbillUid = {0}", Uid("d8", 2)).IsDBNullValue("MOARemarkCode1Uid"));
@@ -141,11 +160,14 @@ namespace eRARules.Tests
 		[Fact]
 		public void AllowedAmountsGoToTheFeeScheduleAndTheCharge()
 		{
+			// an amount that is not B6 sets no allowed amount
+			B6(2).SetProperty("QualiferCodeERACodeUid", SystemGuid.ERA_GroupCode_CO);
+			Run("ProcAllowed", B6(2));
 			Assert.True(Run("Allowed", B6(1)));
 			Assert.True(Run("ProcAllowed", B6(1)));
 			ctx.SaveChanges();
 			Assert.Equal(100m, new ObjectFactory<FeeScheduleFee>(ctx).FindAllObjects().Single().Fee);
-			Assert.Equal(100m, new AR_LedgerDetailFactory(ctx).FindObject(Uid("dc", 1)).AmountAllowedNull);
+			Assert.Equal((100m, null), (new AR_LedgerDetailFactory(ctx).FindObject(Uid("dc", 1)).AmountAllowedNull, new AR_LedgerDetailFactory(ctx).FindObject(Uid("dc", 2)).AmountAllowedNull));
 		}
 
 		[Fact]
@@ -191,6 +213,13 @@ namespace eRARules.Tests
 			Assert.Equal("Claim SB1001 needs review", Assert.Throws<ERAException>(() => Run("Error", Claim(1))).Message);
 			Assert.Equal("Missing or invalid parameter TransactionType in action ApplyCredit.", Assert.Throws<ERAException>(() => Run("NoType", Line(1))).Message);
 			Assert.Equal("No Deposit record has been created yet for the ERATransactionSet.", Assert.Throws<ERAException>(() => Run("Pay", Line(1))).Message);
+			Assert.Equal("Service Payment Information( not associated with a superbill procedure.",
+				Assert.Throws<ERAException>(() => Run("PayAllowed", new ERAServicePaymentInfoFactory(ctx).CreateObject())).Message);
+			foreach (Guid status in new[] { SystemGuid.ListSuperbillStatus_ERA_Claim_Rejected, SystemGuid.ListSuperbillStatus_Insurance_Action })
+				new ListSuperbillStatusFactory(ctx).FindObject(status).SetProperty("AllowPosted", false);
+			ctx.SaveChanges();
+			Assert.Equal("A posted superbill cannot be set to a status of ERA Claim Rejected.", Assert.Throws<ERAException>(() => Run("Status", Line(1))).Message);
+			Assert.Equal("A posted superbill cannot be set to a status of Insurance Action.", Assert.Throws<ERAException>(() => Run("Review", Claim(1))).Message);
 		}
 	}
 }

@@ -107,6 +107,8 @@ namespace eRARules.Tests
 			Assert.False(Holds(Amt(1), "CompareAllowedAmounts"));
 			new AR_LedgerDetailFactory(ctx).FindObject(Guid.Parse(Uid("dc", 1))).ActualAmountAllowedNull = 100;
 			Assert.True(Holds(Amt(1), "CompareAllowedAmounts"));
+			Amt(1).SetProperty("QualiferCodeERACodeUid", Guid.Parse(Code("group", "CO")));
+			Assert.False(Holds(Amt(1), "CompareAllowedAmounts"));
 			Assert.True(Holds(Line(1), "PrimaryTransaction"));
 			Claim(1).SetProperty("ClaimStatusCode", "2");
 			Assert.False(Holds(Line(1), "PrimaryTransaction"));
@@ -128,11 +130,16 @@ namespace eRARules.Tests
 
 			Assert.False(Holds(set, "ERAApplied", "ReferenceID", "True"));
 			RulesTests.Import(cs);
-			using (var c = new ObjectContext(cs))
+			void Deposited(string filter)
 			{
-				new ERATransactionSetDepositFactory(c).FindFirst("ERATransactionSetUid != {0}", set.ERATransactionSetUid).DepositUid = Guid.NewGuid();
+				using var c = new ObjectContext(cs);
+				new ERATransactionSetDepositFactory(c).FindFirst(filter, set.ERATransactionSetUid).DepositUid = Guid.NewGuid();
 				c.SaveChanges();
 			}
+			// only the set itself deposited: the matching set is not applied
+			Deposited("ERATransactionSetUid = {0}");
+			Assert.False(Holds(set, "ERAApplied", "ReferenceID", "True"));
+			Deposited("ERATransactionSetUid != {0}");
 			Assert.True(Holds(set, "ERAApplied", "ReferenceID", "True", "PayerName", "true"));
 		}
 

@@ -58,6 +58,8 @@ namespace eRARules.Tests
 			using (var ftp = Ftp()) ftp.UploadFile(Sample, remote + "/ftp.835", FtpRemoteExists.Overwrite, true);
 			ClearingHouse(Emedix, "eMedix", false, "PortalFolder", portal);
 			ClearingHouse(Guid.NewGuid(), "DralanoVault", false, "VaultFolder", vault);
+			// a clearinghouse whose login fails is reported and the next one still runs
+			ClearingHouse(Guid.NewGuid(), "FTP", false, "FTPServer", "127.0.0.1", "FTPPort", "2121", "FTPUserName", "era", "FTPPassword", "wrong", "FTPDownloadPath", remote);
 			ClearingHouse(Guid.NewGuid(), "FTP", false, "FTPServer", "127.0.0.1", "FTPPort", "2121", "FTPUserName", "era", "FTPPassword", "era", "FTPDownloadPath", remote);
 			using var ctx = new ObjectContext(cs);
 			var job = new JobHistoryFactory(ctx).CreateObject();
@@ -71,6 +73,7 @@ namespace eRARules.Tests
 			Assert.Single(new ERATransactionSetFactory(ctx).FindAllObjects());
 			using (var ftp = Ftp()) Assert.False(ftp.FileExists(remote + "/ftp.835"));
 			Assert.Contains("Successfully processed 1 files.", job.JobInfo);
+			Assert.Contains("Authentication failed", job.JobInfo);
 			Directory.Delete(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "Downloaded", "era_" + new DBContext(cs).Database));
 		}
 

@@ -85,7 +85,8 @@ namespace eRARules.Tests
 		[Fact]
 		public void ConsumeStoresTheERAAndMapsItToThePractice()
 		{
-			using ObjectContext ctx = Consume(Sample);
+			// SB1002's claim-level CAS with all six adjustments
+			using ObjectContext ctx = Consume(Sample.Replace("CAS*PR*2*10~", "CAS*PR*2*10**1*1**3*1**4*1**5*1**6*1~"));
 			ERATransactionSet ts = new ERATransactionSetFactory(ctx).FindAllObjects().Single();
 			Assert.Equal(("CHK1001", "12345", "ACME HEALTH PLAN", 220m, 3), (ts.ReferenceID, ts.PayerID, ts.PayerName, ts.TotalMonetaryAmount, ts.RuleStatus));
 			Assert.Equal("SPRINGFIELD", ts.PayerAddress.GetProperty("City"));
@@ -107,7 +108,8 @@ namespace eRARules.Tests
 			ERAServiceAmount allowed = visit.ERAServiceAmountERAServicePaymentInfo.Single();
 			Assert.Equal(("B6", 100m, "B6"), (allowed.QualifierCode, allowed.Amount, allowed.QualiferCodeERACode.Code));
 			Assert.Equal("N130", visit.ERAHealthCareRemarkCodeERAServicePaymentInfo.Single().IndustryCode);
-			Assert.Equal(10m, claims[1].ERAClaimAdjustmentERAClaimPaymentInfo.Single().Amount);
+			Assert.Equal(new[] { ("1", 1m), ("2", 10m), ("3", 1m), ("4", 1m), ("5", 1m), ("6", 1m) },
+				claims[1].ERAClaimAdjustmentERAClaimPaymentInfo.GetReadOnlyList().Select(a => ((string)a.GetProperty("ReasonCode"), a.Amount)).OrderBy(a => a.Item1));
 		}
 
 		[Fact]

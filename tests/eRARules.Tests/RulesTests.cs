@@ -52,8 +52,7 @@ namespace eRARules.Tests
 			Assert.Equal(new[] { (2, 2), (1, 0) }, Superbills(c).Select(s => (s.ActiveInsuranceLiabilityOwner.Value, s.CurrentCarrierOverride)));
 		}
 
-		[Fact]
-		public void BatchProcessRunsTheHeaderRulesThenEachDetail()
+		void RunBatch()
 		{
 			BatchProcess bp = new BatchProcessFactory(ctx).FindObject(Set(ctx).ERATransactionSetUid);
 			object handler = Activator.CreateInstance(Type.GetType((string)new ListBatchProcessTypeFactory(ctx).FindObject(bp.BatchProcessTypeUid).GetProperty("HandlerTypeName")));
@@ -64,13 +63,31 @@ namespace eRARules.Tests
 			Assert.All(new BatchProcessDetailFactory(ctx).Find("BatchProcessUid = {0}", bp.BatchProcessUid), d => Assert.True(handlers.GenerateDetailInfo(d)));
 			handlers.CompletedDetailGeneration(bp);
 			ctx.SaveChanges();
+		}
 
+		[Fact]
+		public void BatchProcessRunsTheHeaderRulesThenEachDetail()
+		{
+			RunBatch();
 			using var c = new ObjectContext(cs);
 			Assert.Equal(2, Set(c).RuleStatus);
 			Assert.Equal(new[] { 2, 2 }, ClaimStatuses(c));
 			Assert.Equal(new[] { (SystemGuid.ListSuperbillStatus_Pending_Insurance, 2), (SystemGuid.ListSuperbillStatus_Pending_Patient_Payment, 0) },
 				Superbills(c).Select(s => (s.SuperbillStatusUid, s.ActiveInsuranceLiabilityOwner.Value)));
 			Assert.Contains("ERA CHK1001 changed status from Pending Insurance to Pending Patient Payment", new SuperbillNoteFactory(c).FindAllObjects().Select(n => n.Note));
+		}
+
+		[Fact]
+		public void BatchProcessKeepsAClaimInErrorAndSkipsTheHeaderRulesOfAProcessedSet()
+		{
+			// the Review rule at the service line level, which the batch process runs: SB1002's claim ends in error
+			new ListPrmRuleFactory(ctx).FindObject(new Guid("e2000000-0000-0000-0000-000000000003")).SetProperty("PrmRuleLevelUid", new Guid("10000201-0000-0000-0000-000000000003"));
+			ctx.SaveChanges();
+			RunBatch();
+			Assert.Equal(new[] { 2, -1 }, ClaimStatuses(new ObjectContext(cs)));
+			// a second run does not apply the header's rules again: one note of the check on each superbill
+			RunBatch();
+			Assert.Equal(2, new SuperbillNoteFactory(new ObjectContext(cs)).Find("Note = {0}", "Check CHK1001").Count);
 		}
 
 		[Theory]

@@ -33,7 +33,7 @@ namespace cyviRix.Framework.eRARules.JobTask.ERAController
             if (string.IsNullOrWhiteSpace(keyValue)) keyValue = key;
             if (!eraContext.flag.ContainsKey(keyValue)) return defaultValue;
             object obj = eraContext.flag[keyValue];
-            if (obj == null) return false;
+            if (obj == null) return defaultValue;
             val = obj.ToString();
             if (string.IsNullOrEmpty(val)) return defaultValue;
             val = val.ToLower();

@@ -46,5 +46,6 @@ SELECT pg_temp.rule('Flag', 'SetERAFlag', '{ERA Key,_SVC_AllowUnmatched_,ERA Val
 SELECT pg_temp.rule('Stop', 'StopAction');
 SELECT pg_temp.rule('Error', 'ErrorAction', '{ErrorText,"Claim {ClaimSubmitterID} needs review"}');
 SELECT pg_temp.rule('NoType', 'ApplyCredit');
+SELECT pg_temp.rule('PayAllowed', 'ApplyCredit', '{TransactionType,a2000000-0000-0000-0000-000000000001,UseAmountAllowed,true}');
 -- With the rules above that have a level, the payer's rules: deposit, claim-level PR, pay, CO adjustments, then forward.
 SELECT pg_temp.rule('J3 forward', 'ForwardLiability', '{CheckForComplete,true}', 2);

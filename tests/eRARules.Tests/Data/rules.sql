@@ -1,7 +1,7 @@
 -- The sample payer's rules (group e1..01) for RulesTests, on top of practice.sql: deposit the check and note it on each
--- superbill (set level 1), forward
--- each claim's liability (claim level 2), and an error for SB1002's line (paid 110) at the Procedure level (6), which only
--- the rules job has. John Doe (SB1001) has a secondary insurance, Beta; the CLP02 code 1 for ConditionTests.
+-- superbill (set level 1), forward each claim's liability (claim level 2), and an error for SB1002's line (paid 110) at
+-- the Procedure level (6), which only the rules job has. John Doe (SB1001) has a secondary insurance, Beta; the CLP02
+-- code 1 for ConditionTests.
 INSERT INTO "ListPrmRule" VALUES ('e2000000-0000-0000-0000-000000000001', 'e1000000-0000-0000-0000-000000000001',
 	'10000201-0000-0000-0000-000000000001', 'Deposit', false, 0),
 	('e2000000-0000-0000-0000-000000000002', 'e1000000-0000-0000-0000-000000000001', '10000201-0000-0000-0000-000000000002', 'Forward', false, 0),

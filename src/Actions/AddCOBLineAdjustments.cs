@@ -49,17 +49,17 @@ namespace cyviRix.Framework.eRARules.Actions
 			}
 
 			_UseReverseSign = false;
-			String ReverseSignUid = GetParameterValue("ReverseSign");
+			String useReverse = GetParameterValue("ReverseSign");
 			// Only a case-insensitive "true" turns the option on; any other text, including "yes"
 			// or "1", leaves it off.
-			if (!string.IsNullOrEmpty(ReverseSignUid) && (String.Compare(ReverseSignUid, "true", true) == 0))
+			if (!string.IsNullOrEmpty(useReverse) && (String.Compare(useReverse, "true", true) == 0))
 			{
 				_UseReverseSign = true;
 			}
 
 			_UseAbs = false;
-			String AbsSignUid = GetParameterValue("Abs");
-			if (!string.IsNullOrEmpty(AbsSignUid) && (String.Compare(AbsSignUid, "true", true) == 0))
+			String useAbs = GetParameterValue("Abs");
+			if (!string.IsNullOrEmpty(useAbs) && (String.Compare(useAbs, "true", true) == 0))
 			{
 				_UseAbs = true;
 			}
@@ -95,7 +95,7 @@ namespace cyviRix.Framework.eRARules.Actions
 				COBClaimDetailFactory cobClaimDetailFactory = new COBClaimDetailFactory(theERAServiceAdjustment.Context);
 				// The claim detail is keyed by superbill and the payer's insurance display order,
 				// so each insurance position on the superbill has its own claim detail.
-				COBClaimDetail claimDetail = (COBClaimDetail)cobClaimDetailFactory.FindFirst("SuperbillUid = {0} AND InsuranceOrder = {1}", theERAClaimPaymentInfo.SuperbillUid, accountInsurance.DisplayOrder);
+				COBClaimDetail claimDetail = cobClaimDetailFactory.FindFirst("SuperbillUid = {0} AND InsuranceOrder = {1}", theERAClaimPaymentInfo.SuperbillUid, accountInsurance.DisplayOrder);
 				if (claimDetail == null)
 				{
 					// When no claim detail exists yet, the claim-level action is run first to
@@ -103,7 +103,7 @@ namespace cyviRix.Framework.eRARules.Actions
 					// action throws instead of creating orphan lines.
 					new AddCOBClaimAdjustments().Execute(theERAClaimPaymentInfo);
 
-					claimDetail = (COBClaimDetail)cobClaimDetailFactory.FindFirst("SuperbillUid = {0} AND InsuranceOrder = {1}", theERAClaimPaymentInfo.SuperbillUid, accountInsurance.DisplayOrder);
+					claimDetail = cobClaimDetailFactory.FindFirst("SuperbillUid = {0} AND InsuranceOrder = {1}", theERAClaimPaymentInfo.SuperbillUid, accountInsurance.DisplayOrder);
 					if (claimDetail == null)
 					{
 						throw new ERAException("Unable to create COB Claim Detail from COB Procedure.");
@@ -181,12 +181,12 @@ namespace cyviRix.Framework.eRARules.Actions
 
 				// Get the COBClaimDetail 
 				COBClaimDetailFactory cobClaimDetailFactory = new COBClaimDetailFactory(theERAServicePaymentInfo.Context);
-				COBClaimDetail claimDetail = (COBClaimDetail)cobClaimDetailFactory.FindFirst("SuperbillUid = {0} AND InsuranceOrder = {1}", theERAClaimPaymentInfo.SuperbillUid, accountInsurance.DisplayOrder);
+				COBClaimDetail claimDetail = cobClaimDetailFactory.FindFirst("SuperbillUid = {0} AND InsuranceOrder = {1}", theERAClaimPaymentInfo.SuperbillUid, accountInsurance.DisplayOrder);
 				if (claimDetail == null)
 				{
 					new AddCOBClaimAdjustments().Execute(theERAClaimPaymentInfo);
 
-					claimDetail = (COBClaimDetail)cobClaimDetailFactory.FindFirst("SuperbillUid = {0} AND InsuranceOrder = {1}", theERAClaimPaymentInfo.SuperbillUid, accountInsurance.DisplayOrder);
+					claimDetail = cobClaimDetailFactory.FindFirst("SuperbillUid = {0} AND InsuranceOrder = {1}", theERAClaimPaymentInfo.SuperbillUid, accountInsurance.DisplayOrder);
 					if (claimDetail == null)
 					{
 						throw new ERAException("Unable to create COB Claim Detail from COB Procedure.");
@@ -272,12 +272,12 @@ namespace cyviRix.Framework.eRARules.Actions
 				COBClaimDetailFactory cobClaimDetailFactory = new COBClaimDetailFactory(theERAClaimPaymentInfo.Context);
 				// The claim detail is looked up once for the whole claim and shared by every
 				// service line under it.
-				COBClaimDetail claimDetail = (COBClaimDetail)cobClaimDetailFactory.FindFirst("SuperbillUid = {0} AND InsuranceOrder = {1}", theERAClaimPaymentInfo.SuperbillUid, accountInsurance.DisplayOrder);
+				COBClaimDetail claimDetail = cobClaimDetailFactory.FindFirst("SuperbillUid = {0} AND InsuranceOrder = {1}", theERAClaimPaymentInfo.SuperbillUid, accountInsurance.DisplayOrder);
 				if (claimDetail == null)
 				{
 					new AddCOBClaimAdjustments().Execute(theERAClaimPaymentInfo);
 
-					claimDetail = (COBClaimDetail)cobClaimDetailFactory.FindFirst("SuperbillUid = {0} AND InsuranceOrder = {1}", theERAClaimPaymentInfo.SuperbillUid, accountInsurance.DisplayOrder);
+					claimDetail = cobClaimDetailFactory.FindFirst("SuperbillUid = {0} AND InsuranceOrder = {1}", theERAClaimPaymentInfo.SuperbillUid, accountInsurance.DisplayOrder);
 					if (claimDetail == null)
 					{
 						throw new ERAException("Unable to create COB Claim Detail from COB Procedure.");

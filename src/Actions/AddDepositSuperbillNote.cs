@@ -52,7 +52,7 @@ namespace cyviRix.Framework.eRARules.Actions
 
                 //found issues with eIT-Supers collecting deposits and for the deposit and superbils to end up mapped to different AccountInsurance records.  AR problems.
                 //changed to find deposits using same mechnism as Add Currency SuperbillPayment action.
-                ERATransactionSetDeposit theDeposit = ActionBase.FindDeposit(thePaymentInfo) as ERATransactionSetDeposit;
+                ERATransactionSetDeposit theDeposit = ActionBase.FindDeposit(thePaymentInfo);
 
 				// Verify we have a deposit for the ERA Transaction Set.
 				if (theDeposit == null)

@@ -300,21 +300,21 @@ namespace cyviRix.Framework.eRARules.Actions
 			{
 
 				decimal? BilledAmount = spi.SuperbillProcedure.TotalChargeNull;
-				decimal AdjustedAmount = spi.SuperbillProcedure.TotalAllowedNull.GetValueOrDefault(decimal.Zero);
+				decimal TotalAllowed = spi.SuperbillProcedure.TotalAllowedNull.GetValueOrDefault(decimal.Zero);
 				if (logger.IsInfoEnabled)
 				{
 					logger.Info(string.Format("_UseAmountAllowed(T), Claim[{0}], Procedure[{1}]), TotalCharge[{2}]. TotalAllowed[{3}]",
-						spi.ERAClaimPaymentInfo.ClaimSubmitterID, spi.ProcedureCode, billedAmounts.GetValueOrDefault(decimal.Zero), AdjustedAmount));
+						spi.ERAClaimPaymentInfo.ClaimSubmitterID, spi.ProcedureCode, billedAmounts.GetValueOrDefault(decimal.Zero), TotalAllowed));
 				}
 				// A zero or missing total allowed is treated as allowed equals charge, so the
 				// adjustment becomes zero rather than the full charge.
-				if (AdjustedAmount == decimal.Zero)
+				if (TotalAllowed == decimal.Zero)
 				{
-					AdjustedAmount = BilledAmount.GetValueOrDefault(decimal.Zero);
+					TotalAllowed = BilledAmount.GetValueOrDefault(decimal.Zero);
 				}
 				// The allowed amount replaces the remit amount here, after the sign flags were
 				// applied, so ReverseSign and Abs have no effect in this mode.
-				adjAmt = BilledAmount.GetValueOrDefault(decimal.Zero) - AdjustedAmount;
+				adjAmt = BilledAmount.GetValueOrDefault(decimal.Zero) - TotalAllowed;
 				if (logger.IsInfoEnabled)
 				{
 					logger.Info(string.Format("_UseAmountAllowed(T),adjAmt[{0}]", adjAmt));

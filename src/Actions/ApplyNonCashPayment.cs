@@ -280,7 +280,7 @@ namespace cyviRix.Framework.eRARules.Actions
             }
 
             ERATransactionSetDeposit tsetDeposit = null;
-            int creditToLiability = 1;
+            int creditToLiability = (int)ListInsuranceType.Primary;
             IEntityObjectList<ERATransactionSetDeposit> tsetDeposits = spi.ERAClaimPaymentInfo.ERAHeader.ERATransactionSet.ERATransactionSetDepositERATransactionSet.GetReadOnlyList();
             AccountInsuranceFactory accountInsuranceFactory = new AccountInsuranceFactory(spi.Context);
             AccountInsurance accountInsurance = null;

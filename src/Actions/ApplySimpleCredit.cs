@@ -32,7 +32,7 @@ namespace cyviRix.Framework.eRARules.Actions
             {
                 transactionTypeUid = new Guid(this.GetParameterValue("TransactionType"));
             }
-            catch (Exception ex)
+            catch (Exception)
             {
                 throw new ERAException("Missing or invalid parameter TransactionType in action ApplySimpleCredit.");
             }
@@ -40,16 +40,16 @@ namespace cyviRix.Framework.eRARules.Actions
             //check for flags
             _UseReverseSign = false; //default to false
 
-            string tmp = GetParameterValue("ReverseSign");
-            if (!String.IsNullOrEmpty(tmp) && String.Compare(tmp, "true", true) == 0)
+            string useReverse = GetParameterValue("ReverseSign");
+            if (!String.IsNullOrEmpty(useReverse) && String.Compare(useReverse, "true", true) == 0)
             {
                 _UseReverseSign = true;
             }
 
             _UseAbs = false; //default to false
 
-            string tmpAbs = GetParameterValue("Abs");
-            if (!String.IsNullOrEmpty(tmpAbs) && String.Compare(tmpAbs, "true", true) == 0)
+            string useAbs = GetParameterValue("Abs");
+            if (!String.IsNullOrEmpty(useAbs) && String.Compare(useAbs, "true", true) == 0)
             {
                 _UseAbs = true;
             }
@@ -106,14 +106,14 @@ namespace cyviRix.Framework.eRARules.Actions
                     var chgDetail = spi.SuperbillProcedure.GetChargeDetail(tran.creditToLiability);
                     if (chgDetail != null)
                     {
-                        var res = chgDetail.AR_RelLedgerDetailModifierLedgerDetail;
-                        if (res == null)
+                        var modifier = chgDetail.AR_RelLedgerDetailModifierLedgerDetail;
+                        if (modifier == null)
                         {
-                            res = new AR_RelLedgerDetailModifierFactory(chgDetail.Context).CreateObject(chgDetail.LedgerDetailUid);
-                            res.OriginalAmountAllowed = servAmt.Amount;
-                            res.TotalTax = 0.0m;
+                            modifier = new AR_RelLedgerDetailModifierFactory(chgDetail.Context).CreateObject(chgDetail.LedgerDetailUid);
+                            modifier.OriginalAmountAllowed = servAmt.Amount;
+                            modifier.TotalTax = 0.0m;
                         }
-                        res.ActualAmountAllowed = servAmt.Amount;
+                        modifier.ActualAmountAllowed = servAmt.Amount;
                     }
                 }
 

@@ -107,8 +107,6 @@ namespace cyviRix.Framework.eRARules.Actions
 				}
 			}
 
-			Deposit _deposit = null;
-
 			DepositFactory depositFactory = new DepositFactory(_tset.Context);
 
 			if (logger.IsDebugEnabled)
@@ -216,7 +214,7 @@ namespace cyviRix.Framework.eRARules.Actions
 
 					_IPDeposit.WhoPaidInsuranceCarrierUid = etsd.PayerUid;
 
-					_IPDeposit.DepositDate = (NeoDate)DateTime.Today.AddDays(_PostdateDays);
+					_IPDeposit.DepositDate = DateTime.Today.AddDays(_PostdateDays);
 
 					_IPDeposit.PaymentTypeUid = _PaymentType;
 

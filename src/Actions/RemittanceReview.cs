@@ -38,8 +38,7 @@ namespace cyviRix.Framework.eRARules.Actions
 			}
 			else if (BusinessObject is ERAClaimPaymentInfo)
 			{
-				ERAClaimPaymentInfo _ERAClaimPaymentInfo = (ERAClaimPaymentInfo)BusinessObject;
-				return _ERAClaimPaymentInfo;
+				return (ERAClaimPaymentInfo)BusinessObject;
 			}
 			else if (BusinessObject is ERAServiceAdjustment)
 			{
@@ -68,7 +67,7 @@ namespace cyviRix.Framework.eRARules.Actions
 		}
 
 		//throw exception if it does not exist
-		protected Guid getSuperbill(object BusinessObject)
+		protected Guid getSuperbillUid(object BusinessObject)
 		{
 			// getCPI throws before this check when the claim link itself is absent.
 			ERAClaimPaymentInfo _ERAClaimPaymentInfo = getCPI(BusinessObject);
@@ -130,7 +129,7 @@ namespace cyviRix.Framework.eRARules.Actions
 
 			//Validate
 
-			_SuperbillUid = getSuperbill(BusinessObject);
+			_SuperbillUid = getSuperbillUid(BusinessObject);
 
 			if (_SuperbillUid != Guid.Empty)
 			{
@@ -156,7 +155,7 @@ namespace cyviRix.Framework.eRARules.Actions
 				throw new ERAException(_ErrorText == null ? "Missing parameter ErrorText in ErrorAction." : _ErrorText);
 			}
 
-			// Reached only if getSuperbill returns Guid.Empty, which it never does, since it
+			// Reached only if getSuperbillUid returns Guid.Empty, which it never does, since it
 			// throws instead.
 			throw new ERAException("Invalid object or rule level for RemittanceMessage");
 		}

@@ -12,7 +12,7 @@ namespace cyviRix.Framework.eRARules.Actions
         public SetAmountAllowed() : base(false) { }
 
         public decimal? AmountAllowed = null;
-        public ERAServicePaymentInfo spi2 = null;
+        public ERAServicePaymentInfo servicePaymentInfo = null;
 
         decimal? CalculateB6AmountAllowed(ERAServiceAmount sa)
         {
@@ -45,14 +45,14 @@ namespace cyviRix.Framework.eRARules.Actions
             {
                 ERAServiceAmount sa = (ERAServiceAmount)BusinessObject;
                 AmountAllowed = CalculateAmountAllowed(sa);
-                spi2 = sa.ERAServicePaymentInfo;
+                servicePaymentInfo = sa.ERAServicePaymentInfo;
                 return true;
             }
             else if (BusinessObject is ERAServiceAdjustment)
             {
                 ERAServiceAdjustment sa = (ERAServiceAdjustment)BusinessObject;
                 AmountAllowed = CalculateAmountAllowed(sa);
-                spi2 = sa.ERAServicePaymentInfo;
+                servicePaymentInfo = sa.ERAServicePaymentInfo;
                 return true;
             }
             else
@@ -61,15 +61,15 @@ namespace cyviRix.Framework.eRARules.Actions
 
         public bool SetFeeSchedule()
         {
-            if (!AmountAllowed.HasValue || spi2 == null)
+            if (!AmountAllowed.HasValue || servicePaymentInfo == null)
                 return false;
 
             // Unlike SetProcedureAmountAllowed, a non-primary transaction throws here instead of
             // returning false.
-            if (!new Conditions.PrimaryTransaction().Evaluate(spi2))
+            if (!new Conditions.PrimaryTransaction().Evaluate(servicePaymentInfo))
                 throw new ERAException("Action Set Amount Allowed must be on a Primary Transaction.");
 
-            cyviRix.Prm.BusinessObject.SuperbillProcedure proc = spi2.SuperbillProcedure;
+            cyviRix.Prm.BusinessObject.SuperbillProcedure proc = servicePaymentInfo.SuperbillProcedure;
             if (proc == null)
                 return false;
 
@@ -97,18 +97,18 @@ namespace cyviRix.Framework.eRARules.Actions
 
         public bool SetProcedureAmountAllowed()
         {
-            if (!AmountAllowed.HasValue || spi2 == null)
+            if (!AmountAllowed.HasValue || servicePaymentInfo == null)
                 return false;
 
-            if (!new Conditions.PrimaryTransaction().Evaluate(spi2))
+            if (!new Conditions.PrimaryTransaction().Evaluate(servicePaymentInfo))
                 return false;
 
-            cyviRix.Prm.BusinessObject.SuperbillProcedure proc = spi2.SuperbillProcedure;
+            cyviRix.Prm.BusinessObject.SuperbillProcedure proc = servicePaymentInfo.SuperbillProcedure;
             if (proc == null)
                 return false;
 
             // Only the first charge detail gets the allowed amount.
-            cyviRix.Prm.BusinessObject.AR_LedgerDetail charge = proc.GetChargeDetail(1);
+            cyviRix.Prm.BusinessObject.AR_LedgerDetail charge = proc.GetChargeDetail((int)ListInsuranceType.Primary);
             if (charge == null)
                 return false;
 

@@ -17,10 +17,10 @@ namespace cyviRix.Framework.eRARules.Actions
             {
                 foreach (ERAHeader header in ((ERATransactionSet)BusinessObject).ERAHeaderERATransactionSet.GetReadOnlyList())
                 {
-                    var tran_set = header.ERAClaimPaymentInfoERAHeader.GetReadOnlyList();
-                    if (tran_set != null)
+                    var claims = header.ERAClaimPaymentInfoERAHeader.GetReadOnlyList();
+                    if (claims != null)
                     {
-                        foreach (ERAClaimPaymentInfo cpi in tran_set)
+                        foreach (ERAClaimPaymentInfo cpi in claims)
                         {
                             // Do this since it no longer matters how many parents there are now.
                             if (!Execute(cpi))

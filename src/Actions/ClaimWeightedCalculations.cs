@@ -139,11 +139,11 @@ namespace cyviRix.Framework.eRARules.Actions
 					// Each line gets its weighted share rounded to cents, capped at its own
 					// insurance balance. For a payment of 100 with balances 50 and 25, the shares
 					// 66.67 and 33.33 are capped to 50 and 25.
-					amts[i].RetVal = Math.Min((Decimal)amts[i].InsBal,Math.Round(((Decimal)ClaimPaymentAmount * amts[i].Pcts),2));
+					amts[i].RetVal = Math.Min(amts[i].InsBal,Math.Round((ClaimPaymentAmount * amts[i].Pcts),2));
 				}
 				// The cents lost or gained by rounding are measured against the smaller of payment
 				// and total insurance balance. In the example above that is 75 - 75 = 0.
-				Decimal roundingRemainder = Math.Min((Decimal)ClaimPaymentAmount, (Decimal)insSum);
+				Decimal roundingRemainder = Math.Min(ClaimPaymentAmount, insSum);
 				for (int i = 0; i < amts.Length; i++)
 				{
 					roundingRemainder -= amts[i].RetVal ?? 0;
@@ -156,7 +156,7 @@ namespace cyviRix.Framework.eRARules.Actions
 			// Whatever the insurance split did not absorb goes to patient balances, largest first.
 			// In the example, 25 is left for patients. Any amount beyond all patient balances
 			// stays unassigned and is missing from the result.
-			Decimal patAmtRemaining = (Decimal)ClaimPaymentAmount - (amts.Sum(c => c.RetVal) ?? 0);
+			Decimal patAmtRemaining = ClaimPaymentAmount - (amts.Sum(c => c.RetVal) ?? 0);
 			if (patAmtRemaining > 0)
 			{
 				dataAmt[] PtList = amts.OrderByDescending(c => c.PtBal).ToArray();

@@ -58,8 +58,8 @@ namespace cyviRix.Framework.eRARules.Conditions
 
 			if (BusinessObject is ERAServiceAmount)
 			{
-                ERAServiceAmount spi = (ERAServiceAmount)BusinessObject;
-				return this.Evaluate(spi.ERAServicePaymentInfo);
+                ERAServiceAmount amount = (ERAServiceAmount)BusinessObject;
+				return this.Evaluate(amount.ERAServicePaymentInfo);
 			}
 
 			// Any other object type is a configuration error, not a non-match.

@@ -82,8 +82,8 @@ namespace cyviRix.Framework.eRARules.Conditions
 
 			if (BusinessObject is ERAServiceAmount)
 			{
-                ERAServiceAmount spi = (ERAServiceAmount)BusinessObject;
-				return this.Evaluate(spi.ERAServicePaymentInfo);
+                ERAServiceAmount amount = (ERAServiceAmount)BusinessObject;
+				return this.Evaluate(amount.ERAServicePaymentInfo);
 			}
 
 			ERATransactionSet ts = null;
@@ -106,8 +106,7 @@ namespace cyviRix.Framework.eRARules.Conditions
 			if (plbs.Count <= 0)
 				return false;
 
-			string[] cds = codes.Split(',', StringSplitOptions.RemoveEmptyEntries);
-			foreach (string codeGuidString in cds) 
+			foreach (string codeGuidString in codes.Split(',', StringSplitOptions.RemoveEmptyEntries)) 
 			{
 				// A malformed entry makes new Guid throw a FormatException. Empty GUIDs are
 				// skipped.

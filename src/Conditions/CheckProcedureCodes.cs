@@ -51,16 +51,15 @@ namespace cyviRix.Framework.eRARules.Conditions
 				if (codes == null)
 					throw new ERAException("Check Procedure Codes condition must have a valid procedure code.");
 
-                ListProcedureFactory plf = new ListProcedureFactory(spi.Context);
-				string[] cds = codes.Split(',');
-				foreach (string codeGuidString in cds) 
+                ListProcedureFactory procedureFactory = new ListProcedureFactory(spi.Context);
+				foreach (string codeGuidString in codes.Split(',')) 
 				{
 					Guid codeGuid = new Guid(codeGuidString);
 
-                    ListProcedure p = plf.FindObject(codeGuid);
+                    ListProcedure procedure = procedureFactory.FindObject(codeGuid);
 					// Only the ERA side is trimmed, so a list Code with padding never matches. A
 					// null ProcedureCode throws here.
-					if (p != null && p.Code == spi.ProcedureCode.Trim())
+					if (procedure != null && procedure.Code == spi.ProcedureCode.Trim())
 						return true;
 				}
 
@@ -72,15 +71,13 @@ namespace cyviRix.Framework.eRARules.Conditions
 			if (BusinessObject is ERAServiceAdjustment)
             {
                 ERAServiceAdjustment sa = (ERAServiceAdjustment)BusinessObject;
-                ERAServicePaymentInfo parentSPI = sa.ERAServicePaymentInfo;
-                return this.Evaluate(parentSPI);
+                return this.Evaluate(sa.ERAServicePaymentInfo);
             } 
 
 			if (BusinessObject is ERAServiceAmount)
 			{
                 ERAServiceAmount sa = (ERAServiceAmount)BusinessObject;
-                ERAServicePaymentInfo parentSPI = sa.ERAServicePaymentInfo;
-                return this.Evaluate(parentSPI);
+                return this.Evaluate(sa.ERAServicePaymentInfo);
 			}
 
 			throw new ERAException("CheckProcedureCodes condition can only be evaluated against an ERA business object.");

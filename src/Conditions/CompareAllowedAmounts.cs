@@ -16,7 +16,7 @@ namespace cyviRix.Framework.eRARules.Conditions
 		/// calls.
 		/// </summary>
 		public decimal? AmountAllowed;
-        public ERAServicePaymentInfo spi2;
+        public ERAServicePaymentInfo servicePaymentInfo;
 
 		#region IConditionComposite Members
 
@@ -59,27 +59,25 @@ namespace cyviRix.Framework.eRARules.Conditions
 
 			if (BusinessObject is ERAServiceAdjustment)
 			{
-				ERAServiceAdjustment sa = (ERAServiceAdjustment) BusinessObject;
 				if (Init(BusinessObject)) 
 				{
-					if (spi2 == null)
+					if (servicePaymentInfo == null)
 						return false;
 
-                    SuperbillProcedure sp = spi2.SuperbillProcedure;
+                    SuperbillProcedure sp = servicePaymentInfo.SuperbillProcedure;
 					if (sp == null)
 						return false;
 
-                    // Compares only charge detail 1 of the linked superbill procedure, with a null
+                    // Compares only the primary charge detail of the linked superbill procedure, with a null
                     // allowed amount read as zero.
-                    AR_LedgerDetail chargeDetail = sp.GetChargeDetail(1);
+                    AR_LedgerDetail chargeDetail = sp.GetChargeDetail((int)ListInsuranceType.Primary);
                     if(chargeDetail == null)
 					   return false;
 
-					decimal db = chargeDetail.AmountAllowedNull.GetValueOrDefault(decimal.Zero);
-					decimal? cmpAmount = this.AmountAllowed;
+					decimal chargeAllowed = chargeDetail.AmountAllowedNull.GetValueOrDefault(decimal.Zero);
 
-					// A null AmountAllowed never equals db, so it gives false.
-					if(db != cmpAmount)
+					// A null AmountAllowed never equals chargeAllowed, so it gives false.
+					if(chargeAllowed != this.AmountAllowed)
 						return false;
 
 					return true;
@@ -88,24 +86,22 @@ namespace cyviRix.Framework.eRARules.Conditions
 
 			if (BusinessObject is ERAServiceAmount)
 			{
-				ERAServiceAmount sa = (ERAServiceAmount) BusinessObject;
 				if (Init(BusinessObject)) 
 				{
-					if (spi2 == null)
+					if (servicePaymentInfo == null)
 						return false;
 
-                    SuperbillProcedure sp = spi2.SuperbillProcedure;
+                    SuperbillProcedure sp = servicePaymentInfo.SuperbillProcedure;
 					if (sp == null)
 						return false;
 
-                    AR_LedgerDetail chargeDetail = sp.GetChargeDetail(1);
+                    AR_LedgerDetail chargeDetail = sp.GetChargeDetail((int)ListInsuranceType.Primary);
                     if(chargeDetail == null)
 					   return false;
 
-					decimal db = chargeDetail.AmountAllowedNull.GetValueOrDefault(decimal.Zero);
-					decimal? cmpAmount = this.AmountAllowed;
+					decimal chargeAllowed = chargeDetail.AmountAllowedNull.GetValueOrDefault(decimal.Zero);
 
-					if(db != cmpAmount)
+					if(chargeAllowed != this.AmountAllowed)
 						return false;
 
 					return true;
@@ -154,21 +150,21 @@ namespace cyviRix.Framework.eRARules.Conditions
 		{
 			if (BusinessObject is ERAServiceAmount)
 			{
-				ERAServiceAmount soa = (ERAServiceAmount) BusinessObject;
+				ERAServiceAmount amount = (ERAServiceAmount) BusinessObject;
 
-				this.AmountAllowed = this.CalculateAmountAllowed(soa);
+				this.AmountAllowed = this.CalculateAmountAllowed(amount);
 
-				spi2 = soa.ERAServicePaymentInfo;
+				servicePaymentInfo = amount.ERAServicePaymentInfo;
 				return true;
 			}
 
 			if (BusinessObject is ERAServiceAdjustment)
 			{
-				ERAServiceAdjustment soa = (ERAServiceAdjustment) BusinessObject;
+				ERAServiceAdjustment adjustment = (ERAServiceAdjustment) BusinessObject;
 
-				this.AmountAllowed = this.CalculateAmountAllowed(soa);
+				this.AmountAllowed = this.CalculateAmountAllowed(adjustment);
 
-                spi2 = soa.ERAServicePaymentInfo;
+                servicePaymentInfo = adjustment.ERAServicePaymentInfo;
 				return true;
 			}
 

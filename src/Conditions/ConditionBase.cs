@@ -45,12 +45,12 @@ namespace cyviRix.Framework.eRARules.Conditions
 		/// <summary>
 		/// Constructor that sets the condition
 		/// </summary>
-		/// <param name="strCondition">Condition to match that is against</param>
-		public ConditionBase(ListPrmCondition strCondition)
+		/// <param name="condition">Condition to match that is against</param>
+		public ConditionBase(ListPrmCondition condition)
 		{
 			// Conditions built from a record default to rejecting null business objects.
 			this._allowsNullBusinessObject = false;
-			Condition = strCondition;
+			Condition = condition;
 		}
 
 		/// <summary>

@@ -82,18 +82,18 @@ namespace cyviRix.Framework.eRARules.Conditions
 				
 				// The lookup runs in a sibling context so the fetched sets do not join the
 				// caller's context; the using block disposes it on every return path.
-				using (ObjectContext bos = set.Context.CreateSiblingContext())
+				using (ObjectContext siblingContext = set.Context.CreateSiblingContext())
 				{
-					ERATransactionSetFactory setFactory = new ERATransactionSetFactory(bos);
-					ERATransactionSetDepositFactory setDepFactory = new ERATransactionSetDepositFactory(bos);
+					ERATransactionSetFactory setFactory = new ERATransactionSetFactory(siblingContext);
+					ERATransactionSetDepositFactory setDepFactory = new ERATransactionSetDepositFactory(siblingContext);
 					transactionList = setFactory.Find(fs);
 					// A match only counts as applied when the deposit lookup also finds a row; a
 					// duplicate set with no deposit result is not treated as applied.
 					foreach (ERATransactionSet ts in transactionList)
 					{
 						string filter = "ERATransactionSetUid = {0} AND DepositUid != {1}";
-						object tobj = setDepFactory.FindFirst(filter, ts.ERATransactionSetUid, null);
-						if (tobj != null)
+						object deposit = setDepFactory.FindFirst(filter, ts.ERATransactionSetUid, null);
+						if (deposit != null)
 							return true;
 					}
 				}
@@ -109,23 +109,23 @@ namespace cyviRix.Framework.eRARules.Conditions
 			}
 			else if (BusinessObject is ERAClaimPaymentInfo)
 			{
-				ERAClaimPaymentInfo ic = (ERAClaimPaymentInfo)BusinessObject;
-				return Evaluate(ic.ERAHeader);
+				ERAClaimPaymentInfo claim = (ERAClaimPaymentInfo)BusinessObject;
+				return Evaluate(claim.ERAHeader);
 			}
 			else if (BusinessObject is ERAServicePaymentInfo)
 			{
-				ERAServicePaymentInfo isvc = (ERAServicePaymentInfo)BusinessObject;
-				return Evaluate(isvc.ERAClaimPaymentInfo);
+				ERAServicePaymentInfo service = (ERAServicePaymentInfo)BusinessObject;
+				return Evaluate(service.ERAClaimPaymentInfo);
 			}
 			else if (BusinessObject is ERAServiceAdjustment)
 			{
-				ERAServiceAdjustment isa = (ERAServiceAdjustment)BusinessObject;
-				return Evaluate(isa.ERAServicePaymentInfo);
+				ERAServiceAdjustment adjustment = (ERAServiceAdjustment)BusinessObject;
+				return Evaluate(adjustment.ERAServicePaymentInfo);
 			}
 			if (BusinessObject is ERAServiceAmount)
 			{
-				ERAServiceAmount isamt = (ERAServiceAmount)BusinessObject;
-				return Evaluate(isamt.ERAServicePaymentInfo);
+				ERAServiceAmount amount = (ERAServiceAmount)BusinessObject;
+				return Evaluate(amount.ERAServicePaymentInfo);
 			}			
 			// Any other type, including ERAHeader not listed above its own branch's parents, ends
 			// here as not applied.

@@ -59,14 +59,14 @@ namespace cyviRix.Framework.eRARules.Conditions
             {
                 // Dynamic LINQ parses the filter here; a property name missing from the wrapped
                 // type raises a ParseException.
-                IQueryable iqrslt = lst.Where(expression);
+                IQueryable matches = lst.Where(expression);
 
-                if (iqrslt == null)
+                if (matches == null)
                     return false;
 
                 // With a single element, a count above zero means this object satisfies the
                 // filter.
-                if (iqrslt.Count() > 0)
+                if (matches.Count() > 0)
                     return true;
             }
             catch (System.Linq.Dynamic.Core.Exceptions.ParseException ex)

@@ -36,7 +36,7 @@ namespace cyviRix.Framework.eRARules.Conditions
 				if (adj.IsDBNullValue("ERAServicePaymentInfoUid"))
 					throw new ERAException("ERA Service Adjustment was not mapped to a procedure.");
 				// From here the service-line branch below handles the object.
-				BusinessObject = (ERAServicePaymentInfo)adj.ERAServicePaymentInfo;
+				BusinessObject = adj.ERAServicePaymentInfo;
 			}
 
 			// Convert the ERAServiceAmount to an ERAservicePaymentInfo.
@@ -51,7 +51,7 @@ namespace cyviRix.Framework.eRARules.Conditions
 				// It has been moved to this level.
 				if (amt.IsDBNullValue("ERAServicePaymentInfoUid"))
 					throw new ERAException("ERA Service Amount was not mapped to a procedure.");
-				BusinessObject = (ERAServicePaymentInfo)amt.ERAServicePaymentInfo;
+				BusinessObject = amt.ERAServicePaymentInfo;
 			}
 
 			if (BusinessObject is ERAServicePaymentInfo) 

@@ -38,7 +38,7 @@ namespace cyviRix.Framework.eRARules.Conditions
 				if (adj.IsDBNullValue("ERAServicePaymentInfoUid"))
 					throw new ERAException("ERA Service Adjustment was not mapped to a procedure.");
 
-				BusinessObject = (ERAServicePaymentInfo)adj.ERAServicePaymentInfo;
+				BusinessObject = adj.ERAServicePaymentInfo;
 			}
 
 			// Convert the ERAServiceAmount to an ERAservicePaymentInfo.
@@ -55,7 +55,7 @@ namespace cyviRix.Framework.eRARules.Conditions
 					throw new ERAException("ERA Service Amount was not mapped to a procedure.");
 
 				// Amounts follow the same route: service line, then claim.
-				BusinessObject = (ERAServicePaymentInfo)amt.ERAServicePaymentInfo;
+				BusinessObject = amt.ERAServicePaymentInfo;
 			}
 
 			// Convert the ERAServicePaymentInfo to an ERAClaimPaymentInfo.
@@ -73,7 +73,7 @@ namespace cyviRix.Framework.eRARules.Conditions
 
 				// A service line hands off to its claim, so every lower level is judged by the
 				// claim's MOA codes.
-				BusinessObject = (ERAClaimPaymentInfo)spi.ERAClaimPaymentInfo;
+				BusinessObject = spi.ERAClaimPaymentInfo;
 			}
 
 			if (BusinessObject is ERAClaimPaymentInfo) 

@@ -59,8 +59,8 @@ namespace cyviRix.Framework.eRARules.Conditions
 			{
 				ERAClaimPaymentInfo claim = (ERAClaimPaymentInfo)BusinessObject;
 				// A claim with no deposit found is never treated as primary.
-				ERATransactionSetDeposit depst = ActionBase.FindDeposit(claim);
-				if (depst == null)
+				ERATransactionSetDeposit deposit = ActionBase.FindDeposit(claim);
+				if (deposit == null)
 					return false;
 
 				string claimStatusCode = claim.ClaimStatusCode;

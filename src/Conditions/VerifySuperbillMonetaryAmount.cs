@@ -50,10 +50,10 @@ namespace cyviRix.Framework.eRARules.Conditions
 			}
 			else if (BusinessObject is ERAServiceAmount)
 			{
-				ERAServiceAmount ament = (ERAServiceAmount)BusinessObject;
-				if (ament.ERAServicePaymentInfo == null || (ament.ERAServicePaymentInfo).ERAClaimPaymentInfo == null)
+				ERAServiceAmount amount = (ERAServiceAmount)BusinessObject;
+				if (amount.ERAServicePaymentInfo == null || (amount.ERAServicePaymentInfo).ERAClaimPaymentInfo == null)
 					throw new ERAException("VerifySuperbillMonetaryAmount requires a Procedure or a Superbill.");
-				return Evaluate((ament.ERAServicePaymentInfo).ERAClaimPaymentInfo);
+				return Evaluate((amount.ERAServicePaymentInfo).ERAClaimPaymentInfo);
 			}
 
 			// Transaction sets, headers and non-ERA types raise here, despite the message naming a

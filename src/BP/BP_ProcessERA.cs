@@ -96,10 +96,10 @@ namespace cyviRix.Framework.eRARules.BP
 			throw new NotImplementedException("BP_ProcessERA.PreviewGenerateSummary");
 		}
 
-		private void logMessage(string Message, logLevel status)
+		private void logMessage(string Message, logLevel level)
 		{
 			ILog logger = Logging.MyLogger;
-			if (status == (logFlag & status))
+			if (level == (logFlag & level))
 			{
 				Logging.LogMessage(logger, Message, null);
 			}
@@ -147,7 +147,7 @@ namespace cyviRix.Framework.eRARules.BP
 		/// </summary>
 		private Guid GetPayerUid(BatchProcess bp, ERATransactionSet ts, ERAContext eraContext)
 		{
-			Guid GUID = Guid.Empty;
+			Guid payerUid = Guid.Empty;
 
 			if (bp != null && !String.IsNullOrEmpty(bp.IntermediateXml))
 			{
@@ -160,17 +160,17 @@ namespace cyviRix.Framework.eRARules.BP
 					XmlAttribute att = n.Attributes["payerUid"];
 					if (att != null)
 					{
-						GUID = new Guid(att.Value);
+						payerUid = new Guid(att.Value);
 					}
 				}
 			}
 
 
-			if (GUID == Guid.Empty)
+			if (payerUid == Guid.Empty)
 			{
-				GUID = ts.GetPayerUidWithRuleGroup();
+				payerUid = ts.GetPayerUidWithRuleGroup();
 			}
-			return GUID;
+			return payerUid;
 		}
 
 		public bool ValidateTransactionSet(ERATransactionSet ts, ERAContext eraContext, out Guid payerUid)
@@ -181,7 +181,7 @@ namespace cyviRix.Framework.eRARules.BP
 			// A transaction set without mapped deposits is rejected before the payer is resolved.
 			if (ts.ERATransactionSetDepositERATransactionSet.Count <= 0)
 			{
-				ts.RuleStatus = -1;
+				ts.RuleStatus = (int)ERAStatus.Error;
 				new ERAException(ERAMsg.FormatMsg("No deposit has been mapped.  Check for valid superbills for this ERA Reference ID ({ReferenceID}).", ts), null, ts)
 					.SaveErrorAsBusinessObject(eraContext.ERAErrorContext);
 				bProcess = false;
@@ -192,7 +192,7 @@ namespace cyviRix.Framework.eRARules.BP
 				payerUid = ts.GetPayerUidWithRuleGroup();
 				if (payerUid == Guid.Empty)
 				{
-					ts.RuleStatus = -1;
+					ts.RuleStatus = (int)ERAStatus.Error;
 					new ERAException(ERAMsg.FormatMsg("ERA Payer ID ({PayerName}) has not been mapped to any Insurance Payer's ERA Payer ID or has been mapped to multiple Rule Groups.", ts), null, ts)
 						.SaveErrorAsBusinessObject(eraContext.ERAErrorContext);
 					bProcess = false;
@@ -204,8 +204,8 @@ namespace cyviRix.Framework.eRARules.BP
 			if (!bProcess)
 			{
 				ERATransactionSetFactory tf = new ERATransactionSetFactory(eraContext.ERAErrorContext);
-				ERATransactionSet context = tf.FindObject(ts.ERATransactionSetUid);
-				context.RuleStatus = -1;
+				ERATransactionSet errorTs = tf.FindObject(ts.ERATransactionSetUid);
+				errorTs.RuleStatus = (int)ERAStatus.Error;
 			}
 			return bProcess;
 		}
@@ -301,7 +301,7 @@ namespace cyviRix.Framework.eRARules.BP
 					eraContext.flag["_SVC_AllowUnmatched_"] = "True";
 
 					// check for completion, before the status is set to Busy.
-					ERAStatus _ruleStatus = (ERAStatus)(ts.IsDBNullValue("RuleStatus") ? 0 : ts.RuleStatus);
+					ERAStatus ruleStatus = (ERAStatus)(ts.IsDBNullValue("RuleStatus") ? 0 : ts.RuleStatus);
 					// To condense code we let these through and will update it at the end of processing which we
 					// are sure to make it to eventually
 					ts.RuleStatus = (int)ERAStatus.Busy;
@@ -318,7 +318,7 @@ namespace cyviRix.Framework.eRARules.BP
 						unsortedRuleList = outer.FetchEntityList<ListPrmRule>("Rules_GetRulesByPayerUid", "@PayerUid", payerUid);
 
 						// Only run those rules that need to be run
-						if (_ruleStatus != ERAStatus.HeaderProcessed && _ruleStatus != ERAStatus.AllProcessed)
+						if (ruleStatus != ERAStatus.HeaderProcessed && ruleStatus != ERAStatus.AllProcessed)
 						{
 							int result = ApplyRules(unsortedRuleList, ts, "ERATransactionSet", eraContext);
 							// Apply rule with no exceptions
@@ -329,7 +329,7 @@ namespace cyviRix.Framework.eRARules.BP
 							}
 							else if (result < 0)
 							{
-								ts.RuleStatus = -1;
+								ts.RuleStatus = (int)ERAStatus.Error;
 								ret = false;
 							} // else 	control goes on process
 						}
@@ -343,8 +343,8 @@ namespace cyviRix.Framework.eRARules.BP
 						else
 						{
 							ERATransactionSetFactory tf = new ERATransactionSetFactory(eraContext.ERAErrorContext);
-							ERATransactionSet context = tf.FindObject(ts.ERATransactionSetUid);
-							context.RuleStatus = -1;
+							ERATransactionSet errorTs = tf.FindObject(ts.ERATransactionSetUid);
+							errorTs.RuleStatus = (int)ERAStatus.Error;
 						}
 					}
 					// The error context is saved on every path, so the errors and -1 statuses
@@ -422,13 +422,13 @@ namespace cyviRix.Framework.eRARules.BP
 				(
 					"SuperbillProcedureUid = {0} AND LiabilityOwner = {1} AND ( Ledger.EntryType IN ({2}, {3}))",
 					p.SuperbillProcedureUid,
-					originalLiabilityOwner.GetValueOrDefault(1),
+					originalLiabilityOwner.GetValueOrDefault((int)ListInsuranceType.Primary),
 					AR_Ledger.EntryTypes.Receipt,
 					AR_Ledger.EntryTypes.CreditAdjustment
 				) == null)
 				{
 					COBLineAdjustmentsFactory cobLnAdjFactory = new COBLineAdjustmentsFactory(sb.Context);
-					if (cobLnAdjFactory.FindFirst("SuperbillProcedureUid = {0} AND LiabilityOwner = {1}", p.SuperbillProcedureUid, originalLiabilityOwner.GetValueOrDefault(1)) == null)
+					if (cobLnAdjFactory.FindFirst("SuperbillProcedureUid = {0} AND LiabilityOwner = {1}", p.SuperbillProcedureUid, originalLiabilityOwner.GetValueOrDefault((int)ListInsuranceType.Primary)) == null)
 					{
 						return false;
 					}
@@ -555,8 +555,7 @@ namespace cyviRix.Framework.eRARules.BP
 				sbsNext = currentStatus;
 			}
 
-			ClaimTransaction ct = cpi.GetClaimTransaction();
-			if (ct == null)
+			if (cpi.GetClaimTransaction() == null)
 			{
 				return false;
 			}
@@ -569,7 +568,7 @@ namespace cyviRix.Framework.eRARules.BP
 
 				if (Check4Complete(cpi, eraContext))
 				{
-					if (sbsNext.UserDefined == 1)
+					if (sbsNext.UserDefined == (short)ListUserDefined.User)
 					{
 						UpdateSuperbillStatusAndNote(cpi, sbsNext.SuperbillStatusUid, eraContext);
 					}
@@ -659,8 +658,7 @@ namespace cyviRix.Framework.eRARules.BP
 			// after the status is saved. The transfer result does not change the return value.
 			if (SBStatusUid == SystemGuid.ListSuperbillStatus_ERA_Claim_Rejected || SBStatusUid == SystemGuid.ListSuperbillStatus_Insurance_Action)
 			{
-				ClaimTransaction ct = cpi.GetClaimTransaction();
-				if (ct == null)
+				if (cpi.GetClaimTransaction() == null)
 				{
 					return false;
 				}
@@ -668,7 +666,7 @@ namespace cyviRix.Framework.eRARules.BP
 				UpdateSuperbillStatusAndNote(cpi, SBStatusUid, eraContext);
 
 				// Attempt to move liability back to the original owner.  After this has been completed, the status is still saved.
-				bool RetBool = cpi.Transaction.CarrierTransfer(originalLiabilityOwner.GetValueOrDefault(), originalLiabilityOwner.GetValueOrDefault() == 0 ? SystemGuid.ListCreditType_PatientTransferType : SystemGuid.ListCreditType_CarrierTransferType, cpi.Transaction.arbatch
+				cpi.Transaction.CarrierTransfer(originalLiabilityOwner.GetValueOrDefault(), originalLiabilityOwner.GetValueOrDefault() == 0 ? SystemGuid.ListCreditType_PatientTransferType : SystemGuid.ListCreditType_CarrierTransferType, cpi.Transaction.arbatch
 );
 				return true;
 			}
@@ -679,15 +677,14 @@ namespace cyviRix.Framework.eRARules.BP
 					UpdateSuperbillStatusAndNote(cpi, SystemGuid.ListSuperbillStatus_Insurance_Action, eraContext);
 					return true;
 				}
-				ClaimTransaction ct = cpi.GetClaimTransaction();
-				if (ct == null)
+				if (cpi.GetClaimTransaction() == null)
 				{
 					return false;
 				}
 
 				UpdateSuperbillStatusAndNote(cpi, SBStatusUid, eraContext);
 				// Pending Patient Payment moves liability to the patient (owner 0).
-				bool retstat = cpi.Transaction.CarrierTransfer(0, SystemGuid.ListCreditType_PatientTransferType, cpi.Transaction.arbatch
+				cpi.Transaction.CarrierTransfer(0, SystemGuid.ListCreditType_PatientTransferType, cpi.Transaction.arbatch
 );
 				return true;
 			}
@@ -753,10 +750,10 @@ namespace cyviRix.Framework.eRARules.BP
 					ListSuperbillStatus sbS = sbSFactory.FindObject(SystemGuid.ListSuperbillStatus_Insurance_Action);
 					String InsAction = (sbS == null ? "Insurance Action" : sbS.Name);
 					sbS = sbSFactory.FindObject(suggestedSBStatus);
-					String PPP = (sbS == null ? "Pending Patient Payment" : sbS.Name);
+					String suggestedName = (sbS == null ? "Pending Patient Payment" : sbS.Name);
 					String Message =
 						String.Format("The superbill status cannot be ‘{0}’ because either the insurance or the responsible party has a balance. The superbill status has been changed to `{1}'.",
-							PPP,
+							suggestedName,
 							InsAction
 						);
 					sb.AddSuperbillNote(Message
@@ -777,10 +774,10 @@ namespace cyviRix.Framework.eRARules.BP
 					ListSuperbillStatus sbS = sbSFactory.FindObject(SystemGuid.ListSuperbillStatus_Insurance_Action);
 					String InsAction = (sbS == null ? "Insurance Action" : sbS.Name);
 					sbS = sbSFactory.FindObject(suggestedSBStatus);
-					String PPP = (sbS == null ? "Complete" : sbS.Name);
+					String suggestedName = (sbS == null ? "Complete" : sbS.Name);
 					String Message =
 						String.Format("The superbill status cannot be ‘{0}’ because either the insurance or the responsible party has a balance. The superbill status has been changed to `{1}'.",
-							PPP,
+							suggestedName,
 							InsAction
 						);
 					sb.AddSuperbillNote(Message
@@ -801,10 +798,10 @@ namespace cyviRix.Framework.eRARules.BP
 					ListSuperbillStatus sbS = sbSFactory.FindObject(SystemGuid.ListSuperbillStatus_Insurance_Action);
 					String InsAction = (sbS == null ? "Insurance Action" : sbS.Name);
 					sbS = sbSFactory.FindObject(suggestedSBStatus);
-					String PPP = (sbS == null ? "Overpaid" : sbS.Name);
+					String suggestedName = (sbS == null ? "Overpaid" : sbS.Name);
 					String Message =
 						String.Format("The superbill status cannot be ‘{0}’ because the superbill has a positive balance. The superbill status has been changed to `{1}'.",
-							PPP,
+							suggestedName,
 							InsAction
 						);
 					sb.AddSuperbillNote(Message
@@ -880,19 +877,18 @@ namespace cyviRix.Framework.eRARules.BP
 				// The array is sized to all ERAClaimPaymentInfo nodes and shrunk by one for each
 				// node without a Uid. For example, 3 nodes with one lacking a Uid give a 2-element
 				// array filled in document order.
-				Guid[] xc = new Guid[CLPNodes.Count];
+				Guid[] cpiUids = new Guid[CLPNodes.Count];
 				foreach (XmlNode node in CLPNodes)
 				{
 					XmlAttribute att = node.Attributes["Uid"];
 					if (att == null)
 					{
-						Array.Resize(ref xc, xc.Length - 1);
+						Array.Resize(ref cpiUids, cpiUids.Length - 1);
 						continue;
 					}
-					Guid GUID = new Guid(att.Value);
-					xc[i++] = GUID;
+					cpiUids[i++] = new Guid(att.Value);
 				}
-				return xc;
+				return cpiUids;
 			}
 		}
 
@@ -943,12 +939,12 @@ namespace cyviRix.Framework.eRARules.BP
 							// The status is also written through its own sibling context and saved
 							// at once, so a later exception in this loop cannot lose the claim's
 							// completed mark.
-							using (ObjectContext tbok = bpd.Context.CreateSiblingContext())
+							using (ObjectContext statusContext = bpd.Context.CreateSiblingContext())
 							{
-								ERAClaimPaymentInfoFactory cpiTBOK = new ERAClaimPaymentInfoFactory(tbok);
-								ERAClaimPaymentInfo cpiNow = cpiTBOK.FindObject(cpiGuid);
+								ERAClaimPaymentInfoFactory statusCpiFactory = new ERAClaimPaymentInfoFactory(statusContext);
+								ERAClaimPaymentInfo cpiNow = statusCpiFactory.FindObject(cpiGuid);
 								cpiNow.RuleStatus = (int)ERAStatus.AllProcessed;
-								tbok.SaveChanges();
+								statusContext.SaveChanges();
 							}
 
 						}
@@ -1004,15 +1000,15 @@ namespace cyviRix.Framework.eRARules.BP
 		bool ProcessCPI(BatchProcessDetail bpd, Guid cpiUid)
 		{
 			bool retStat = true;
-			using (ObjectContext outerC = bpd.Context.CreateSiblingContext())
+			using (ObjectContext errorContext = bpd.Context.CreateSiblingContext())
 			{
-				ERAContext eraContext = new ERAContext(outerC);
+				ERAContext eraContext = new ERAContext(errorContext);
 
 				using (ObjectContext outer = bpd.Context.CreateSiblingContext())
 				{
 					IEntityObjectList<ListPrmRule> unsortedRuleList = null;
 
-					IEntityObjectList<ERATransactionSet> tsList = outer.FetchEntityList<ERATransactionSet>("BP_getERABPD", "@ERAClaimPaymentInfoUid", cpiUid);
+					outer.FetchEntityList<ERATransactionSet>("BP_getERABPD", "@ERAClaimPaymentInfoUid", cpiUid);
 					ERATransactionSetFactory tsf = new ERATransactionSetFactory(outer);
 					ERATransactionSet ts = tsf.FindObject(bpd.BatchProcessUid);
 
@@ -1076,7 +1072,7 @@ namespace cyviRix.Framework.eRARules.BP
 						else if (result < 0)
 						{
 							retStat = false;
-							cpi.RuleStatus = -1;
+							cpi.RuleStatus = (int)ERAStatus.Error;
 						} // else 	control goes on process
 					}
 
@@ -1111,7 +1107,7 @@ namespace cyviRix.Framework.eRARules.BP
 							// A failed save marks the claim Locked in a separate context, or
 							// records the error against the transaction set when the claim cannot
 							// be found, so the claim can be reprocessed later.
-							using (ObjectContext tbok = bpd.Context.CreateSiblingContext())
+							using (ObjectContext statusContext = bpd.Context.CreateSiblingContext())
 							{
 								logMessage(
 									String.Format
@@ -1120,13 +1116,13 @@ namespace cyviRix.Framework.eRARules.BP
 										ts.ReferenceID,
 										ts.ERATransactionSetUid.ToString()
 									), logLevel.Error);
-								ERAClaimPaymentInfoFactory cpiTBOK = new ERAClaimPaymentInfoFactory(tbok);
+								ERAClaimPaymentInfoFactory statusCpiFactory = new ERAClaimPaymentInfoFactory(statusContext);
 								ERAClaimPaymentInfo cpiNow = null;
-								ERATransactionSetFactory tsTBOK = null;
+								ERATransactionSetFactory statusTsFactory = null;
 								ERATransactionSet tsNow = null;
-								if (cpiTBOK != null)
+								if (statusCpiFactory != null)
 								{
-									cpiNow = cpiTBOK.FindObject(cpi.ERAClaimPaymentInfoUid);
+									cpiNow = statusCpiFactory.FindObject(cpi.ERAClaimPaymentInfoUid);
 									if (cpiNow != null)
 									{
 										cpiNow.RuleStatus = (int)ERAStatus.Locked;
@@ -1135,10 +1131,10 @@ namespace cyviRix.Framework.eRARules.BP
 
 								if (cpiNow == null)
 								{
-									tsTBOK = new ERATransactionSetFactory(tbok);
-									if (tsTBOK != null)
+									statusTsFactory = new ERATransactionSetFactory(statusContext);
+									if (statusTsFactory != null)
 									{
-										tsNow = tsTBOK.FindObject(ts.ERATransactionSetUid);
+										tsNow = statusTsFactory.FindObject(ts.ERATransactionSetUid);
 									}
 								}
 								String msg =
@@ -1160,9 +1156,9 @@ namespace cyviRix.Framework.eRARules.BP
 								}
 								if (erae != null)
 								{
-									erae.SaveErrorAsBusinessObject(tbok);
+									erae.SaveErrorAsBusinessObject(statusContext);
 								}
-								tbok.SaveChanges();
+								statusContext.SaveChanges();
 							}
 						}
 					}
@@ -1171,12 +1167,12 @@ namespace cyviRix.Framework.eRARules.BP
 						// rule status updated in exception...
 						if (cpi.RuleStatus < 0)
 						{
-							using (ObjectContext tbok = bpd.Context.CreateSiblingContext())
+							using (ObjectContext statusContext = bpd.Context.CreateSiblingContext())
 							{
-								ERAClaimPaymentInfoFactory cpiTBOK = new ERAClaimPaymentInfoFactory(tbok);
-								ERAClaimPaymentInfo cpiNow = cpiTBOK.FindObject(cpi.ERAClaimPaymentInfoUid);
+								ERAClaimPaymentInfoFactory statusCpiFactory = new ERAClaimPaymentInfoFactory(statusContext);
+								ERAClaimPaymentInfo cpiNow = statusCpiFactory.FindObject(cpi.ERAClaimPaymentInfoUid);
 								cpiNow.RuleStatus = (int)ERAStatus.Error;
-								tbok.SaveChanges();
+								statusContext.SaveChanges();
 							}
 							cpi.RuleStatus = (int)ERAStatus.Error;
 						}

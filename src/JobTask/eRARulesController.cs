@@ -388,13 +388,13 @@ namespace cyviRix.Framework.eRARules.JobTask
             {
                 ListSuperbillStatusFactory ssf = new ListSuperbillStatusFactory(cpi.Context);
                 ListSuperbillStatus ss = ssf.FindObject(SystemGuid.ListSuperbillStatus_Insurance_Action);
-                string strOld = ss == null ? "Insurance Action" : ss.Name;
+                string insAction = ss == null ? "Insurance Action" : ss.Name;
                 ss = ssf.FindObject(suggestedSBStatus);
-                string strNew = ss == null ? "Pending Patient Payment" : ss.Name;
+                string suggestedName = ss == null ? "Pending Patient Payment" : ss.Name;
 
                 String str = String.Format(
                     "The superbill status cannot be ‘{0}’ because either the insurance or the responsible party has a balance. The superbill status has been changed to `{1}'.",
-                    strNew, strOld);
+                    suggestedName, insAction);
 
                 sb.AddSuperbillNote(str + String.Format(" ERA {0}", cpi.ERAHeader.ReferenceID), null, true);
 
@@ -410,13 +410,13 @@ namespace cyviRix.Framework.eRARules.JobTask
                 {
                     ListSuperbillStatusFactory ssf = new ListSuperbillStatusFactory(cpi.Context);
                     ListSuperbillStatus ss = ssf.FindObject(SystemGuid.ListSuperbillStatus_Insurance_Action); 
-                    string strOld = ss == null ? "Insurance Action" : ss.Name;
+                    string insAction = ss == null ? "Insurance Action" : ss.Name;
                     ss = ssf.FindObject(suggestedSBStatus);
-                    string strNew = ss == null ? "Complete" : ss.Name;
+                    string suggestedName = ss == null ? "Complete" : ss.Name;
 
                     String str = String.Format(
                         "The superbill status cannot be ‘{0}’ because either the insurance or the responsible party has a balance. The superbill status has been changed to `{1}'.",
-                        strNew, strOld);
+                        suggestedName, insAction);
 
                     sb.AddSuperbillNote(str + String.Format(" ERA {0}", cpi.ERAHeader.ReferenceID), null, true);
 
@@ -432,13 +432,13 @@ namespace cyviRix.Framework.eRARules.JobTask
             {
                 ListSuperbillStatusFactory ssf = new ListSuperbillStatusFactory(cpi.Context);
                 ListSuperbillStatus ss = ssf.FindObject(SystemGuid.ListSuperbillStatus_Insurance_Action);
-                string strOld = ss == null ? "Insurance Action" : ss.Name;
+                string insAction = ss == null ? "Insurance Action" : ss.Name;
                 ss = ssf.FindObject(suggestedSBStatus);
-                string strNew = ss == null ? "Overpaid" : ss.Name;
+                string suggestedName = ss == null ? "Overpaid" : ss.Name;
 
                 String str = String.Format(
                     "The superbill status cannot be ‘{0}’ because the superbill has a positive balance. The superbill status has been changed to `{1}'.",
-                    strNew, strOld);
+                    suggestedName, insAction);
 
                 sb.AddSuperbillNote(str + String.Format(" ERA {0}", cpi.ERAHeader.ReferenceID), null, true);
 
@@ -562,11 +562,11 @@ namespace cyviRix.Framework.eRARules.JobTask
             try
             {
                 // Fetch ERA Data so that we don't have any post loading issues
-                var etsListForLoading = oc.FetchEntityListWithTimeout(
+                oc.FetchEntityListWithTimeout(
                     "Rules_GetERAMessagesToProcess",
                     Rules_GetERAMessagesToProcess_Timeout,
                     "@ERATransactionSetUid", ERATransactionSetUid,
-                    "@ERAClaimPaymentInfoUid", ERAClaimPaymentInfoUid) as IEntityObjectList<ERATransactionSet>;
+                    "@ERAClaimPaymentInfoUid", ERAClaimPaymentInfoUid);
             }
             catch(NeoException ex)
             {
@@ -652,10 +652,10 @@ namespace cyviRix.Framework.eRARules.JobTask
                                 tsIndex++;
                                 if (logger.IsDebugEnabled)
                                     logger.Info("ApplyERARules: Transaction[" + ts.ReferenceID + "] Count[ " + tsIndex.ToString() + " of " + etsl.Count.ToString() + "]");
-                                Guid k;
-                                // k receives the payer Guid and is only meaningful when validation
+                                Guid payerUid;
+                                // payerUid receives the payer Guid and is only meaningful when validation
                                 // succeeds.
-                                bool vts = ValidateTransactionSet(ts, eraContext, out k);
+                                bool vts = ValidateTransactionSet(ts, eraContext, out payerUid);
 
                                 if (vts == true)
                                 {
@@ -663,13 +663,13 @@ namespace cyviRix.Framework.eRARules.JobTask
 
                                     /* This allows us to fetch all rules for the Payer in one statment. */
 
-                                    if (ETSPayerUid != k)
+                                    if (ETSPayerUid != payerUid)
                                     {
                                         /* Looks like we have a new payer.  :-(  Let's fethc the rules for this payer... */
-                                        ETSPayerUid = k;
+                                        ETSPayerUid = payerUid;
                                         rl = oc.FetchEntityList(
                                             "Rules_GetRulesByPayerUid",
-                                            "@PayerUid", k) as IEntityObjectList<ListPrmRule>;
+                                            "@PayerUid", payerUid) as IEntityObjectList<ListPrmRule>;
                                     }
 
                                     // A null RuleStatus is read as 0. Header rules are skipped
@@ -776,7 +776,7 @@ namespace cyviRix.Framework.eRARules.JobTask
                                             // Each claim gets its own context, so its changes can
                                             // be saved or discarded without touching oc or the
                                             // other claims.
-                                            using (ObjectContext ocError = dbContext.GetObjectContext("ApplyERARules", true))
+                                            using (ObjectContext ocClaim = dbContext.GetObjectContext("ApplyERARules", true))
                                             {
                                                 if (logger.IsDebugEnabled)
                                                     logger.Debug("ERA Processing: CLP ReferenceID(" + ts.ReferenceID + ") ClaimID(" +
@@ -789,7 +789,7 @@ namespace cyviRix.Framework.eRARules.JobTask
                                                 PreLoadERADataForCPI(ettError, ts.ERATransactionSetUid,
                                                     cpi.ERAClaimPaymentInfoUid, cpi.ClaimSubmitterID);
 
-                                                ERAClaimPaymentInfoFactory cpiFac = new ERAClaimPaymentInfoFactory(ocError);
+                                                ERAClaimPaymentInfoFactory cpiFac = new ERAClaimPaymentInfoFactory(ocClaim);
                                                 ERAClaimPaymentInfo cpi2 = cpiFac.FindObject(cpi.ERAClaimPaymentInfoUid);
                                                 // Starts the claim at 0. The steps below raise it to
                                                 // 2 on success or set it to -1 on error.
@@ -961,7 +961,7 @@ namespace cyviRix.Framework.eRARules.JobTask
                                                         // The error record goes on the claim, or on the
                                                         // transaction set if the claim cannot be found. The
                                                         // claim can then be picked up again later.
-                                                        ocError.SaveChanges();
+                                                        ocClaim.SaveChanges();
                                                     }
                                                     catch (Exception ex)
                                                     {
@@ -982,13 +982,13 @@ namespace cyviRix.Framework.eRARules.JobTask
                                                             }
 
                                                             ERATransactionSet ts3 = null;
-                                                            ERATransactionSetFactory ts2 = null;
+                                                            ERATransactionSetFactory tsFac2 = null;
                                                             if (cpi3 == null)
                                                             {
-                                                                ts2 = new ERATransactionSetFactory(ocErrorSaving);
-                                                                if (ts2 != null)
+                                                                tsFac2 = new ERATransactionSetFactory(ocErrorSaving);
+                                                                if (tsFac2 != null)
                                                                 {
-                                                                    ts3 = ts2.FindObject(ts.ERATransactionSetUid);
+                                                                    ts3 = tsFac2.FindObject(ts.ERATransactionSetUid);
                                                                 }
                                                             }
 
@@ -1019,13 +1019,13 @@ namespace cyviRix.Framework.eRARules.JobTask
                                                     // status is kept even though the rule changes are
                                                     // not.
                                                     cpi2.RejectChanges();
-                                                    using (ObjectContext ocRaction = dbContext.GetObjectContext("ApplyERARules - RuleStatus", true))
+                                                    using (ObjectContext ocRuleStatus = dbContext.GetObjectContext("ApplyERARules - RuleStatus", true))
                                                     {
-                                                        ERAClaimPaymentInfoFactory cpiFac2 = new ERAClaimPaymentInfoFactory(ocRaction);
+                                                        ERAClaimPaymentInfoFactory cpiFac2 = new ERAClaimPaymentInfoFactory(ocRuleStatus);
                                                         ERAClaimPaymentInfo cpi3 = cpiFac2.FindObject(cpi2.ERAClaimPaymentInfoUid);
                                                         if (cpi3 != null)
                                                             cpi3.RuleStatus = -1;
-                                                        ocRaction.SaveChanges();
+                                                        ocRuleStatus.SaveChanges();
                                                     }
                                                     cpi2.RuleStatus = -1;
                                                 }
@@ -1034,7 +1034,7 @@ namespace cyviRix.Framework.eRARules.JobTask
                                                     // A claim that stopped with a 0 from the rules is
                                                     // still marked 2 and saved, so it is not retried.
                                                     cpi2.RuleStatus = 2;
-                                                    ocError.SaveChanges();
+                                                    ocClaim.SaveChanges();
                                                 }
                                             }
                                             // Errors for each claim are saved as soon as that
@@ -1053,7 +1053,7 @@ namespace cyviRix.Framework.eRARules.JobTask
                                 if (logger.IsErrorEnabled && ts != null) 
                                     logger.Error("Exception occured during transaction[" + ts.ReferenceID + "] TransactionSetUid is: " + ts.ERATransactionSetUid.ToString());
 
-                                new ERAException("Exception thrown: " + ex.Message.ToString() + " " + retryMsg, null, ts).SaveErrorAsBusinessObject(eraContext.ERAErrorContext);
+                                new ERAException("Exception thrown: " + ex.Message + " " + retryMsg, null, ts).SaveErrorAsBusinessObject(eraContext.ERAErrorContext);
                                 eraContext.ERAErrorContext.SaveChanges();
                                 ts.RuleStatus = -1;
                                 oc.SaveChanges();

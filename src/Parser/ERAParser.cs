@@ -222,23 +222,23 @@ namespace cyviRix.Framework.eRARules.Parser
         /// <summary>
         /// To update the ERA XML structure cursor on how the node is repeated based on repeat and loopRepeat attr
         /// </summary>
-        /// <param name="oNewNode">the new node added to the ERA XML</param>
+        /// <param name="oStructureNode">the structure node that becomes the cursor</param>
         /// <returns></returns>
         /// <remarks></remarks>
-        private XmlNode UpdateStructureCursor(XmlNode oNewNode)
+        private XmlNode UpdateStructureCursor(XmlNode oStructureNode)
         {
-            XmlElement oNewElement = (XmlElement)oNewNode;
+            XmlElement oStructureElement = (XmlElement)oStructureNode;
 
             // 1. Check if we are currently updating loop repeat pattern update
             // 1.1 if so, update the loopRepeat attribute of the node
             // 1.2 otherwise, update the repeat attribute of the node
             // 2. ensure that loopRepeat and repeat pattern is set
-            string loopRepeat = oNewElement.GetAttribute("loopRepeat");
+            string loopRepeat = oStructureElement.GetAttribute("loopRepeat");
             if (loopRepeat == "")
             {
-                string repeat = oNewElement.GetAttribute("repeat");
+                string repeat = oStructureElement.GetAttribute("repeat");
                 if (repeat == "")
-                    repeat = oNewElement.GetAttribute("defaultRepeat");
+                    repeat = oStructureElement.GetAttribute("defaultRepeat");
 
                 int repeatCount;
                 if (repeat == "")
@@ -251,7 +251,7 @@ namespace cyviRix.Framework.eRARules.Parser
                 // The stored value is a countdown. The next call reads repeat before
                 // defaultRepeat, so each further match lowers it by one until it reaches "0". "-1"
                 // stays "-1", so that segment is never exhausted.
-                oNewElement.SetAttribute("repeat", repeatCount.ToString());
+                oStructureElement.SetAttribute("repeat", repeatCount.ToString());
 
             }
             else
@@ -265,10 +265,10 @@ namespace cyviRix.Framework.eRARules.Parser
                 // loopRepeat counts down the same way. A loop with loopRepeat "1" becomes "0"
                 // after its first opening and is then skipped by the loopRepeat filter in
                 // GenerateNode, so loop1000A and loop1000B open once per structure load.
-                oNewElement.SetAttribute("loopRepeat", loopRepeatCount.ToString());
+                oStructureElement.SetAttribute("loopRepeat", loopRepeatCount.ToString());
             }
 
-            return oNewNode;
+            return oStructureNode;
         }
 
         /// <summary>
@@ -430,8 +430,7 @@ namespace cyviRix.Framework.eRARules.Parser
                 if (structureID == "loopGS" || structureID == "loopHeader")
                 {
                     //revert to default value
-                    string VersionNumber = _VersionNumber;
-                    LoadXMLVersion(ref VersionNumber);
+                    LoadXMLVersion(ref _VersionNumber);
 
                     oERAXMLStructureCursor = _ERAXMLStructure.SelectSingleNode("//" + structureID);
                 }
@@ -478,11 +477,11 @@ namespace cyviRix.Framework.eRARules.Parser
                 // The lookup uses the segments produced by the last ParseMessage call. Before the
                 // first call, _ERAMsgArr is null.
                 string sREFstart = "REF" + _dataElementDelimiter + "2U";
-                foreach (string sss in _ERAMsgArr)
+                foreach (string sSegment in _ERAMsgArr)
                 {
-                    if (sss.StartsWith(sREFstart))
+                    if (sSegment.StartsWith(sREFstart))
                     {
-                        string[] arrREF = sss.Split(_dataElementDelimiter);
+                        string[] arrREF = sSegment.Split(_dataElementDelimiter);
                         if ((arrREF != null) && (arrREF.Length >= 3))
                         {
                             aid = arrREF[2];

@@ -160,9 +160,8 @@ namespace cyviRix.Framework.eRARules.Processor
 				}
 				catch (System.Exception ex)
 				{
-					var newEx = new System.Exception("BusinessObject mapping error for node " + fieldMapping.Name
+					throw new System.Exception("BusinessObject mapping error for node " + fieldMapping.Name
 						+ ": " + fieldMapping.ParentNode.OuterXml, ex);
-					throw newEx;
 				}
 			}
 		}
@@ -566,15 +565,15 @@ namespace cyviRix.Framework.eRARules.Processor
 			var icf = new cyviRix.Prm.BusinessObject.InsuranceCarrierFactory(ts.Context);
 			foreach (cyviRix.Prm.BusinessObject.ListElectronicPayer listElectronicPayer in listElectronicPayers)
 			{
-				foreach (cyviRix.Prm.BusinessObject.InsuranceCarrier insuranceCarriers in icf.Find("ElectronicPayerUid = {0} AND Inactive = {1}", listElectronicPayer.ElectronicPayerUid, 0))
+				foreach (cyviRix.Prm.BusinessObject.InsuranceCarrier insuranceCarrier in icf.Find("ElectronicPayerUid = {0} AND Inactive = {1}", listElectronicPayer.ElectronicPayerUid, 0))
 				{
 					insuranceCarrierFound++;
 					// A carrier is added once per CorporationUid, even when several electronic
 					// payers point to it.
-					if (!ERAPayers.ContainsKey(insuranceCarriers.CorporationUid))
+					if (!ERAPayers.ContainsKey(insuranceCarrier.CorporationUid))
 					{
-						ERAPayers.Add(insuranceCarriers.CorporationUid, new ERAPayer(0, insuranceCarriers.PrmRuleGroupUid));
-						ERAPayers[insuranceCarriers.CorporationUid].claimCount = 0;
+						ERAPayers.Add(insuranceCarrier.CorporationUid, new ERAPayer(0, insuranceCarrier.PrmRuleGroupUid));
+						ERAPayers[insuranceCarrier.CorporationUid].claimCount = 0;
 					}
 				}
 			}
@@ -698,19 +697,19 @@ namespace cyviRix.Framework.eRARules.Processor
 			if (!previouslyCreatedDeposits)
 			{
 				if (logger.IsDebugEnabled) logger.Debug(string.Format("MapInsuranceCarriers(7) previouslyCreatedDeposits is false"));
-				var previouslyCreactedPayers = new System.Collections.Generic.List<Guid>();
+				var payersToRemove = new System.Collections.Generic.List<Guid>();
 				// Carriers that no claim in this transaction was attributed to are removed, so no
 				// zero-claim carrier gets a deposit.
 				foreach (var payerUid in ERAPayers.Keys)
 				{
 					if (ERAPayers[payerUid].claimCount == 0)
-						previouslyCreactedPayers.Add(payerUid);
+						payersToRemove.Add(payerUid);
 				}
-				foreach (var payerUid in previouslyCreactedPayers)
+				foreach (var payerUid in payersToRemove)
 				{
 					ERAPayers.Remove(payerUid);
 				}
-				previouslyCreactedPayers = null;
+				payersToRemove = null;
 
 				if (logger.IsDebugEnabled) logger.Debug(string.Format("MapInsuranceCarriers(8) ERAPayers.Count = {0}", ERAPayers.Count));
 				Guid icPayerMaxClaims = Guid.Empty;
@@ -724,7 +723,7 @@ namespace cyviRix.Framework.eRARules.Processor
 						if (logger.IsDebugEnabled) logger.Debug(string.Format("MapInsuranceCarriers(9) icPayerMaxClaims = {0}", icPayerMaxClaims));
 					}
 				}
-				previouslyCreactedPayers = new System.Collections.Generic.List<Guid>();
+				payersToRemove = new System.Collections.Generic.List<Guid>();
 				foreach (var payerUid in ERAPayers.Keys)
 				{
 					// Payers whose rule group differs from the payer with the most claims are
@@ -732,11 +731,11 @@ namespace cyviRix.Framework.eRARules.Processor
 					// all share one rule group, and the whole sum sits on the max-claims payer.
 					if (ERAPayers[icPayerMaxClaims].ruleGroupUid != ERAPayers[payerUid].ruleGroupUid)
 					{
-						previouslyCreactedPayers.Add(payerUid);
+						payersToRemove.Add(payerUid);
 						ERAPayers[icPayerMaxClaims].Amount += ERAPayers[payerUid].Amount;
 					}
 				}
-				foreach (var payerUid in previouslyCreactedPayers)
+				foreach (var payerUid in payersToRemove)
 				{
 					ERAPayers.Remove(payerUid);
 				}

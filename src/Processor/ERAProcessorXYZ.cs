@@ -38,16 +38,16 @@ namespace cyviRix.Framework.eRARules.Processor
                 if (logger.IsInfoEnabled)
                     logger.Info("ERA Message Processing: Mapping XML to database");
 
-                // Passed to the mapping step as its retry count for processing this batch.
-                int retryMessageProcessingCount = 3;
+                // Given to the mapping step as the RuleStatus of the sets it stores (3, on hold).
+                int eraStatus = 3;
 
                 //The message is processed and saved
-                Guid eRAUid = MapXmlDatabase(objectContext, mappingTable, messageXml, message.HL7Message.RawMessage, retryMessageProcessingCount);
+                Guid interchangeControlUid = MapXmlDatabase(objectContext, mappingTable, messageXml, message.HL7Message.RawMessage, eraStatus);
 
                 if (logger.IsInfoEnabled)
                     logger.Info("ERA Message Processing: Mapping ERA to financial data");
 
-                MapEIGToPRMEntities(objectContext, eRAUid);
+                MapEIGToPRMEntities(objectContext, interchangeControlUid);
 
                 // The message is reloaded through this object context by its uid so the status
                 // change is tracked and written by the following save; if no row is found, the

@@ -103,8 +103,7 @@ namespace cyviRix.Framework.eRARules.Processor
             using (ObjectContext ctx = dbCntx.GetObjectContext("ShoveInToTransactionData", true))
             {
                 TransmissionDataFactory tdf = new TransmissionDataFactory(ctx);
-                DateTime now = DateTime.Now;
-                CreateTransmissionData(tdf, eraEntry, clearinghouseUid, now);
+                CreateTransmissionData(tdf, eraEntry, clearinghouseUid, DateTime.Now);
                 ctx.SaveChanges();
             }
         }

@@ -1158,7 +1158,7 @@ namespace cyviRix.Framework.eRARules.Processor
 						sbpl.RemoveAt(cnt);
 				}
 			}
-			catch (Exception ex)
+			catch (Exception)
 			{
 				logger.Warn(string.Format("MapProcedureBy6R(cnt out of bounds for sbpl): cnt = {0}, SuperBillUuid = {1}, spi.ProcedureCode = {2}, sbpl.Count = {3} ", cnt, SuperbillUid, spi.ProcedureCode, sbpl.Count));
 				throw;
@@ -1174,7 +1174,7 @@ namespace cyviRix.Framework.eRARules.Processor
 					}
 				}
 			}
-			catch (Exception ex)
+			catch (Exception)
 			{
 				logger.Warn(string.Format("MapProcedureBy6R(cnt our of bounds for sbpl OR sil still has no Count): cnt = {0}, SuperBillUuid = {1}, spi.ProcedureCode = {2}, sbpl.Count = {3}, sil.Count = {4}", cnt, SuperbillUid, spi.ProcedureCode, sbpl.Count, sil.Count));
 				throw;
@@ -1321,7 +1321,7 @@ namespace cyviRix.Framework.eRARules.Processor
 					}
 				}
 			}
-			catch (Exception ex)
+			catch (Exception)
 			{
 				throw;
 			}
